@@ -1,0 +1,7 @@
+namespace Brarovo.MetadataLoader.SandBox {
+
+	public interface ITypeInfoLoader {
+
+		CollectedMetadata LoadInfo(string context);
+	}
+}

@@ -1,0 +1,17 @@
+using System.Net.Http;
+using Arbus.Network;
+using WaiterCloudClient.Models;
+
+namespace WaiterCloudClient.Network.Endpoints
+{
+	internal class PostFoodPairingsConfigurationEndpoint : ApiEndpoint
+	{
+		private readonly FoodPairingsConfigurationDto _foodPairingsConfigurationDto;
+
+		public override HttpContent CreateContent()
+		{
+			// Uses the inherited ToJson, not PostOrderEndpoint's reference loop settings.
+			return ToJson(_foodPairingsConfigurationDto);
+		}
+	}
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Net.Http.Headers;
+using Arbus.Network;
+
+namespace WaiterCloudClient.Network.HttpContexts
+{
+	/// <summary>
+	/// Supplies the fixed base address and Authorization header for waiter cloud endpoints.
+	/// </summary>
+	internal class WaiterCloudHttpClientContext : HttpClientContext
+	{
+		private const string _waiterCloudUrl = "https://cloud.orderservice.example/";
+		private const string _waiterCloudApiKey = "<api-key>";
+		
+		public WaiterCloudHttpClientContext(INativeHttpClient httpClientHandler) : base(httpClientHandler)
+		{
+		}
+
+		public override Uri GetBaseUri()
+		{
+			return new Uri(_waiterCloudUrl);
+		}
+
+		protected override void AddHeaders(HttpRequestHeaders headers)
+		{
+			// The key is sent bare, with no scheme such as Bearer.
+			headers.Add("Authorization", _waiterCloudApiKey);
+		}
+	}
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace WaiterServer.Domain.Services.ClientService
+{
+    /// <summary>
+    /// Finds a loyalty client by id, card number or phone.
+    /// </summary>
+    public interface IClientRepository
+    {
+        Brarovo.Front.Api.Data.Brd.IClient GetById(Guid id);
+        Brarovo.Front.Api.Data.Brd.IClient GetByCard(string card);
+        Brarovo.Front.Api.Data.Brd.IClient GetByPhone(string phone);
+    }
+}

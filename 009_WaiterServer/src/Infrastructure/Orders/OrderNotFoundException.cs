@@ -1,0 +1,10 @@
+using System;
+
+namespace WaiterServer.Infrastructure.Orders;
+
+internal class OrderNotFoundException : Exception
+{
+    public OrderNotFoundException(Guid orderId) : base($"Order {orderId} not found.")
+    {
+    }
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using Microsoft.Extensions.Logging;
+using Waiter.Shared.Network;
+using WaiterServer.Infrastructure.Logging;
+
+namespace WaiterServer.Infrastructure.SignalR;
+
+[Singleton(typeof(IHubsUsersTracker))]
+public class HubsUsersTracker : IHubsUsersTracker
+{
+    private readonly ILogger<HubsUsersTracker> _logger = LogHost.GetLogger<HubsUsersTracker>();
+    /// <summary>
+    /// Keyed by hub name. The inner sets are plain HashSets, so concurrent Add or Remove on the
+    /// same hub is not synchronized by the dictionary.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, HashSet<Guid>> _users = new();
+
+    /// <summary>
+    /// Adding the same user twice leaves one entry; the first user creates the hub's set.
+    /// </summary>
+    public void Add(string hubName, Guid userId)
+    {
+        if (_users.TryGetValue(hubName, out var users))
+        {
+            users.Add(userId);
+        }
+        else
+        {
+            _users.TryAdd(hubName, new HashSet<Guid> { userId });
+        }
+
+        _logger.LogInformation("User {UserId} connected to hub {HubName}. Total hub users: {HubUsersCount}",
+            userId, hubName, _users[hubName].Count);
+    }
+
+    /// <summary>
+    /// Removing from an unknown hub registers an empty set for it, so the count logged below is
+    /// zero rather than a missing-key exception.
+    /// </summary>
+    public void Remove(string hubName, Guid userId)
+    {
+        if (_users.TryGetValue(hubName, out var users))
+        {
+            users.Remove(userId);
+        }
+        else
+        {
+            _users[hubName] = new HashSet<Guid>();
+        }
+
+        _logger.LogInformation("User {UserId} disconnected from hub {HubName}. Total hub users: {HubUsersCount}",
+            userId, hubName, _users[hubName].Count);
+    }
+
+    public bool Contains(string hubName, Guid userId)
+    {
+        return _users.TryGetValue(hubName, out var users) && users.Contains(userId);
+    }
+}
