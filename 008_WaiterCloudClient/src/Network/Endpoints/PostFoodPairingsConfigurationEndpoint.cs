@@ -8,6 +8,11 @@ namespace WaiterCloudClient.Network.Endpoints
 	{
 		private readonly FoodPairingsConfigurationDto _foodPairingsConfigurationDto;
 
+		public PostFoodPairingsConfigurationEndpoint(FoodPairingsConfigurationDto foodPairingsConfigurationDto) : base(HttpMethod.Post, "food-pairings/configuration")
+		{
+			_foodPairingsConfigurationDto = foodPairingsConfigurationDto;
+		}
+
 		public override HttpContent CreateContent()
 		{
 			// Uses the inherited ToJson, not PostOrderEndpoint's reference loop settings.

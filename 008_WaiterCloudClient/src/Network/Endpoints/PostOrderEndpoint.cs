@@ -10,6 +10,11 @@ namespace WaiterCloudClient.Network.Endpoints
 	{
 		private readonly OrderDto _order;
 
+		public PostOrderEndpoint(OrderDto order) : base(HttpMethod.Post, "orders")
+		{
+			_order = order;
+		}
+
 		public override HttpContent CreateContent()
 		{
 			return ToJson(_order);

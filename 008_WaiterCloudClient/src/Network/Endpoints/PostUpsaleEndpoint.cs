@@ -8,6 +8,11 @@ namespace WaiterCloudClient.Network.Endpoints
 	{
 		private readonly UpsaleDto _upsale;
 
+		public PostUpsaleEndpoint(UpsaleDto upsale) : base(HttpMethod.Post, "upsales")
+		{
+			_upsale = upsale;
+		}
+
 		public override HttpContent CreateContent()
 		{
 			// Uses the inherited ToJson, without PostOrderEndpoint's reference loop handling.

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net.Http.Headers;
 using Arbus.Network;
 
@@ -9,7 +10,7 @@ namespace WaiterCloudClient.Network.HttpContexts
 	/// </summary>
 	internal class WaiterCloudHttpClientContext : HttpClientContext
 	{
-		private const string _waiterCloudUrl = "https://cloud.orderservice.example/";
+		private static readonly string _waiterCloudUrl = ConfigurationManager.AppSettings["WaiterCloudUrl"] ?? "https://cloud.orderservice.example/";
 		private const string _waiterCloudApiKey = "<api-key>";
 		
 		public WaiterCloudHttpClientContext(INativeHttpClient httpClientHandler) : base(httpClientHandler)
