@@ -57,8 +57,8 @@ namespace WaiterCloud
         {
             var prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:8120/";
             using var server = new WaiterCloudServer(prefix);
-            Console.WriteLine($"Waiter cloud stand-in on {prefix}; Enter stops it.");
-            Console.ReadLine();
+            Console.WriteLine($"Waiter cloud stand-in on {prefix}; Ctrl+C stops it.");
+            Thread.Sleep(Timeout.Infinite);
         }
     }
 }

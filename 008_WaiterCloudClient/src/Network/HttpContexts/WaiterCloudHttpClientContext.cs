@@ -11,7 +11,7 @@ namespace WaiterCloudClient.Network.HttpContexts
 	internal class WaiterCloudHttpClientContext : HttpClientContext
 	{
 		private static readonly string _waiterCloudUrl = ConfigurationManager.AppSettings["WaiterCloudUrl"] ?? "https://cloud.orderservice.example/";
-		private const string _waiterCloudApiKey = "<api-key>";
+		private static readonly string _waiterCloudApiKey = ConfigurationManager.AppSettings["WaiterCloudApiKey"] ?? "<api-key>";
 		
 		public WaiterCloudHttpClientContext(INativeHttpClient httpClientHandler) : base(httpClientHandler)
 		{

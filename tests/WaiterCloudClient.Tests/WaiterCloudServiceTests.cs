@@ -1,0 +1,51 @@
+using Arbus.Network;
+using Brarovo.Front.Api;
+using Brarovo.Front.Api.Host;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
+using WaiterCloud;
+using WaiterCloudClient.Models;
+using WaiterCloudClient.Network.HttpContexts;
+using WaiterCloudClient.Services;
+using Xunit;
+
+namespace WaiterCloudClient.Tests
+{
+    public class WaiterCloudServiceTests
+    {
+        private static readonly ProductDto Soup = new(Guid.NewGuid(), "Soup");
+        private static readonly ProductDto Bread = new(Guid.NewGuid(), "Bread");
+
+        private static IWaiterCloudService CreateService() =>
+            new WaiterCloudService(new WaiterCloudHttpClientContext(new NativeHttpClient()), NullLogger<WaiterCloudService>.Instance);
+
+        [Fact]
+        public async Task OrderUpsaleAndFoodPairingsReachTheCloud()
+        {
+            var front = InMemoryHost.Install();
+            front.Login("2222");
+            front.OpenCafeSession();
+            var order = front.AddProduct(front.CreateOrder(1).Number, "101", 2);
+            var operations = PluginContext.Operations;
+            var group = operations.GetHostTerminalsGroup();
+            var terminal = operations.GetHostTerminal();
+            using var cloud = new WaiterCloudServer("http://127.0.0.1:8121/");
+            var service = CreateService();
+
+            await service.SendOrder(new OrderDto(group.Id, "Company", "Restaurant", order, operations.GetHostRestaurant(), terminal, group));
+            await service.SendUpsale(new UpsaleDto(terminal.Id, order.Id, Soup, Bread));
+            await service.SendFoodPairingsConfiguration(new FoodPairingsConfigurationDto(terminal.Id, terminal.Name, group.Id, "Company",
+                [new FoodPairingDto(Guid.NewGuid(), [Soup], [Bread])]));
+
+            Assert.Equal(order.Id, JObject.Parse(Assert.Single(cloud.Received["orders"]))["Order"]["Id"].ToObject<Guid>());
+            Assert.Equal("Bread", JObject.Parse(Assert.Single(cloud.Received["upsales"]))["SuggestedProduct"]["Name"].ToString());
+            Assert.Equal("Soup", JObject.Parse(Assert.Single(cloud.Received["food-pairings/configuration"]))["FoodPairings"][0]["TriggerProducts"][0]["Name"].ToString());
+        }
+
+        [Fact]
+        public async Task ASendThatFailsIsSwallowed()
+        {
+            await CreateService().SendUpsale(new UpsaleDto(Guid.NewGuid(), Guid.NewGuid(), Soup, Bread));
+        }
+    }
+}
