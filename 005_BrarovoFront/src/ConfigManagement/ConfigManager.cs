@@ -251,7 +251,7 @@ namespace Brarovo.Front.ConfigManagement
 
                     // A restart requested by the service takes precedence over the provider's own
                     // result.
-                    var state = restart ? PluginConfigurationState.RestartRequired : requiresRestart ? PluginConfigurationState.PartiallyUpdated : PluginConfigurationState.FullyUpdated;
+                    var state = restart ? PluginConfigurationState.SuccessForceRestart : requiresRestart ? PluginConfigurationState.SuccessPendingRestart : PluginConfigurationState.SuccessNotChanged;
                     reporter?.Report((state, pluginInfo, null));
                 }
             }

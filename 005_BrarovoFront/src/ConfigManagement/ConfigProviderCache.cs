@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using Brarovo.Front.Api.Updater;
 using Brarovo.Front.ConfigManagement.ConfigurationFormat.AppConfig;
-using Brarovo.Front.ConfigManagement.ConfigurationFormat.AppConfig.PluginAppConfigProvider;
+using static Brarovo.Front.ConfigManagement.ConfigurationFormat.AppConfig.PluginAppConfigProvider;
 using Brarovo.Front.ConfigManagement.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

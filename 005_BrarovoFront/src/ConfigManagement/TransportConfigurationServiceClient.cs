@@ -10,6 +10,9 @@ namespace Brarovo.Front.ConfigManagement
     /// <summary>Клиент сервиса конфигурации плагинов через каналы транспорта.</summary>
     public sealed class TransportConfigurationServiceClient : IConfigurationServiceClient
     {
+        private readonly CloudApiClient client;
+        private readonly CloudContext cloudCtx;
+
         /// <inheritdoc />
         public TransportConfigurationServiceClient()
         {

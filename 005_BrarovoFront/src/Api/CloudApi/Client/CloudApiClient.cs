@@ -1,7 +1,7 @@
 using System;
-using iikoTransport.Utils;
-using Brarovo.Front.Api.iikoTransport.Client;
-using Brarovo.Front.Api.iikoTransport.Contracts.Exceptions;
+using Transport.Utils;
+using Brarovo.Front.Api.Transport.Client;
+using Brarovo.Front.Api.Transport.Contracts.Exceptions;
 
 namespace Brarovo.Front.Api.CloudApi.Client
 {
@@ -9,8 +9,15 @@ namespace Brarovo.Front.Api.CloudApi.Client
 	/// Exposes the transport client under this API's namespace and converts its failures into the
 	/// exception types declared here.
 	/// </summary>
-	public class CloudApiClient : IikoTransportClient
+	public class CloudApiClient : TransportClient
 	{
+		/// <summary>
+		/// Ctor.
+		/// </summary>
+		public CloudApiClient(ICloudApiClientLog log, ICloudApiExternalOperations operations) : base(log, operations)
+		{
+		}
+
 		/// <summary>
 		/// Performs call of a web service method.
 		/// </summary>
@@ -27,9 +34,9 @@ namespace Brarovo.Front.Api.CloudApi.Client
 			// unchanged.
 			try
 			{
-				CallIikoWeb(apiRoute, request, callSettings);
+				CallTransportWeb(apiRoute, request, callSettings);
 			}
-			catch (InvalidOperationException ex) when (ex.Message.Contains("ExceptionType: \"iikoTransport.ServiceClient.HttpUnsuccessfulStatusCodeException"))
+			catch (InvalidOperationException ex) when (ex.Message.Contains("ExceptionType: \"Transport.ServiceClient.HttpUnsuccessfulStatusCodeException"))
 			{
 				// The server's serialized error follows this marker; without it the message cannot
 				// be rebuilt, so the original exception is rethrown.
@@ -48,13 +55,13 @@ namespace Brarovo.Front.Api.CloudApi.Client
 				throw JsonExtensions.FromJson<Contracts.Exceptions.HttpUnsuccessfulStatusCodeException>(
 					ex.Message.Substring(innerBeginIndex, ex.Message.Length - innerBeginIndex - "\"]".Length));
 			}
-			catch (iikoTransport.Contracts.Exceptions.ConnectionNotInitializedException ex)
+			catch (Transport.Contracts.Exceptions.ConnectionNotInitializedException ex)
 			{
 				// Rethrown as this API's subtype, which still derives from the transport type, so
 				// existing handlers keep matching.
 				throw new Contracts.Exceptions.ConnectionNotInitializedException(ex.Message);
 			}
-			catch (iikoTransport.Contracts.Exceptions.ExchangeDisabledException ex)
+			catch (Transport.Contracts.Exceptions.ExchangeDisabledException ex)
 			{
 				throw new Contracts.Exceptions.ExchangeDisabledException(ex.Message);
 			}

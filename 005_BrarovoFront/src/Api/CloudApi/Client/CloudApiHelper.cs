@@ -1,4 +1,6 @@
 using Brarovo.Front.Api.CloudApi.Client.Contracts;
+using Brarovo.Front.Api.CloudApi.Client.Contracts.Exceptions;
+using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.CloudApi.Client.Extensions;
 using System;
 

@@ -3,7 +3,7 @@ namespace Brarovo.Front.Api.CloudApi.Client.Contracts
 	/// <summary>
 	/// Call settings.
 	/// </summary>
-	public class CallSettings : Brarovo.Front.Api.iikoTransport.Contracts.CallSettings
+	public class CallSettings : Brarovo.Front.Api.Transport.Contracts.CallSettings
 	{
 		/// <summary>
 		/// Ctor.

@@ -3,7 +3,7 @@ namespace Brarovo.Front.Api.CloudApi.Client.Contracts
 	/// <summary>
 	/// Exposes the transport request under this API's namespace.
 	/// </summary>
-	public class Request : Brarovo.Front.Api.iikoTransport.Contracts.Request
+	public class Request : Brarovo.Front.Api.Transport.Contracts.Request
 	{
 		/// <summary>
 		/// Ctor.

@@ -3,7 +3,7 @@ namespace Brarovo.Front.Api.CloudApi.Client.Contracts
 	/// <summary>
 	/// Exposes the transport response under this API's namespace.
 	/// </summary>
-	public class Response : Brarovo.Front.Api.iikoTransport.Contracts.Response
+	public class Response : Brarovo.Front.Api.Transport.Contracts.Response
 	{
 		/// <summary>
 		/// Ctor.

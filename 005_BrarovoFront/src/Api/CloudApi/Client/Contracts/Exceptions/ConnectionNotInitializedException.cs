@@ -3,7 +3,7 @@ namespace Brarovo.Front.Api.CloudApi.Client.Contracts.Exceptions
 	/// <summary>
 	/// Derives from the transport exception so callers can catch either type.
 	/// </summary>
-	public class ConnectionNotInitializedException : iikoTransport.Contracts.Exceptions.ConnectionNotInitializedException
+	public class ConnectionNotInitializedException : Transport.Contracts.Exceptions.ConnectionNotInitializedException
 	{
 		/// <summary>
 		/// Initializes a new instance of the <see cref="ConnectionNotInitializedException" /> class.

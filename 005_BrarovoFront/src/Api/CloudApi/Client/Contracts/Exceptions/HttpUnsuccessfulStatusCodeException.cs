@@ -11,7 +11,7 @@ namespace Brarovo.Front.Api.CloudApi.Client.Contracts.Exceptions
 		/// <summary>
 		/// Name of class in a server domain.
 		/// </summary>
-		public const string ServerClassName = "iikoTransport.ServiceClient.HttpUnsuccessfulStatusCodeException, iikoTransport.ServiceClient";
+		public const string ServerClassName = "Transport.ServiceClient.HttpUnsuccessfulStatusCodeException, Transport.ServiceClient";
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="HttpUnsuccessfulStatusCodeException"/> class.
