@@ -16,6 +16,18 @@ namespace Waiter.Shared.Network.DTO.FoodPairings
         public List<Guid> TriggerProducts { get; set; } = new();
         public List<Guid> SuggestedProducts { get; set; } = new();
     }
+
+    /// <summary>A stored food pairing as the waiter server lists and creates it.</summary>
+    public class FoodPairingDto : FoodPairingRequestDto
+    {
+        public Guid Id { get; set; }
+    }
+
+    /// <summary>
+    /// Food pairings' results over a period: suggested items the waiters added, and those of them sold
+    /// in closed orders beside a trigger product (amount and sum).
+    /// </summary>
+    public record FoodPairingsAnalyticsDto(int ItemsAdded, int OrdersWithPairings, decimal ItemsSold, decimal Revenue);
 }
 
 namespace Waiter.Shared.Network.DTO.MarkingVerification
