@@ -1,8 +1,11 @@
 // Stands in for the Arbus.Network HTTP client library (not served by any registry): an endpoint is
-// a method, a path relative to the context's base address, a body and a timeout.
+// a method, a path relative to the context's base address (or an absolute address), a body, its own
+// request headers and a timeout. Bodies are JSON written and read with System.Text.Json.
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
-using Newtonsoft.Json;
+using System.Text.Json;
+using Arbus.Network.ContentSerializers;
 
 namespace Arbus.Network
 {
@@ -22,10 +25,11 @@ namespace Arbus.Network
 
         public virtual HttpContent CreateContent() => null;
 
-        protected virtual StringContent ToJson(object value)
+        protected internal virtual void AddRequestHeaders(HttpRequestHeaders headers)
         {
-            return new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
         }
+
+        protected virtual StringContent ToJson(object value) => JsonContentSerializer.Serialize(value);
     }
 
     public abstract class ApiEndpoint<T> : ApiEndpoint
@@ -37,7 +41,24 @@ namespace Arbus.Network
         public virtual async ValueTask<T> GetResponse(HttpResponseMessage responseMessage)
         {
             var json = await responseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
-            return JsonConvert.DeserializeObject<T>(json);
+            return JsonSerializer.Deserialize<T>(json, JsonContentSerializer.Options);
+        }
+    }
+}
+
+namespace Arbus.Network.ContentSerializers
+{
+    public static class JsonContentSerializer
+    {
+        public static readonly JsonSerializerOptions Options = new()
+        {
+            PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+            PropertyNameCaseInsensitive = true,
+        };
+
+        public static StringContent Serialize(object value)
+        {
+            return new StringContent(JsonSerializer.Serialize(value, value?.GetType() ?? typeof(object), Options), Encoding.UTF8, "application/json");
         }
     }
 }

@@ -53,6 +53,7 @@ namespace Arbus.Network
             using var request = new HttpRequestMessage(endpoint.Method, new Uri(GetBaseUri(), endpoint.Path));
             request.Content = endpoint.CreateContent();
             AddHeaders(request.Headers);
+            endpoint.AddRequestHeaders(request.Headers);
             using var timeout = new CancellationTokenSource(endpoint.Timeout);
             var response = await _client.SendAsync(request, timeout.Token).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)

@@ -38,8 +38,8 @@ namespace WaiterCloudClient.Tests
                 [new FoodPairingDto(Guid.NewGuid(), [Soup], [Bread])]));
 
             Assert.Equal(order.Id, JObject.Parse(Assert.Single(cloud.Received["orders"]))["Order"]["Id"].ToObject<Guid>());
-            Assert.Equal("Bread", JObject.Parse(Assert.Single(cloud.Received["upsales"]))["SuggestedProduct"]["Name"].ToString());
-            Assert.Equal("Soup", JObject.Parse(Assert.Single(cloud.Received["food-pairings/configuration"]))["FoodPairings"][0]["TriggerProducts"][0]["Name"].ToString());
+            Assert.Equal("Bread", JObject.Parse(Assert.Single(cloud.Received["upsales"]))["suggestedProduct"]["name"].ToString());
+            Assert.Equal("Soup", JObject.Parse(Assert.Single(cloud.Received["food-pairings/configuration"]))["foodPairings"][0]["triggerProducts"][0]["name"].ToString());
         }
 
         [Fact]
