@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Card5Loyalty.Entities;
+using WaiterServer.Application.Integrations.Card5.Entities;
 using Brarovo.Front.Api.Data.Assortment;
 using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Organization;

@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Text.Json;
 
 using Arbus.Network;
-using Card5Loyalty.Entities;
+using WaiterServer.Application.Integrations.Card5.Entities;
 
 using Microsoft.Extensions.Logging;
 

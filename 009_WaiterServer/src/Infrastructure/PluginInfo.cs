@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using Brarovo.Front.Api.PluginContext;
+using static Brarovo.Front.Api.PluginContext;
 
 namespace WaiterServer.Infrastructure
 {
@@ -16,6 +16,6 @@ namespace WaiterServer.Infrastructure
         public static string LogsDirectory => Path.GetFullPath(Path.Combine(Integration.GetConfigsDirectoryPath(), @"..\..\", "Logs"));
 
         public static Version Version { get; } = Assembly.GetExecutingAssembly().GetName().Version;
-        public static Version FrontVersion { get; } = new Version(Process.GetCurrentProcess().MainModule.FileVersionInfo.FileVersion);
+        public static Version FrontVersion { get; } = new Version(Process.GetCurrentProcess().MainModule.FileVersionInfo.FileVersion ?? "0.0"); // null where the process file has no version resource (Mono)
     }
 }

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
-using Card5Loyalty.Config;
+using WaiterServer.Infrastructure.ConfigJson;
 using WaiterServer.Infrastructure.ConfigJson;
 using WaiterServer.SelfHost.WebAdmin;
 using WaiterServer.SelfHost.WebApi;

@@ -67,9 +67,9 @@ namespace WaiterServer.Application.FiscalCheque
 
             switch (baseConfigMonitor.CurrentValue.PrintFiscalChequeBy)
             {
-                case FiscalChequePrintingOptions.Cashier:
+                case FiscalizationMethod.ByCashier:
                     return new CashierFiscalChequeService(cashierService, previewFeatures);
-                case FiscalChequePrintingOptions.Waiter:
+                case FiscalizationMethod.ByWaiter:
                 default:
                     // Leaving cashier mode gives up any held licence slot and the reserved
                     // cashier.

@@ -1,7 +1,7 @@
 using Brarovo.Front.Api.Data.Orders;
 using System;
 using System.Collections.Generic;
-using Card5Loyalty.Entities;
+using WaiterServer.Application.Integrations.Card5.Entities;
 using Waiter.Shared.Domain;
 using Waiter.Shared.Domain.Food;
 using Waiter.Shared.Domain.OrderPaymentAggregate;

@@ -1,5 +1,5 @@
 using System;
-using WaiterServer.Shared;
+using WaiterServer.Infrastructure.ConfigJson;
 
 namespace WaiterServer.Infrastructure.ConfigJson;
 

@@ -1,5 +1,5 @@
 using System.Text.Json.Serialization;
-using WaiterServer.Shared;
+using WaiterServer.Infrastructure.ConfigJson;
 
 namespace WaiterServer.Infrastructure.ConfigJson;
 

@@ -1,5 +1,5 @@
-using Card5Loyalty.Config;
-using WaiterServer.Shared;
+using WaiterServer.Infrastructure.ConfigJson;
+using WaiterServer.Infrastructure.ConfigJson;
 
 namespace WaiterServer.Infrastructure.ConfigJson;
 

@@ -1,4 +1,4 @@
-using WaiterServer.Shared;
+using WaiterServer.Infrastructure.ConfigJson;
 
 namespace WaiterServer.Infrastructure.ConfigJson;
 

@@ -8,7 +8,7 @@ using QRCoder;
 using Brarovo.Front.Api;
 using Waiter.Shared.Domain;
 using WaiterServer.Infrastructure.Logging;
-using WaiterServer.Shared;
+using WaiterServer.Infrastructure.ConfigJson;
 
 namespace WaiterServer.Infrastructure.ConfigJson;
 

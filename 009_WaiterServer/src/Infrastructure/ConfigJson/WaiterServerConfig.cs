@@ -11,7 +11,7 @@ using Brarovo.Front.Api;
 using Waiter.Shared;
 using Waiter.Shared.Domain;
 using Waiter.Shared.Enums;
-using WaiterServer.Shared;
+using WaiterServer.Infrastructure.ConfigJson;
 
 namespace WaiterServer.Infrastructure.ConfigJson
 {

@@ -31,7 +31,7 @@ namespace WaiterServer.Infrastructure.FrontNotifications {
 			try {
 				// Only a closed session (Remove) matters: the cashier is released first, before
 				// the analytics call that may fail.
-				if(obj.EventType == EntityEventType.Remove) {
+				if(obj.EventType == EntityEventType.Removed) {
 					_cashierService.ReleaseCashier();
 
 					// The analytics window runs from the session's open time to the local current

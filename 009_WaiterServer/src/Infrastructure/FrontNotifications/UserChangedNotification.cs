@@ -36,7 +36,7 @@ namespace WaiterServer.Infrastructure.FrontNotifications {
 
 		private void OnUserChanged(IUser user, EntityEventType eventType) {
 			// Only Update events are applied; added and removed users are ignored here.
-			if(eventType == EntityEventType.Update) {
+			if(eventType == EntityEventType.Updated) {
 				_userRepository.Update(user);
 			}
 		}

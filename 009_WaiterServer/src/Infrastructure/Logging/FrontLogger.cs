@@ -80,7 +80,7 @@ namespace WaiterServer.Infrastructure.Logging
                     LogLevel.Information => BreadcrumbLevel.Info,
                     LogLevel.Error => BreadcrumbLevel.Error,
                     LogLevel.Warning => BreadcrumbLevel.Warning,
-                    LogLevel.Critical => BreadcrumbLevel.Critical,
+                    LogLevel.Critical => BreadcrumbLevel.Fatal,
                     _ => BreadcrumbLevel.Debug
                 };
 

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Card5Loyalty;
+using WaiterServer.Application.Integrations.Card5;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using WaiterServer.Infrastructure.Logging;

@@ -27,5 +27,6 @@ namespace WaiterServer.Infrastructure.Users
         /// </summary>
         IReadOnlyList<PluginUser> GetWithOpenSession();
         void Remove(Guid userId);
+        void Update(IUser iUser);
     }
 }

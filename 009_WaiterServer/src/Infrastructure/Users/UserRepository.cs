@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using Card5Loyalty;
+using WaiterServer.Application.Integrations.Card5;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Exceptions;
 

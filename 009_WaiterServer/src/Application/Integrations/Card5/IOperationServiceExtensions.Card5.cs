@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Card5Loyalty.Entities;
+using WaiterServer.Application.Integrations.Card5.Entities;
 using Brarovo.Front.Api;
 using WaiterServer.Application.Extensions;
 using WaiterServer.Domain.Models;

@@ -3,7 +3,7 @@ using System.IO;
 using System.Reflection;
 using Microsoft.Extensions.Logging;
 using WaiterServer.Infrastructure.Logging;
-using Brarovo.Front.Api.PluginContext;
+using static Brarovo.Front.Api.PluginContext;
 
 namespace WaiterServer.Application.LoyaltySystems.TrustedGuest
 {

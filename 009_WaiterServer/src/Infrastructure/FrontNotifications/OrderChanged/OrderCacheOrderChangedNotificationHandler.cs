@@ -13,7 +13,7 @@ public class OrderCacheOrderChangedNotificationHandler(IOperationService operati
     public Task Handle(OrderChangedNotificationModel notification, CancellationToken cancellationToken)
     {
         // A new order is cached exactly as it arrived in the event.
-        if (notification.EventType == EntityEventType.Inserted)
+        if (notification.EventType == EntityEventType.Created)
         {
             repository.Add(notification.NewOrder);
             return Task.CompletedTask;

@@ -1,0 +1,6 @@
+namespace WaiterServer.Infrastructure.MscolibWrappers.Files;
+
+public interface IFile
+{
+    string ReadAllText(string path);
+}
