@@ -62,3 +62,8 @@ namespace WaiterServer.Infrastructure.WebServices.HTTP.WebServer { }
 namespace WaiterServer.Shared { }
 namespace WaiterServer.Shared.Models { }
 namespace WaiterServer.Shared.UIModels { }
+namespace FoodPairings.Extensions { }
+namespace Brarovo.Front.Api.PluginSettings { }
+namespace Brarovo.Front.Api.V9Preview4Model.UiModel { }
+namespace Autofac { }
+namespace WaiterServer.SelfHost.WebApi.Extensions { }

@@ -1,11 +1,19 @@
 using System;
+using FoodPairings.Services;
+using FoodPairings.Services.Analytics;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Brarovo.Front.Api;
 using WaiterServer.Application.FiscalCheque;
+using WaiterServer.Application.Integrations.Card5;
+using WaiterServer.Application.LoyaltySystems;
+using WaiterServer.Application.Marking;
+using WaiterServer.Application.OrderPayment.Extensions;
+using WaiterServer.Application.PreviewFeatures;
 using WaiterServer.Application.Licensing.UserLicensing;
 using WaiterServer.Application.UserLicensing;
+using WaiterServer.Domain.Models;
 using WaiterServer.Infrastructure;
 using WaiterServer.Infrastructure.Logging;
 using WaiterServer.Infrastructure.PluginStart;
@@ -48,19 +56,24 @@ namespace WaiterServer
                     .AddAll<TransientAttribute>()
                     .AddSingleton<IUserLicenseService>(sp => sp.GetRequiredService<ILicenseService>())
                     .AddMediatR(cfg => cfg.RegisterServicesFromAssembly(typeof(Program).Assembly))
-                    // Not in the build yet: AddLoyalty() (issue 10), AddPaymentHandler() (issue 9),
-                    // AddPreviewFeatures() (issue 9), AddMarkingProvider() (issue 8).
+                    .AddSingleton<IFoodPairingsService>(sp => new FoodPairingsService(sp.GetRequiredService<IPluginIntegrationService>().GetDataStorageDirectoryPath()))
+                    .AddSingleton<IFoodPairingsAnalyticsService>(sp => new FoodPairingsAnalyticsService(sp.GetRequiredService<IPluginIntegrationService>().GetDataStorageDirectoryPath(), sp.GetRequiredService<IFoodPairingsService>()))
+                    .AddLoyalty()
+                    .AddPaymentHandler()
+                    .AddPreviewFeatures()
                     .AddFiscalCheque()
+                    .AddMarkingProvider()
                     .AddControllers()
                     .AddHostedServices())
                 .Build();
 
             LogHost.Services = host.Services;
-            // PluginOrder.Services = host.Services; (issue 8: Domain/Models/PluginOrder is not in the build yet)
+            PluginOrder.Services = host.Services;
             Services = host.Services;
 
-            // Issue 9: register the Card5PaymentProcessor with the front (not in the build yet):
-            // card5.RegistrationDisposable = PluginContext.Operations.RegisterPaymentSystem(card5);
+            // The Card5 payment system; the host disposes the singleton, which ends the registration.
+            var card5 = host.Services.GetRequiredService<Card5PaymentProcessor>();
+            card5.RegistrationDisposable = PluginContext.Operations.RegisterPaymentSystem(card5);
 
             try
             {

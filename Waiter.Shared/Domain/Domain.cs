@@ -111,8 +111,8 @@ namespace Waiter.Shared.Domain
         public bool IsLoyaltyPlantEnabled { get; set; }
         public string BrarovoName { get; set; }
         public Guid DepartmentId { get; set; }
-        public string FrontVersion { get; set; }
-        public string PluginVersion { get; set; }
+        public Version FrontVersion { get; set; }
+        public Version PluginVersion { get; set; }
         public bool RequestEstimatedNumberOfGuests { get; set; }
         public RestaurantRegion Region { get; set; }
         public bool IsCardOnEntryEnabled { get; set; }

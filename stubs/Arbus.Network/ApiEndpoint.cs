@@ -30,6 +30,12 @@ namespace Arbus.Network
         }
 
         protected virtual StringContent ToJson(object value) => JsonContentSerializer.Serialize(value);
+
+        protected static async Task<T> FromJson<T>(HttpContent content)
+        {
+            var json = await content.ReadAsStringAsync().ConfigureAwait(false);
+            return JsonSerializer.Deserialize<T>(json, JsonContentSerializer.Options);
+        }
     }
 
     public abstract class ApiEndpoint<T> : ApiEndpoint
@@ -40,8 +46,7 @@ namespace Arbus.Network
 
         public virtual async ValueTask<T> GetResponse(HttpResponseMessage responseMessage)
         {
-            var json = await responseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
-            return JsonSerializer.Deserialize<T>(json, JsonContentSerializer.Options);
+            return await FromJson<T>(responseMessage.Content).ConfigureAwait(false);
         }
     }
 }

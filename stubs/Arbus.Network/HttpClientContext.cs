@@ -22,7 +22,13 @@ namespace Arbus.Network
         }
     }
 
-    public abstract class HttpClientContext
+    public interface IHttpClientContext
+    {
+        Task RunEndpoint(ApiEndpoint endpoint);
+        Task<T> RunEndpoint<T>(ApiEndpoint<T> endpoint);
+    }
+
+    public abstract class HttpClientContext : IHttpClientContext
     {
         private readonly INativeHttpClient _client;
 
@@ -55,7 +61,15 @@ namespace Arbus.Network
             AddHeaders(request.Headers);
             endpoint.AddRequestHeaders(request.Headers);
             using var timeout = new CancellationTokenSource(endpoint.Timeout);
-            var response = await _client.SendAsync(request, timeout.Token).ConfigureAwait(false);
+            HttpResponseMessage response;
+            try
+            {
+                response = await _client.SendAsync(request, timeout.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException e) when (timeout.IsCancellationRequested)
+            {
+                throw new HttpTimeoutException($"{endpoint.Method} {request.RequestUri} timed out after {endpoint.Timeout}", e);
+            }
             if (response.IsSuccessStatusCode)
                 return response;
 

@@ -121,10 +121,17 @@ namespace Brarovo.Front.Api.Data.Assortment
 
 namespace Brarovo.Front.Api.Data.Brd
 {
-    public class PhoneDto
+    public interface IPhone
+    {
+        string Value { get; }
+        bool IsMain { get; }
+    }
+
+    public class PhoneDto : IPhone
     {
         public string PhoneValue { get; set; }
         public bool IsMain { get; set; }
+        string IPhone.Value => PhoneValue;
     }
 
     /// <summary>A guest of the restaurant's guest base.</summary>
@@ -132,7 +139,7 @@ namespace Brarovo.Front.Api.Data.Brd
     {
         string Name { get; }
         string CardNumber { get; }
-        IReadOnlyList<PhoneDto> Phones { get; }
+        IReadOnlyList<IPhone> Phones { get; }
     }
 }
 
@@ -227,7 +234,6 @@ namespace Brarovo.Front.Api.Data.Orders
     public partial interface IOrderProductItem : IOrderRootItem, IOrderProductItemStub
     {
         IProduct Product { get; }
-        string Comment { get; }
     }
 }
 

@@ -15,7 +15,7 @@ namespace Brarovo.Front.Api.Editors.Stubs
     public interface IOrderStub : IEntityStub { }
     public interface IOrderGuestItemStub : IEntityStub { }
     public interface IOrderItemStub : IEntityStub { }
-    public interface IOrderProductItemStub : IOrderItemStub { }
+    public interface IOrderProductItemStub : IOrderCookingItemStub { }
     public interface IPaymentItemStub : IEntityStub { }
     public interface IClientStub : IEntityStub { }
 }
@@ -25,7 +25,7 @@ namespace Brarovo.Front.Api.Editors
     /// <summary>Collects edits; nothing changes until <see cref="IOperationService.SubmitChanges(IEditSession, Data.Security.ICredentials)"/>.</summary>
     public partial interface IEditSession
     {
-        IOrderStub CreateOrder(ITable table, IOrderType orderType = null);
+        INewOrderStub CreateOrder(ITable table, IOrderType orderType = null);
         IOrderGuestItemStub AddOrderGuest(string name, IOrderStub order);
         IOrderProductItemStub AddOrderProductItem(decimal amount, IProduct product, IOrderStub order, IOrderGuestItemStub guest = null);
         void ChangeOrderItemAmount(decimal amount, IOrderProductItemStub item, IOrderStub order);

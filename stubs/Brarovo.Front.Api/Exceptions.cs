@@ -32,7 +32,9 @@ namespace Brarovo.Front.Api.Exceptions
 
     public class PermissionDeniedException : FrontApiException
     {
-        public PermissionDeniedException(string message) : base(message) { }
+        public PermissionDeniedException(string message, params string[] codes) : base(message) => Codes = codes;
+        /// <summary>The permission codes the user lacks.</summary>
+        public string[] Codes { get; }
     }
 
     /// <summary>The licence server has no free slot for the module.</summary>
@@ -50,7 +52,13 @@ namespace Brarovo.Front.Api.Exceptions
     /// <summary>Thrown by a payment system: the payment failed; the front shows the message.</summary>
     public class PaymentActionFailedException : FrontApiException
     {
-        public PaymentActionFailedException(string message = "Payment action failed") : base(message) { }
+        public PaymentActionFailedException(string message = "Payment action failed", string reason = null, string details = null) : base(message)
+        {
+            Reason = reason;
+            Details = details;
+        }
+        public string Reason { get; }
+        public string Details { get; }
     }
 
     public enum ExternalOperationCallingExceptionReason { OperationNotFound, TerminalNotAvailable, OperationFailed }

@@ -67,7 +67,7 @@ namespace Brarovo.Front.Api
         // External operations: calls between plug-ins, possibly on another terminal of the group.
         IDisposable RegisterExternalOperation<TRequest, TResponse>(string serviceName, string operationName, Func<(TRequest request, ITerminal callerTerminal), TResponse> callback);
         /// <exception cref="Exceptions.ExternalOperationCallingException">No such operation, or it failed.</exception>
-        TResponse CallExternalOperation<TRequest, TResponse>(int pluginModuleId, string serviceName, string operationName, TRequest request, ITerminal terminal = null, SerializationBinder binder = null);
+        TResponse CallExternalOperation<TRequest, TResponse>(int pluginId, string pluginName, string operationName, TRequest request, ITerminal terminal = null, SerializationBinder serializationBinder = null);
         IReadOnlyList<(int pluginId, string serviceName, string name)> GetExternalOperations();
     }
 }

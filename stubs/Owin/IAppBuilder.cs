@@ -16,7 +16,8 @@ namespace Owin
         IAppBuilder Use(object middleware, params object[] args);
     }
 
-    internal sealed class AppBuilder : IAppBuilder
+    /// <summary>Public so that a test can build a pipeline and call it in process.</summary>
+    public sealed class AppBuilder : IAppBuilder
     {
         private readonly List<Func<AppFunc, AppFunc>> _middleware = new List<Func<AppFunc, AppFunc>>();
 

@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using WaiterServer.Application.Integrations.Card5.Entities;
+using WaiterServer.Application.Integrations.Card5;
 using Brarovo.Front.Api.Data.Assortment;
 using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Organization;
+using Brarovo.Front.Api.Data.Organization.Sections;
+using Brarovo.Front.Api.Data.Security;
+using Waiter.Shared.Domain.Food;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Editors;
 using Brarovo.Front.Api.Editors.Stubs;
@@ -21,6 +25,20 @@ namespace WaiterServer.Infrastructure
     public interface IOrderEditSession
     {
         PluginOrder PluginOrder { get; }
+        IOrder FrontOrder { get; }
+        ICredentials Credentials { get; }
+        /// <summary>Applies the collected edits and refreshes PluginOrder.</summary>
+        ISubmittedEntities Submit();
+        IOrderEditSession PrintItems(IOrder order, IReadOnlyList<IOrderCookingItem> items);
+        IOrderEditSession PrintGuestBill(IOrder order);
+        IOrderEditSession DeleteUnprintedOrderItems(IReadOnlyList<IOrderRootItem> notPrintedOrderItems);
+        IOrderEditSession DeleteUnprintedOrderItem(IOrderRootItem unprintedItem);
+        IOrderEditSession DeletePrintedOrderItems(IReadOnlyList<IOrderRootItem> printedOrderItems, Guid deletionReasonId, WriteoffType writeoffType, string comment, Guid? userToWriteoffOn);
+        IOrderEditSession ChangeWaiter(IUser waiter);
+        IOrderEditSession ChangeTables(IReadOnlyList<ITable> tables);
+        IOrderEditSession SetOpenPrice(IOrderProductItemStub item, decimal value);
+        IOrderEditSession SetOrderItemMarkingCode(IOrderProductItemStub item, string markingCode);
+        void AddModifier(IOrderProductItemStub productItem, OrderModifier modifier);
 
         IOrderEditSession AddCardBonusPaymentItem(PaymentItem paymentItem);
         IOrderEditSession AddCardDepositPaymentItem(PaymentItem paymentItem);
@@ -113,7 +131,7 @@ namespace WaiterServer.Infrastructure
         /// The tuple carries the child and simple modifiers that are split between the compound
         /// item's parts.
         /// </summary>
-        void AddModifier(IOrderCompoundItemStub orderItem, IOrderCompoundItemComponentStub component, (IReadOnlyList<IChildModifier> ChildModifierss, IReadOnlyList<ISimpleModifier> SimpleModifierss) splittableModifiers, OrderModifier modifier);
+        void AddModifier(IOrderCompoundItemStub orderItem, IOrderCompoundItemComponentStub component, (IReadOnlyList<IChildModifier> childModifiers, IReadOnlyList<ISimpleModifier> simpleModifiers) splittableModifiers, OrderModifier modifier);
         void StopServices(IReadOnlyList<IOrderServiceItem> services);
         IOrderEditSession ChangeComment(string comment);
     }

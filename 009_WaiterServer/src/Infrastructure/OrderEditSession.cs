@@ -33,6 +33,8 @@ using Waiter.Shared.Domain.OrderAggregate;
 using Waiter.Shared.Domain.OrderPaymentAggregate;
 using Waiter.Shared.Marking;
 using Waiter.Shared.Network.DTO;
+using PaymentTypeKind = Waiter.Shared.Domain.OrderPaymentAggregate.PaymentTypeKind;
+using PaymentStatus = Brarovo.Front.Api.Data.Payments.PaymentItemStatus;
 
 
 namespace WaiterServer.Infrastructure

@@ -12,6 +12,7 @@ namespace WaiterServer.Infrastructure
 
         public static string ConfigFileJson => Path.Combine(Integration.GetConfigsDirectoryPath(), "WaiterServerConfig.json");
         public static bool IsSyrve => Directory.ToLower().Contains("syrve");
+        public static bool IsTalrodex => Directory.ToLower().Contains("talrodex");
         public static string Directory => Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         public static string LogsDirectory => Path.GetFullPath(Path.Combine(Integration.GetConfigsDirectoryPath(), @"..\..\", "Logs"));
 

@@ -23,7 +23,7 @@ namespace Brarovo.Front.Api.Host
             Create = create;
         }
 
-        public IOrderStub Order { get; }
+        public IOrderStub Order { get; set; }
         public Action<Order> Apply { get; }
         public Func<Order> Create { get; }
     }
@@ -41,7 +41,7 @@ namespace Brarovo.Front.Api.Host
 
         internal void Add(IOrderStub order, Action<Order> apply) => Actions.Add(new EditAction(order, apply));
 
-        public IOrderStub CreateOrder(ITable table, IOrderType orderType = null)
+        public INewOrderStub CreateOrder(ITable table, IOrderType orderType = null)
         {
             var stub = new NewEntityStub();
             Actions.Add(new EditAction(stub, _ => { }, () => new Order
@@ -51,8 +51,7 @@ namespace Brarovo.Front.Api.Host
                 Status = OrderStatus.New,
                 OpenTime = DateTime.Now,
                 OrderType = orderType ?? _host.OrderTypes.FirstOrDefault(),
-                TableList = table == null ? new List<ITable>() : new List<ITable> { table },
-                GuestList = new List<IOrderGuestItem> { new Guest { Id = Guid.NewGuid(), Name = "Guest 1" } }
+                TableList = table == null ? new List<ITable>() : new List<ITable> { table }
             }));
             return stub;
         }
@@ -70,7 +69,7 @@ namespace Brarovo.Front.Api.Host
             Add(order, o => o.ItemList.Add(new ProductItem
             {
                 Id = stub.Id,
-                GuestId = guest?.Id ?? o.GuestList.First().Id,
+                GuestId = guest?.Id ?? o.FirstGuest().Id,
                 Product = product,
                 Amount = amount,
                 Price = product.Price
@@ -82,7 +81,7 @@ namespace Brarovo.Front.Api.Host
             Add(order, o => Item(o, item).Amount = amount);
 
         public void ChangeOrderItemComment(string comment, IOrderProductItemStub item, IOrderStub order) =>
-            Add(order, o => Item(o, item).Comment = comment);
+            Add(order, o => Item(o, item).Comment = comment == null ? null : new OrderItemComment(comment));
 
         public void DeleteOrderItem(IOrderItemStub item, IOrderStub order) =>
             Add(order, o => o.ItemList.Remove(Item(o, item)));

@@ -80,7 +80,7 @@ namespace Brarovo.Front.Api.Host
         public string Name { get; set; }
         public string CardNumber { get; set; }
         public List<PhoneDto> PhoneList { get; set; } = new List<PhoneDto>();
-        IReadOnlyList<PhoneDto> IClient.Phones => PhoneList;
+        IReadOnlyList<IPhone> IClient.Phones => PhoneList;
     }
 
     public partial class CafeSession : ICafeSession
@@ -105,8 +105,8 @@ namespace Brarovo.Front.Api.Host
         public IProduct Product { get; set; }
         public decimal Amount { get; set; }
         public decimal Price { get; set; }
-        public decimal Cost => Amount * Price;
-        public string Comment { get; set; }
+        public decimal Cost => Deleted ? 0 : Amount * Price + ModifiersCost;
+        public IOrderItemComment Comment { get; set; }
         internal ProductItem Clone() => (ProductItem)MemberwiseClone();
     }
 
@@ -152,7 +152,7 @@ namespace Brarovo.Front.Api.Host
         IReadOnlyList<IPaymentItem> IOrder.Payments => PaymentList;
         IReadOnlyList<IClient> IOrder.Clients => ClientList;
         public decimal FullSum => ItemList.Sum(i => i.Cost);
-        public decimal ResultSum => FullSum;
+        public decimal ResultSum => FullSum - DiscountSum;
 
         internal Order Clone()
         {
@@ -170,7 +170,7 @@ namespace Brarovo.Front.Api.Host
     }
 
     /// <summary>Names an entity that an edit session creates.</summary>
-    public sealed class NewEntityStub : IOrderStub, IOrderGuestItemStub, IOrderProductItemStub, IPaymentItemStub, IClientStub
+    public sealed partial class NewEntityStub : IOrderStub, IOrderGuestItemStub, IOrderProductItemStub, IPaymentItemStub, IClientStub
     {
         public Guid Id { get; } = Guid.NewGuid();
     }
@@ -188,7 +188,7 @@ namespace Brarovo.Front.Api.Host
         public void SetCustomData(string data) => _data = data;
     }
 
-    public sealed class NavigatingToPaymentScreenContext : INavigatingToPaymentScreenOperationContext
+    public sealed partial class NavigatingToPaymentScreenContext : INavigatingToPaymentScreenOperationContext
     {
         public bool Cancel { get; set; }
     }

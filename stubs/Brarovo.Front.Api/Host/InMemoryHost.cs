@@ -58,10 +58,10 @@ namespace Brarovo.Front.Api.Host
             Operations = new OperationService(this);
             FrontOperations = new OperationService(this, isFront: true);
             Integration = new PluginIntegrationService(this, rootDirectory);
-            var data = JObject.Parse(File.ReadAllText(dataFile));
+            var data = Data = JObject.Parse(File.ReadAllText(dataFile));
             Restaurant = data["restaurant"].ToObject<Restaurant>();
             Terminal = data["terminal"].ToObject<Restaurant>();
-            TerminalsGroup = new TerminalsGroup { Id = (Guid)data["terminalsGroup"]["id"], Name = (string)data["terminalsGroup"]["name"], MainTerminal = Terminal, PriceCategory = data["priceCategory"]?.ToObject<Restaurant>() };
+            TerminalsGroup = new TerminalsGroup { Id = (Guid)data["terminalsGroup"]["id"], Name = (string)data["terminalsGroup"]["name"], MainTerminal = Terminal, PriceCategory = data["priceCategory"]?.ToObject<Restaurant>(), Host = this };
             PointsOfSale = data["pointsOfSale"].ToObject<List<Restaurant>>();
             Users = data["users"].Select(u => { var user = u.ToObject<User>(); user.Pin = (string)u["pin"]; return user; }).ToList();
             Tables = data["sections"].SelectMany(s =>

@@ -124,6 +124,7 @@ namespace Brarovo.Front.Api.Host
                 foreach (var order in changed.Values)
                 {
                     order.Revision = created.Contains(order.Id) ? 1 : order.Revision + 1;
+                    order.Attach(_host, user);
                     _host.Orders[order.Id] = order;
                 }
             }
@@ -132,7 +133,9 @@ namespace Brarovo.Front.Api.Host
                 var eventType = created.Contains(order.Id) ? EntityEventType.Created
                     : order.Status == OrderStatus.Deleted ? EntityEventType.Removed : EntityEventType.Updated;
                 _host.Notifications.OrderChanged.Fire(new EntityChangedEventArgs<IOrder>(eventType, order));
+                _host.UpdateKitchenOrder(order);
             }
+            ((EditSession)editSession).AfterSubmit();
             return new SubmittedEntities(_host, changed.Values.ToList());
         }
 
@@ -206,16 +209,18 @@ namespace Brarovo.Front.Api.Host
             return new Unsubscriber(() => { lock (_host.Sync) _host.ExternalOperations.Remove(key); });
         }
 
-        public TResponse CallExternalOperation<TRequest, TResponse>(int pluginModuleId, string serviceName, string operationName, TRequest request, ITerminal terminal = null, SerializationBinder binder = null)
+        public TResponse CallExternalOperation<TRequest, TResponse>(int pluginId, string pluginName, string operationName, TRequest request, ITerminal terminal = null, SerializationBinder serializationBinder = null)
         {
             if (terminal != null && terminal.Id != _host.Terminal.Id)
                 throw new ExternalOperationCallingException(ExternalOperationCallingExceptionReason.TerminalNotAvailable, $"Terminal {terminal.Name} is not available");
             Delegate operation;
-            lock (_host.Sync) _host.ExternalOperations.TryGetValue((pluginModuleId, serviceName, operationName), out operation);
+            lock (_host.Sync) _host.ExternalOperations.TryGetValue((pluginId, pluginName, operationName), out operation);
             if (operation == null)
-                throw new ExternalOperationCallingException(ExternalOperationCallingExceptionReason.OperationNotFound, $"Operation {serviceName}.{operationName} of module {pluginModuleId} not found");
+                throw new ExternalOperationCallingException(ExternalOperationCallingExceptionReason.OperationNotFound, $"Operation {pluginName}.{operationName} of module {pluginId} not found");
+            if (serializationBinder != null)
+                return CallAcrossPlugins<TResponse>(operation, (request, (ITerminal)_host.Terminal), serializationBinder);
             if (!(operation is Func<(TRequest, ITerminal), TResponse> call))
-                throw new ExternalOperationCallingException(ExternalOperationCallingExceptionReason.OperationFailed, $"Operation {serviceName}.{operationName} takes other types");
+                throw new ExternalOperationCallingException(ExternalOperationCallingExceptionReason.OperationFailed, $"Operation {pluginName}.{operationName} takes other types");
             try
             {
                 return call((request, _host.Terminal));

@@ -251,7 +251,7 @@ namespace WaiterServer.Application.Extensions
 
         public static ICredentials AuthenticateGod(this IOperationService operations)
         {
-            return operations.AuthenticateByPin("<GOD_PIN>");
+            return operations.AuthenticateByPin(Constants.GodPin);
         }
 
         public static (IReadOnlyList<IChildModifier>, IReadOnlyList<ISimpleModifier>) GetSplittableModifiers(this IOperationService operations, IProduct product)

@@ -13,6 +13,8 @@ using WaiterServer.Shared.UIModels;
 
 namespace WaiterServer.Application.Extensions
 {
+    using Menu = Waiter.Shared.Domain.MenuAggregate.Menu; // WaiterServer.Application.Menu (a namespace) would hide the type
+
     static class ISimpleModifierExtensions
     {
         public static Modifier ConvertSimpleModifier(

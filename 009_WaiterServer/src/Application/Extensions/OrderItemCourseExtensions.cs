@@ -8,7 +8,7 @@ namespace WaiterServer.Application.Extensions
         public static CourseNumber ToCourse(this OrderItemCourse orderItemCourse)
         {
             // Relies on an implicit conversion from OrderItemCourse to CourseNumber.
-            return orderItemCourse;
+            return (CourseNumber)orderItemCourse;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace WaiterServer.Application.Factories
                 CookingStartTime = item.CookingStartTime,
                 CookingFinishTime = item.CookingFinishTime,
                 ServeTime = item.ServeTime,
-                Status = item.Status,
+                Status = (OrderItemState)item.Status,
                 Deleted = item.Deleted
             };
         }

@@ -3,9 +3,10 @@ using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Extensions;
 using WaiterServer.Application.Orders;
 using WaiterServer.Domain.Services.ClientService;
-using WaiterServer.Infrastructure.Orders;
+using WaiterServer.Application.LoyaltySystems.Brd;
+using WaiterServer.Domain.Models;
 
-namespace WaiterServer.Application.LoyaltySystems
+namespace WaiterServer.Application.LoyaltySystems.ExternalData
 {
     [Transient]
     public class ExternalDataLoyaltySystem : BrdLoyaltySystem
@@ -15,20 +16,19 @@ namespace WaiterServer.Application.LoyaltySystems
         /// </summary>
         public const string _checkinScannedValueKey = "arbus.iikowaiter.checkinscannedvalue";
 
-        public ExternalDataLoyaltySystem(IClientService clientService, IOrderEditor orderEditor, IOrderCache ordersCache) 
-            : base(clientService, orderEditor, ordersCache)
+        public ExternalDataLoyaltySystem(IClientRepository clientService, IOrderEditorFactory orderEditorFactory)
+            : base(clientService, orderEditorFactory)
         { }
 
-        public override Task Checkin(Guid orderId, string scannedValue, ICredentials credentials)
+        public override Task Checkin(PluginOrder order, string scannedValue, ICredentials credentials)
         {
-            var order = PluginContext.Operations.GetOrderById(orderId);
             // The raw value is saved before the client lookup, so it stays on the order even if
             // linking fails.
-            PluginContext.Operations.AddOrderExternalData(_checkinScannedValueKey, scannedValue, order, credentials);
+            PluginContext.Operations.AddOrderExternalData(_checkinScannedValueKey, scannedValue, order.FrontOrder, credentials);
             // When the value matches no client, a new one is created with the value as both phone
             // and card, named after the card number.
             var client = FindClient(scannedValue) ?? _clientService.Create($"Карта № {scannedValue}", string.Empty, scannedValue, scannedValue, credentials)!;
-            LinkClient(orderId, client, credentials);
+            _orderEditorFactory.Create(order, credentials).LinkClient(client);
             return Task.CompletedTask;
         }
     }

@@ -16,6 +16,7 @@ namespace WaiterServer.Application.Marking
         /// </summary>
         private readonly IOrderEditorFactory _orderEditorFactory;
         private readonly IOrderRepository _orderRepository;
+        private readonly IOperationService _operationService;
 
         public IikoMarkingProvider(
             IOrderEditorFactory orderEditorFactory,

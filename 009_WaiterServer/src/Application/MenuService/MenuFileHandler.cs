@@ -6,13 +6,15 @@ using Waiter.Shared.Domain.MenuAggregate;
 
 namespace WaiterServer.Application.MenuService
 {
+    using Menu = Waiter.Shared.Domain.MenuAggregate.Menu; // WaiterServer.Application.Menu (a namespace) would hide the type
+
     public static class MenuFileHandler
     {
         /// <summary>
         /// Both paths sit in the plugin data directory, which keeps File.Move on one volume.
         /// </summary>
-        private static readonly string _menuFile = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "menu.json");
-        private static readonly string _tempMenuFile = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "temp-menu.json");
+        private static string _menuFile => Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "menu.json");
+        private static string _tempMenuFile => Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "temp-menu.json");
         public static bool FileExists => File.Exists(_menuFile);
 
         /// <summary>

@@ -124,5 +124,9 @@ namespace WaiterServer.Application.Orders
         void AddOrderCoperto(IOrderGuestItem guest, OrderCoperto orderCoperto);
         void ChangeComment(string comment);
         void SkipScanningMarkingCodes();
+        void SetOrderItemMarkingCode(Brarovo.Front.Api.Editors.Stubs.IOrderProductItemStub item, string markingCode);
+        void SetOpenPrice(Brarovo.Front.Api.Editors.Stubs.IOrderProductItemStub item, decimal value);
+        /// <summary>Moves the items to the guest of the same order.</summary>
+        void MoveItemsWithinOrder(IOrderGuestItem guest, IReadOnlyList<IOrderRootItem> items);
     }
 }

@@ -73,9 +73,9 @@ namespace WaiterServer.Application.Orders
 
             session.MoveOrderItemsToAnotherOrder(
                 sourceOrder.Items.Where(x => x.Guest.Id == sourceGuest.Id),
-                source: sourceOrder,
-                guestTarget: guestStub,
-                orderTarget: orderStub);
+                sourceOrder: sourceOrder,
+                targetGuest: guestStub,
+                targetOrder: orderStub);
 
             // Get resolves the stub to the real order only after submit succeeds.
             return operations.SubmitChanges(session, orderEditSession.Credentials).Get(orderStub);
@@ -301,7 +301,7 @@ namespace WaiterServer.Application.Orders
 
             // Items are matched to the new guests by guest name, so two source guests sharing one
             // name both land on the first created guest with that name.
-            MoveOrderRootItems(source, target.FrontOrder, session, orderRootItemsToMove, createdGuests);
+            MoveOrderRootItems(source.FrontOrder, target.FrontOrder, session, orderRootItemsToMove, createdGuests);
 
             // All guest creation, deletion and item moves go through this one session and are
             // applied together on submit.
@@ -342,7 +342,7 @@ namespace WaiterServer.Application.Orders
         /// <inheritdoc />
         public OrderSplitRequirement GetOrderBeforePaymentSplitRequirement()
         {
-            return operations.NeedToSplitOrderBeforePayment(orderEditSession.FrontOrder).CheckSplitRequiredResult;
+            return (OrderSplitRequirement)operations.NeedToSplitOrderBeforePayment(orderEditSession.FrontOrder).CheckSplitRequiredResult;
         }
 
         /// <inheritdoc />
@@ -356,7 +356,7 @@ namespace WaiterServer.Application.Orders
         /// <inheritdoc />
         public void CookCourse(CourseNumber course)
         {
-            orderEditSession.StartCourseCooking(course).Submit();
+            orderEditSession.StartCourseCooking((OrderItemCourse)course).Submit();
         }
 
         /// <inheritdoc />
@@ -547,7 +547,7 @@ namespace WaiterServer.Application.Orders
 
         private IOrderCookingItemStub AddProductOrderItem(OrderProduct newProduct, (Guid Id, IOrderGuestItemStub) guest)
         {
-            var orderProduct = orderEditSession.AddOrderProductItem(newProduct.Id, newProduct.Amount, newProduct.Product.Id, guest.Item2, newProduct.Size?.Id, newProduct.Course);
+            var orderProduct = orderEditSession.AddOrderProductItem(newProduct.Id, newProduct.Amount, newProduct.Product.Id, guest.Item2, newProduct.Size?.Id, (OrderItemCourse)newProduct.Course);
             if (newProduct.OpenPrice.HasValue)
             {
                 orderEditSession.SetOpenPrice(orderProduct, newProduct.OpenPrice.Value);
@@ -580,7 +580,7 @@ namespace WaiterServer.Application.Orders
             IProduct frontProduct)
         {
             var compound = orderEditSession.AddOrderCompoundItem(newProduct.Id, newProduct.Product.Id, guest.Item2,
-                newProduct.Size?.Id, newProduct.Course);
+                newProduct.Size?.Id, (OrderItemCourse)newProduct.Course);
             // The primary component gets a new random id on every add.
             var primaryComponent = orderEditSession.AddPrimaryComponent(Guid.NewGuid(), newProduct.Product.Id, compound);
 
@@ -815,7 +815,7 @@ namespace WaiterServer.Application.Orders
             }
 
             var orderProduct = orderEditSession.AddOrderProductItem(orderCoperto.Id, orderCoperto.Amount,
-                orderCoperto.Coperto.Id, guest, null, orderCoperto.Course);
+                orderCoperto.Coperto.Id, guest, null, (OrderItemCourse)orderCoperto.Course);
 
             if (!string.IsNullOrWhiteSpace(orderCoperto.Comment))
             {

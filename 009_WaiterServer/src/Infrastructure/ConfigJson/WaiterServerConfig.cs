@@ -94,6 +94,14 @@ namespace WaiterServer.Infrastructure.ConfigJson
         public FiscalizationMethod PrintFiscalChequeBy { get; set; }
 
         /// <summary>
+        /// Addresses of the two mobile push services (NotificationEndpoint picks one by the platform build);
+        /// by default the local push stand-in.
+        /// </summary>
+        public string MobileNotificationsHost { get; set; } = "http://127.0.0.1:8131";
+
+        public string TalrodexMobileNotificationsHost { get; set; } = "http://127.0.0.1:8132";
+
+        /// <summary>
         /// Appends information about current configuration
         /// </summary>
         public void AppendConfiguration(StringBuilder builder)

@@ -45,8 +45,8 @@ namespace WaiterServer.Infrastructure.ExternalOperations {
                         return terminal;
                     }
                 }
-                catch (ExternalOperationCallingException e) when (e.Reason is ExternalOperationCallingFailureReason.NotFound
-                                                                       or ExternalOperationCallingFailureReason.TransportError) { }
+                catch (ExternalOperationCallingException e) when (e.Reason is ExternalOperationCallingExceptionReason.OperationNotFound
+                                                                       or ExternalOperationCallingExceptionReason.TerminalNotAvailable) { }
                 catch (TaskCanceledException) { }
             }
 

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Brarovo.Front.Api.Data.Kitchen;
+using Brarovo.Front.Api.Data.Orders;
 
 namespace WaiterServer.Infrastructure.MobileNotifications
 {
@@ -8,6 +10,8 @@ namespace WaiterServer.Infrastructure.MobileNotifications
     /// </summary>
     public interface IMobileNotificationsService
     {
+        Task SendDishesReady(IReadOnlyList<IOrderCookingItem> completedItems, IOrder order);
+        Task SendModifiersReady(IReadOnlyList<IKitchenOrderModifierItem> completedModifiers, IOrder order);
         Task SendDishesOutOfStock(IReadOnlyList<string> dishes);
         Task SendDishesRunningOut(IReadOnlyList<string> dishes);
         Task SendDishesBackInStock(IReadOnlyList<string> dishes);

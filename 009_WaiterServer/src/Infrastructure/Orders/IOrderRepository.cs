@@ -11,6 +11,9 @@ namespace WaiterServer.Infrastructure.Orders
     public interface IOrderRepository
     {
         IReadOnlyCollection<PluginOrder> Orders { get; }
+        void Add(IOrder order);
+        /// <summary>Stores the order's new snapshot; a closed or deleted order leaves the repository.</summary>
+        void Update(IOrder order);
         void Remove(Guid id);
         /// <summary>
         /// Unlike TryGet, Get expects the order to exist.

@@ -29,9 +29,11 @@ namespace WaiterServer.Infrastructure.Startup
         public Task StartAsync(CancellationToken cancellationToken)
         {
             _buttons.Add(operationService.AddButtonToPluginsMenu(new UpdateMenuButton(services.GetRequiredService<IMenuProvider>())));
+#if WITH_WPF // QrButton opens a WPF window: built only with -p:WithWpf=true (Mono has no WPF)
             _buttons.Add(operationService.AddButtonToPluginsMenu(new QrButton(services.GetRequiredService<IUserLicenseService>(),
                 services.GetRequiredService<IOptionsMonitor<WaiterServerConfig>>().CurrentValue,
                 operationService)));
+#endif
             
             return Task.CompletedTask;
         }

@@ -30,7 +30,7 @@ namespace WaiterServer.Application.Integrations.Card5;
 /// it reads the wallets to charge from the payment data context's custom data.
 /// </summary>
 [Singleton]
-public class Card5PaymentProcessor : IPaymentProcessor, IDisposable
+public partial class Card5PaymentProcessor : IPaymentProcessor, IDisposable
 {
     private readonly IServiceProvider _services;
     private readonly IOperationService _operationService;
@@ -123,7 +123,7 @@ public class Card5PaymentProcessor : IPaymentProcessor, IDisposable
     {
         // GetOrderById is called unguarded. An unknown order id fails here, and PaySilently wraps
         // that failure.
-        var iikoCard51Payment = _operationService.GetOrderById(orderId).Payments.FirstOrDefault(x => x.AdditionalData is IikoCard51PaymentItemAdditionalData);
+        var iikoCard51Payment = _operationService.GetOrderById(orderId).Payments.FirstOrDefault(x => x.AdditionalData is Card51PaymentItemAdditionalData);
 
         if (iikoCard51Payment is not null)
         {

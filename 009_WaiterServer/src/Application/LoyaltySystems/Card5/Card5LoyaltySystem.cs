@@ -22,6 +22,7 @@ using WaiterServer.Domain.Models;
 using WaiterServer.Domain.Services.ClientService;
 using WaiterServer.Infrastructure.ConfigJson;
 using WaiterServer.Infrastructure.Logging;
+using PaymentTypeKind = Waiter.Shared.Domain.OrderPaymentAggregate.PaymentTypeKind;
 
 namespace WaiterServer.Application.LoyaltySystems.Card5
 {
@@ -64,7 +65,7 @@ namespace WaiterServer.Application.LoyaltySystems.Card5
                     // The POS client is matched again by phone so that a guest already stored
                     // locally under a different card or phone is reused instead of duplicated.
                     foundClient = FindClient(posClient.Phone);
-                    foundClient ??= _clientService.Create(posClient.FirstName, posClient.SecondName, posClient.Phone, posClient.CardNumber, credentials);
+                    foundClient ??= _clientService.Create(posClient.FirstName, posClient.SecondName, posClient.Phone, posClient.CardMumber, credentials);
                     await LinkClient(order, foundClient, credentials).ConfigureAwait(false);
                 }
             }
@@ -101,7 +102,7 @@ namespace WaiterServer.Application.LoyaltySystems.Card5
             return (gettingClientWallets.Result, updatingOrder.Result);
         }
         
-        private Task<List<ClientWallet>> GetClientWallets(PluginOrder order)
+        private async Task<List<ClientWallet>> GetClientWallets(PluginOrder order)
         {
             // Wallets are looked up by the first phone, falling back to the card number; a client
             // with neither cannot be queried and throws.
@@ -109,7 +110,7 @@ namespace WaiterServer.Application.LoyaltySystems.Card5
             var identifier = frontClient.Phones.FirstOrDefault()?.Value 
                              ?? frontClient.CardNumber 
                              ?? throw new InvalidOperationException($"No phone or card for client {frontClient.Id}.");
-            return _posServer.GetWallets(identifier);
+            return (await _posServer.GetWallets(identifier).ConfigureAwait(false)).UserWallets;
         }
 
         public override async Task<PaymentLimitsResponseDto> GetPaymentLimits(PluginOrder order)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.Data.Visits;
 using WaiterServer.Application.Extensions;
 using WaiterServer.Domain.Models;
 

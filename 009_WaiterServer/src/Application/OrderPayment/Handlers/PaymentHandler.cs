@@ -6,6 +6,7 @@ using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.OperationContexts;
+using PaymentTypeKind = Brarovo.Front.Api.Data.Payments.PaymentTypeKind;
 using Waiter.Shared.Domain.OrderPaymentAggregate;
 using Waiter.Shared.Network.DTO;
 using WaiterServer.Application.Extensions;

@@ -8,7 +8,7 @@ namespace WaiterServer.Application.PreviewFeatures.V9PreviewActions
 	/// <summary>
 	/// Base for preview API calls that the running front may lack.
 	/// </summary>
-	public abstract class PreviewActions
+	public abstract partial class PreviewActions
 	{
 		protected static readonly ILogger<PreviewActions> _logger = LogHost.GetLogger<PreviewActions>();
 		

@@ -10,5 +10,6 @@ namespace WaiterServer.Domain.Services.ClientService
         Brarovo.Front.Api.Data.Brd.IClient GetById(Guid id);
         Brarovo.Front.Api.Data.Brd.IClient GetByCard(string card);
         Brarovo.Front.Api.Data.Brd.IClient GetByPhone(string phone);
+        Brarovo.Front.Api.Data.Brd.IClient Create(string firstName, string secondName, string phone, string card, Brarovo.Front.Api.Data.Security.ICredentials credentials);
     }
 }

@@ -12,6 +12,9 @@ namespace WaiterServer.Application.Integrations.Card5.Endpoints;
 public sealed class FindGuestEndpoint : ApiEndpoint<AuthorizeResult>
 {
     private AuthData request;
+
+    public FindGuestEndpoint(AuthData request) : base(HttpMethod.Post, "org/finduser") => this.request = request;
+
     /// <summary>
     /// The guest lookup gives up after two seconds.
     /// </summary>

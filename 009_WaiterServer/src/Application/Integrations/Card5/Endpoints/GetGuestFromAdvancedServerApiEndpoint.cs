@@ -11,6 +11,9 @@ namespace WaiterServer.Application.Integrations.Card5.Endpoints;
 public class GetGuestFromAdvancedServerApiEndpoint : ApiEndpoint<CardAdvancedResult>
 {
     private string token;
+
+    public GetGuestFromAdvancedServerApiEndpoint(Uri address, string token) : base(System.Net.Http.HttpMethod.Get, address.ToString()) => this.token = token;
+
     public override TimeSpan Timeout => TimeSpan.FromSeconds(5);
     /// <inheritdoc/>
     protected override void AddRequestHeaders(HttpRequestHeaders headers)

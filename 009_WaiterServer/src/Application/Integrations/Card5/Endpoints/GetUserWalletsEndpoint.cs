@@ -14,6 +14,9 @@ namespace WaiterServer.Application.Integrations.Card5.Endpoints;
 public sealed class GetUserWalletsEndpoint : ApiEndpoint<GetUserWalletsResponse>
 {
     private AuthData request;
+
+    public GetUserWalletsEndpoint(AuthData request) : base(HttpMethod.Post, "v1/getUserWallets") => this.request = request;
+
     public override TimeSpan Timeout => TimeSpan.FromSeconds(2);
         
     /// <summary>

@@ -15,6 +15,8 @@ public class PayEndpoint : ApiEndpoint
     public override TimeSpan Timeout => TimeSpan.FromSeconds(5);
 
     private RequestDto dto;
+
+    public PayEndpoint(RequestDto dto) : base(HttpMethod.Post, "v1/pay") => this.dto = dto;
     
     public override HttpContent CreateContent()
     {

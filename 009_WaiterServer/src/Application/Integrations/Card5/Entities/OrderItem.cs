@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Text.Json.Serialization;
+using WaiterServer.Application.Utils;
 
 namespace WaiterServer.Application.Integrations.Card5.Entities;
 

@@ -1,6 +1,9 @@
 using System.Net.Http;
 using Arbus.Network;
 using System.Net.Http.Headers;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using WaiterServer.Infrastructure.ConfigJson;
 
 namespace WaiterServer.Infrastructure.MobileNotifications.External.Endpoints
 {
@@ -30,7 +33,8 @@ namespace WaiterServer.Infrastructure.MobileNotifications.External.Endpoints
         private static string GetHost()
         {
             // The notification host depends on which platform build the plugin runs in.
-            return PluginInfo.IsTalrodex ? "https://notifications-two.example" : "https://notifications-one.example";
+            var config = Program.Services.GetRequiredService<IOptionsMonitor<WaiterServerConfig>>().CurrentValue;
+            return PluginInfo.IsTalrodex ? config.TalrodexMobileNotificationsHost : config.MobileNotificationsHost;
         }
     }
 }

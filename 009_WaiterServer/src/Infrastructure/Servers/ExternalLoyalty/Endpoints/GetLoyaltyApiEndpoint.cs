@@ -55,7 +55,7 @@ public class GetLoyaltyApiEndpoint : ApiEndpoint<ClientLoyalty>
     private async ValueTask<ClientLoyalty> GetResponseFromJson(HttpContent content)
     {
         var waiterLoyalty = await GetLoyaltyResult(content).ConfigureAwait(false);
-        return new ClientLoyalty(waiterLoyalty);
+        return new ClientLoyalty(waiterLoyalty, null);
     }
 
     private static async ValueTask<ClientLoyalty> GetLoyaltyFromMultipart(HttpContent content)

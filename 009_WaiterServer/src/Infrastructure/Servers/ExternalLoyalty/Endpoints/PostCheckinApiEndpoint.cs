@@ -12,6 +12,12 @@ public class PostCheckinApiEndpoint : ApiEndpoint<DefaultResponse>
 {
     private readonly CheckinRequest _checkinRequest;
 
+    public PostCheckinApiEndpoint(Guid orderId, string scannedValue) : base(HttpMethod.Post, $"orders/{orderId}/checkin")
+    {
+        // The same fixed waiter pin as the uncheck-in request.
+        _checkinRequest = new CheckinRequest(scannedValue, "12344321");
+    }
+
     public override TimeSpan Timeout => TimeSpan.FromSeconds(7);
 
     public override HttpContent CreateContent() => this.ToJson(_checkinRequest);

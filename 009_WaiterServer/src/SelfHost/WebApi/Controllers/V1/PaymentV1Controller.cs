@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Web.Http;
 using WaiterServer.Application.OrderPayment.Handlers;
@@ -64,7 +65,7 @@ public class PaymentV1Controller : RestApiController
         if (order is null)
             return OrderNotFound(orderId);
 
-        _orderSplitService.SplitByItems(order, requestDto.Items ?? Array.Empty<Guid>(), User.Credentials);
+        _orderSplitService.SplitByItems(order, requestDto.Items ?? new List<Guid>(), User.Credentials);
         return Ok();
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Web.Http;
 using WaiterServer.Application.Marking;
 using WaiterServer.Infrastructure.Logging;
-using WaiterServer.SelfHost.WebApi.Swagger.Polymorphism;
 using Microsoft.Extensions.Logging;
 using Waiter.Shared.Network.DTO.MarkingVerification;
 

@@ -13,5 +13,7 @@ namespace WaiterServer.SelfHost.WebApi.Middlewares.Security
         Guid Id { get; }
 
         UserPermission Permissions { get; }
+
+        Brarovo.Front.Api.Data.Security.ICredentials Credentials { get; }
     }
 }

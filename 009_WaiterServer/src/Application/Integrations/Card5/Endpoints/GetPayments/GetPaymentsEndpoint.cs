@@ -17,6 +17,12 @@ public sealed class GetPaymentsEndpoint : ApiEndpoint<GetPaymentsEndpoint.Respon
     private Guid orderId;
     private List<Guid>? paymentMarketingCampaigns;
 
+    public GetPaymentsEndpoint(Guid orderId, List<Guid>? paymentMarketingCampaigns) : base(HttpMethod.Post, "v1/getPayments")
+    {
+        this.orderId = orderId;
+        this.paymentMarketingCampaigns = paymentMarketingCampaigns;
+    }
+
     /// <summary>
     /// A request that takes longer than four seconds is given up.
     /// </summary>

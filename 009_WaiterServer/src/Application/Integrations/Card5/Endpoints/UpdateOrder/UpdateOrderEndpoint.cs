@@ -18,6 +18,8 @@ namespace WaiterServer.Application.Integrations.Card5.Endpoints.UpdateOrder;
 public sealed class UpdateOrderEndpoint : ApiEndpoint<UpdateOrderEndpoint.ResponseDto>
 {
     private Guid orderId;
+
+    public UpdateOrderEndpoint(Guid orderId) : base(HttpMethod.Post, "v1/updateOrder") => this.orderId = orderId;
     
     public override TimeSpan Timeout => TimeSpan.FromSeconds(2);
     

@@ -1,3 +1,4 @@
+using System.Web.Http;
 using WaiterServer.Infrastructure.Bookings;
 using Waiter.Shared.Domain;
 

@@ -1,3 +1,4 @@
+using System.Web.Http;
 using WaiterServer.Infrastructure.Coperto;
 using Waiter.Shared.Network.DTO;
 

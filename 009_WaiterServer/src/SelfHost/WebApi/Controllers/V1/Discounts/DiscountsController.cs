@@ -1,3 +1,4 @@
+using System.Web.Http;
 using Waiter.Shared.Domain;
 
 namespace WaiterServer.SelfHost.WebApi.Controllers.V1.Discounts;

@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+using System.Web.Http;
 using FoodPairings.Services;
 using Waiter.Shared.Network.DTO.FoodPairings;
 

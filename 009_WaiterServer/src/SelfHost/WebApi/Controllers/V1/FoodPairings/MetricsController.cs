@@ -1,3 +1,5 @@
+using System.Net;
+using System.Web.Http;
 using FoodPairings.Services.Analytics;
 using Waiter.Shared.Network.DTO;
 

@@ -31,5 +31,7 @@ namespace WaiterServer.SelfHost.WebApi.Controllers.V1.Loyalty
         Task<IReadOnlyList<ComboCategory>> GetComboForOrder(PluginOrder pluginOrder);
         Task<ClientLoyalty> GetClientLoyalty(PluginOrder order);
         Task<PaymentLimitsResponseDto> GetPaymentLimits(PluginOrder order);
+        Task<ClientLoyalty> LinkClient(PluginOrder order, string value, Brarovo.Front.Api.Data.Security.ICredentials credentials);
+        Task UnlinkClient(PluginOrder order, Brarovo.Front.Api.Data.Security.ICredentials credentials);
     }
 }

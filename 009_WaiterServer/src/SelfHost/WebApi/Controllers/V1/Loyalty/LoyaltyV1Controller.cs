@@ -1,3 +1,6 @@
+using System.ComponentModel.DataAnnotations;
+using System.Net;
+using System.Web.Http;
 using Waiter.Shared.Domain;
 using Waiter.Shared.Domain.ComboAggregate;
 using Waiter.Shared.Network.DTO;

@@ -275,7 +275,7 @@ namespace WaiterServer.SelfHost.WebApi.Controllers.V1.Orders
 			{
 				itemId,
 				mixOrderItemsRequestDto.ConsecutiveItemId
-			});
+			}.ToList());
 			return NoContent();
 		}
 

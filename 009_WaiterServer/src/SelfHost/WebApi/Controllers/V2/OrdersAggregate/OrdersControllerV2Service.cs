@@ -64,7 +64,7 @@ namespace WaiterServer.SelfHost.WebApi.Controllers.V2.OrdersAggregate
             if (cardOnEntryOperation.Exist(_operationService))
             {
                 _logger.LogInformation("Try find order by external provider");
-                return FindOrderUsingExternalOperation(cardOnEntryOperation, (clientCard, userId));
+                return FindOrderUsingExternalOperation(cardOnEntryOperation, (clientCard, _operationService.GetHostRestaurant().DepartmentId));
             }
 
             var client = _clientRepository.GetByCard(clientCard);

@@ -1,0 +1,170 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Arbus.Network;
+using Brarovo.Front.Api;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Payments;
+using Brarovo.Front.Api.Exceptions;
+using Microsoft.Extensions.DependencyInjection;
+using Waiter.Shared.Network.DTO;
+using WaiterServer.Application.Integrations.Card5;
+using WaiterServer.Infrastructure.Orders;
+using Xunit;
+
+namespace WaiterServer.Http.Tests
+{
+    /// <summary>Issue 9: bills, fiscal cheques and payment through the real plug-in and the host stand-in.</summary>
+    [Collection(PluginCollection.Name)]
+    public class PaymentsTests
+    {
+        private static readonly Guid Cash = G("6001"), BankCard = G("6002");
+        private const string ManagerPin = "1111";
+        private readonly PluginFixture _plugin;
+        private readonly StringWriter _printed = new();
+
+        public PaymentsTests(PluginFixture plugin)
+        {
+            _plugin = plugin;
+            _plugin.Host.Output = TextWriter.Synchronized(_printed);
+        }
+
+        private static Guid G(string tail) => Guid.Parse("6b1f0a52-3c1e-4d55-9f0e-2f6a1c0d" + tail);
+
+        private async Task<string> Call(string method, string path, object body = null, int expected = 200, string pin = PluginFixture.WaiterPin)
+        {
+            var (status, text) = await _plugin.SendAsWaiter(method, path, pin, body == null ? null : JsonSerializer.Serialize(body, GlobalJsonSerializerOptions.Options));
+            Assert.True(status == expected, $"{method} {path}: {status} {text}");
+            return text;
+        }
+
+        /// <summary>The cashier opens an order with the products (by number); the plug-in's order repository follows.</summary>
+        private IOrder NewOrder(int table, params string[] products)
+        {
+            if (_plugin.Host.CafeSession == null)
+                _plugin.Host.OpenCafeSession();
+            var order = _plugin.Host.CreateOrder(table);
+            foreach (var product in products)
+                order = _plugin.Host.AddProduct(order.Number, product, 1);
+            var orders = Program.Services.GetRequiredService<IOrderRepository>();
+            SpinWait.SpinUntil(() => orders.TryGet(order.Id)?.FrontOrder.Items.Count == products.Length, TimeSpan.FromSeconds(5));
+            return order;
+        }
+
+        private static IOrder Front(Guid order) => PluginContext.Operations.GetOrderById(order);
+
+        private static OrderPaymentDataRequestDto Payment(Guid order, params (Guid type, decimal sum)[] items) => new()
+        {
+            OrderId = order,
+            AddedPayments = items.Select(x => new PaymentItemDto { PaymentType = x.type, Amount = x.sum }).ToList()
+        };
+
+        private Guid SbpType() =>
+            (_plugin.Host.PaymentTypes.FirstOrDefault(x => x.Name == "SBP") ?? _plugin.Host.AddPaymentType("SBP", PaymentTypeKind.External, "SBP")).Id;
+
+        [Fact]
+        public async Task GuestBillIsPrintedWithTheSavedPaymentsAndCancellingItDropsThem()
+        {
+            var order = NewOrder(3, "101", "102").Id;
+            await Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (BankCard, 770m)), 204);
+
+            await Call("PATCH", $"/api/v1/orders/{order}/guestBill", expected: 204);
+            Assert.Equal(OrderStatus.Bill, Front(order).Status);
+            Assert.Contains("Pelmeni x 1 = 420.00", _printed.ToString());
+            Assert.Contains("Total: 770.00", _printed.ToString());
+
+            await Call("DELETE", $"/api/v1/orders/{order}/guestBill", expected: 204);
+            Assert.Equal(OrderStatus.New, Front(order).Status);
+            var checkout = JsonDocument.Parse(await Call("GET", $"/api/v1/orders/{order}/payment/checkout")).RootElement;
+            Assert.All(checkout.GetProperty("paymentTypes").EnumerateArray(), x => Assert.Equal(0m, x.GetProperty("sum").GetDecimal()));
+        }
+
+        [Fact]
+        public async Task FiscalChequeBeforePaymentIsPrintedOnceThroughTheFiscalPluginAndPaymentWaitsForIt()
+        {
+            var order = NewOrder(10, "101").Id; // the Terrace section fiscalizes before payment
+            await Call("POST", "/api/op/payorder/1111", Payment(order, (BankCard, 350m)), 500, ManagerPin);
+            Assert.Equal(OrderStatus.New, Front(order).Status);
+
+            using (_plugin.Host.InstallFiscalPlugin())
+                await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 204, pin: ManagerPin);
+            Assert.True(Front(order).IsFiscalizedBeforePayment);
+            Assert.Contains($"Fiscal cheque, order #{Front(order).Number}", _printed.ToString());
+
+            await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 204, pin: ManagerPin); // nothing left to print
+            await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 403); // the waiter lacks F_FISC_BP
+            await Call("POST", "/api/op/payorder/1111", Payment(order, (BankCard, 350m)), 204, ManagerPin);
+            Assert.Equal(OrderStatus.Closed, Front(order).Status);
+        }
+
+        [Fact]
+        public async Task PayOrderClosesItWithACashChequeAndAPaymentTheFrontRefusesFails()
+        {
+            var order = NewOrder(3, "101", "201").Id;
+            var checkout = JsonDocument.Parse(await Call("GET", $"/api/op/orderpayproto/{order}/token")).RootElement;
+            Assert.Equal(470m, checkout.GetProperty("resultSum").GetDecimal());
+
+            var refused = await Call("POST", "/api/op/payorder/3333", Payment(order, (Cash, 100m)), 500);
+            Assert.Contains("Payment failed.", refused);
+            Assert.Equal(OrderStatus.New, Front(order).Status);
+
+            await Call("POST", "/api/op/payorder/3333", Payment(order, (Cash, 400m), (BankCard, 70m)), 204);
+            Assert.Equal(OrderStatus.Closed, Front(order).Status);
+            Assert.Contains("Bank card: 70.00", _printed.ToString());
+        }
+
+        [Fact]
+        public async Task SplitByItemsAndByGuestsMakeLinkedOrdersThatTheV2CheckoutLists()
+        {
+            var order = NewOrder(3, "101", "102", "103");
+            var items = order.Items.Select(x => x.Id).ToList();
+
+            await Call("POST", $"/api/v1/orders/{order.Id}/payment/split-by-items", new MoveOrderItemsRequestDto { Items = { items[2] } });
+            var linked = JsonDocument.Parse(await Call("GET", $"/api/v2/orders/{order.Id}/payment/checkout")).RootElement;
+            Assert.Equal(new[] { 770m, 390m }, linked.EnumerateArray().Select(x => x.GetProperty("resultSum").GetDecimal()));
+
+            var child = linked[1].GetProperty("orderId").GetGuid();
+            var fromChild = JsonDocument.Parse(await Call("GET", $"/api/v2/orders/{child}/payment/checkout")).RootElement;
+            Assert.Equal(2, fromChild.GetArrayLength());
+            Assert.Equal(NotFound, (await _plugin.SendAsWaiter("POST", $"/api/v1/orders/{Guid.NewGuid()}/payment/split-by-guests", PluginFixture.WaiterPin)).Status);
+        }
+
+        private const int NotFound = 404;
+
+        [Fact]
+        public async Task SbpPaymentUrlNeedsExactlyOneSbpPaymentItemAndComesFromTheSbpPlugin()
+        {
+            var sbp = SbpType();
+            var order = NewOrder(3, "101").Id;
+            Assert.Contains("NoSbpPaymentItemsException", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url", expected: 500));
+
+            await Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (sbp, 100m), (sbp, 250m)), 204);
+            Assert.Contains("MoreThanOneSbpPaymentItemException", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url", expected: 500));
+
+            await Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (sbp, 350m)), 204);
+            using (_plugin.Host.InstallSbpPlugin())
+            {
+                Assert.Equal($"http://127.0.0.1/sbp/pay?order={Front(order).Number}&sum=350.00", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url"));
+                Assert.Contains("<svg", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-logo"));
+            }
+            await Call("GET", $"/api/v1/orders/{Guid.NewGuid()}/payment/sbp-payment-url", expected: 500); // an unknown order
+        }
+
+        [Fact]
+        public void Card5PaymentProcessorIsTheFrontsPaymentSystemOnlyForTheWaiterApp()
+        {
+            if (!_plugin.Host.PaymentTypes.Any(x => x.PaymentSystemKey == Card5PaymentProcessor.Card5PaymentKey))
+                _plugin.Host.AddPaymentType(Card5PaymentProcessor.Card5PaymentName, PaymentTypeKind.External, Card5PaymentProcessor.Card5PaymentKey);
+            Assert.Equal(Card5PaymentProcessor.Card5PaymentName, Card5PaymentProcessor.GetPaymentTypes().Single().Name);
+
+            var order = NewOrder(3, "101");
+            _plugin.Host.OpenOrder(order.Number);
+            var refused = Assert.Throws<PaymentActionFailedException>(() => _plugin.Host.Pay(order.Number, Card5PaymentProcessor.Card5PaymentName));
+            Assert.Contains("only be used within Waiter app", refused.Message);
+            _plugin.Host.ShowMainScreen();
+        }
+    }
+}
