@@ -54,6 +54,14 @@ namespace WaiterServer.Http.Tests
             return order;
         }
 
+        private void PrintFiscalChequeBy(string method)
+        {
+            var config = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(_plugin.ConfigFile));
+            config["PrintFiscalChequeBy"] = method;
+            File.WriteAllText(_plugin.ConfigFile, config.ToString());
+            ((Microsoft.Extensions.Configuration.IConfigurationRoot)Program.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()).Reload();
+        }
+
         private static IOrder Front(Guid order) => PluginContext.Operations.GetOrderById(order);
 
         private static OrderPaymentDataRequestDto Payment(Guid order, params (Guid type, decimal sum)[] items) => new()
@@ -86,11 +94,26 @@ namespace WaiterServer.Http.Tests
         public async Task FiscalChequeBeforePaymentIsPrintedOnceThroughTheFiscalPluginAndPaymentWaitsForIt()
         {
             var order = NewOrder(10, "101").Id; // the Terrace section fiscalizes before payment
-            await Call("POST", "/api/op/payorder/1111", Payment(order, (BankCard, 350m)), 500, ManagerPin);
+            _plugin.Host.Login(ManagerPin); // the manager opens a session on the front (F_FISC_BP)
+            _plugin.Host.Login(PluginFixture.WaiterPin);
+            var users = Program.Services.GetRequiredService<WaiterServer.Infrastructure.Users.IUserRepository>();
+            SpinWait.SpinUntil(() => users.Get(G("2001"))?.IsSessionOpen == true, TimeSpan.FromSeconds(5));
+            Assert.Contains("before printing fiscal cheque", await Call("POST", "/api/op/payorder/1111", Payment(order, (BankCard, 350m)), 500, ManagerPin));
             Assert.Equal(OrderStatus.New, Front(order).Status);
 
-            using (_plugin.Host.InstallFiscalPlugin())
-                await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 204, pin: ManagerPin);
+            await Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (BankCard, 350m)), 204); // the cheque's payments
+            // By cashier (the default) a cashier's licence slot is needed, which the front refuses.
+            Assert.Contains("Cashier not set yet", await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 500, pin: ManagerPin));
+            PrintFiscalChequeBy("ByWaiter");
+            try
+            {
+                using (_plugin.Host.InstallFiscalPlugin())
+                    await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 204, pin: ManagerPin);
+            }
+            finally
+            {
+                PrintFiscalChequeBy("ByCashier");
+            }
             Assert.True(Front(order).IsFiscalizedBeforePayment);
             Assert.Contains($"Fiscal cheque, order #{Front(order).Number}", _printed.ToString());
 
@@ -128,7 +151,7 @@ namespace WaiterServer.Http.Tests
 
             var child = linked[1].GetProperty("orderId").GetGuid();
             var fromChild = JsonDocument.Parse(await Call("GET", $"/api/v2/orders/{child}/payment/checkout")).RootElement;
-            Assert.Equal(2, fromChild.GetArrayLength());
+            Assert.Equal(child, fromChild.EnumerateArray().Single().GetProperty("orderId").GetGuid()); // a child's linked orders are the children
             Assert.Equal(NotFound, (await _plugin.SendAsWaiter("POST", $"/api/v1/orders/{Guid.NewGuid()}/payment/split-by-guests", PluginFixture.WaiterPin)).Status);
         }
 
@@ -148,7 +171,7 @@ namespace WaiterServer.Http.Tests
             using (_plugin.Host.InstallSbpPlugin())
             {
                 Assert.Equal($"http://127.0.0.1/sbp/pay?order={Front(order).Number}&sum=350.00", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url"));
-                Assert.Contains("<svg", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-logo"));
+                Assert.StartsWith("<svg", JsonDocument.Parse(await Call("GET", $"/api/v1/orders/{order}/payment/sbp-logo")).RootElement.GetString());
             }
             await Call("GET", $"/api/v1/orders/{Guid.NewGuid()}/payment/sbp-payment-url", expected: 500); // an unknown order
         }

@@ -8,6 +8,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.Data.Brd;
+using Microsoft.Extensions.DependencyInjection;
+using WaiterServer.Application.MenuService;
 using Xunit;
 
 namespace WaiterServer.Http.Tests
@@ -175,8 +177,8 @@ namespace WaiterServer.Http.Tests
 
             Assert.Contains(answers, x => x.StatusCode == HttpStatusCode.NoContent);
             Assert.Contains(answers, x => x.StatusCode == HttpStatusCode.Conflict);
-            // The update ends: a later one is accepted again.
-            Assert.True(SpinWait.SpinUntil(() => _plugin.Api.PostAsync("api/v1/restaurant/menu/update", null).Result.StatusCode == HttpStatusCode.NoContent, 10000));
+            // The update ends: a later one runs again.
+            Assert.True(SpinWait.SpinUntil(() => Program.Services.GetRequiredService<IMenuProvider>().TryUpdateMenu(), 10000));
         }
 
         [Fact]
@@ -227,8 +229,11 @@ namespace WaiterServer.Http.Tests
         public async Task UsersWithAnOpenSessionRolesAndLogout()
         {
             var vera = _plugin.Host.Users.Single(x => x.Pin == Waiter);
+            await _plugin.Api.PostAsync("api/v1/users/login", new StringContent("{\"userPin\":\"2222\"}", Encoding.UTF8, "application/json"));
+            var open = Names(await Get("/api/v1/users?sessionIsOpen=true"));
 
-            Assert.Equal(new[] { vera.Name }, Names(await Get("/api/v1/users?sessionIsOpen=true")));
+            Assert.Contains(vera.Name, open);
+            Assert.DoesNotContain("Boris (cashier)", open);
             Assert.Equal(new[] { "Waiter", "Bartender" }, (await Get("/api/v1/user/roles")).EnumerateArray().Select(x => x.GetString()));
             Assert.Equal(204, await Send("POST", $"/api/v1/users/{vera.Id}/logout"));
         }

@@ -267,7 +267,7 @@ namespace Brarovo.Front.Api.Host
             doc.Add(new XElement("line"), new XElement("f0", $"Total: {stored.ResultSum:0.00}"));
             Add(additions.Select(a => a.AfterFooter));
             _host.PrintText(_host.ReceiptPrinter.Name, InMemoryHost.Render(doc));
-            Submit(order, credentials, o => o.Status = OrderStatus.Bill);
+            Submit(GetOrderById(order.Id), credentials, o => o.Status = OrderStatus.Bill);
         }
 
         /// <summary>
@@ -319,14 +319,14 @@ namespace Brarovo.Front.Api.Host
             if (stored.IsFiscalizedBeforePayment)
                 throw new PaymentActionFailedException($"Order {stored.Number} is already fiscalized");
             _host.PrintText(_host.ReceiptPrinter.Name, $"Fiscal cheque, order #{stored.Number}{Environment.NewLine}Total: {stored.ResultSum:0.00}{Environment.NewLine}");
-            Submit(order, credentials, o => o.IsFiscalizedBeforePayment = true);
+            Submit(GetOrderById(order.Id), credentials, o => o.IsFiscalizedBeforePayment = true);
         }
 
         public void PayOrderAndPayOutOnUser(IOrder order, bool ignoreCashMachineErrors, IPaymentType paymentType, decimal sum, ICredentials credentials, ChequeAdditionalInfo additionalInfo)
         {
             if (!GetPaymentTypesToPayOutOnUser().Any(t => t.Id == paymentType.Id))
                 throw new PaymentActionFailedException($"Payment type {paymentType.Name} cannot be paid out on a user");
-            Submit(order, credentials, o => o.PaymentList.Add(new PaymentItem { Id = Guid.NewGuid(), Sum = sum, Type = paymentType }));
+            Submit(GetOrderById(order.Id), credentials, o => o.PaymentList.Add(new PaymentItem { Id = Guid.NewGuid(), Sum = sum, Type = paymentType }));
             PayOrder(order, ignoreCashMachineErrors, credentials, additionalInfo);
         }
 
@@ -352,7 +352,7 @@ namespace Brarovo.Front.Api.Host
                     processor.PaySilently(payment.Sum, GetOrderById(order.Id), payment, Guid.NewGuid(), _host.PointsOfSale.First(), user, _host.ReceiptPrinter, context);
                 else
                     processor.Pay(payment.Sum, GetOrderById(order.Id), payment, Guid.NewGuid(), _host.PointsOfSale.First(), user, this, _host.ReceiptPrinter, _host.ViewManager, context);
-                Submit(order, credentials, o => ((PaymentItem)o.PaymentList.First(p => p.Id == payment.Id)).CustomData = context.GetCustomData());
+                Submit(GetOrderById(order.Id), credentials, o => ((PaymentItem)o.PaymentList.First(p => p.Id == payment.Id)).CustomData = context.GetCustomData());
             }
 
             var additions = _host.Notifications.CashChequePrinting.Fire(order.Id);
@@ -366,7 +366,7 @@ namespace Brarovo.Front.Api.Host
             foreach (var part in additions.Where(a => a?.AfterCheque != null)) doc.Add(part.AfterCheque.Elements());
             _host.PrintText(_host.ReceiptPrinter.Name, InMemoryHost.Render(doc));
 
-            Submit(order, credentials, o =>
+            Submit(GetOrderById(order.Id), credentials, o =>
             {
                 foreach (var payment in o.PaymentList.Cast<PaymentItem>()) payment.Status = PaymentItemStatus.Processed;
                 o.Status = OrderStatus.Closed;
