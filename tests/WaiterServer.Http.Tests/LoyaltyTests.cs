@@ -195,7 +195,7 @@ namespace WaiterServer.Http.Tests
             await Assert.ThrowsAnyAsync<Exception>(() => Program.Services.GetRequiredService<Card5PosConnectionChecker>().CheckConnection("http://127.0.0.1:7009"));
         }
 
-        [Fact(Skip = "Issue 10: after the check-in the test reads a JSON property the answers lack (KeyNotFoundException); the order editing it needed works")]
+        [Fact]
         public async Task ExternalLoyaltyChecksInGivesLoyaltyWithPhotoAndLimitsAndChecksOut()
         {
             var external = Start(new ExternalLoyaltyServer.ExternalLoyaltyServer(ExternalUrl, Data("external-loyalty-data.json")));
@@ -211,7 +211,7 @@ namespace WaiterServer.Http.Tests
             Assert.Contains("name=photo", multipart);
             Assert.Equal(250m, Loyalty(multipart).GetProperty("wallets")[0].GetProperty("balance").GetDecimal());
             Assert.Equal(250m, Json(await Call("GET", $"/api/orders/{order}/loyalty/paymentLimits")).GetProperty("bonusSum").GetDecimal());
-            Assert.Equal(500m, Json(await Call("POST", "/api/op/getLoyalty", new WaiterUncheckinRequest { OrderId = order })).GetProperty("Wallets")[1].GetProperty("Balance").GetDecimal());
+            Assert.Equal(500m, Json(await Call("POST", "/api/op/getLoyalty", new WaiterUncheckinRequest { OrderId = order })).GetProperty("wallets")[1].GetProperty("balance").GetDecimal());
 
             // The cashier's guest stays on the front's order: the server checks out, the plug-in's check fails.
             await Call("POST", "/api/op/uncheckin", new WaiterUncheckinRequest { OrderId = order }, expected: 500);

@@ -91,6 +91,33 @@ namespace WaiterServer.Http.Tests
         }
 
         [Fact]
+        public async Task BillFromTheAppKeepsTheDraughtBeerKegMarkAndVolumeFromTheAlcoholMarkingPlugin()
+        {
+            var order = NewOrder(3, "101", "202").Id;
+            using (_plugin.Host.InstallAlcoholMarkingPlugin(("202", 0.5m, "KEG-0001")))
+                await Call("PATCH", $"/api/v1/orders/{order}/guestBill", expected: 204);
+
+            var beer = JsonDocument.Parse(PluginContext.Operations.TryGetOrderExternalDataByKey(Front(order), "AlcoholMarkingPlugin")).RootElement.GetProperty("items").EnumerateArray().Single();
+            Assert.Equal("KEG-0001", beer.GetProperty("commodityMark").GetString());
+            Assert.Equal(0.5m, beer.GetProperty("volume").GetDecimal());
+        }
+
+        [Fact]
+        public async Task GoingToThePaymentScreenGivesTheFrontTheEReceiptPhoneSavedByTheApp()
+        {
+            var order = NewOrder(3, "101");
+            var payment = Payment(order.Id, (BankCard, 350m));
+            payment.EReceiptDestinations = new Waiter.Shared.Domain.OrderPaymentAggregate.EReceipt { PhoneNumber = "+7 999 000-00-01" };
+            await Call("PUT", $"/api/op/orderpayproto/{order.Id}", payment, 204);
+
+            var context = new Brarovo.Front.Api.Host.NavigatingToPaymentScreenContext();
+            _plugin.Host.Notifications.NavigatingToPaymentScreen.Fire((Front(order.Id), _plugin.Host.PointsOfSale.First(), new Brarovo.Front.Api.Host.OperationService(_plugin.Host, order.Id), _plugin.Host.ViewManager, context));
+
+            Assert.False(context.ChequeAdditionalInfo.SkipPaymentByPhone);
+            Assert.Equal("+79990000001", context.ChequeAdditionalInfo.Phone);
+        }
+
+        [Fact]
         public async Task FiscalChequeBeforePaymentIsPrintedOnceThroughTheFiscalPluginAndPaymentWaitsForIt()
         {
             var order = NewOrder(10, "101").Id; // the Terrace section fiscalizes before payment

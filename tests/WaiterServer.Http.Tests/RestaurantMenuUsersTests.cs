@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -31,7 +32,7 @@ namespace WaiterServer.Http.Tests
         /// The cover-charge plug-in's config.xml beside the plug-in's configs directory, as the front installs it
         /// (the plug-in reads it once, at first use: the fixture writes it before the plug-in starts).
         /// </summary>
-        public static void WriteCopertoConfig(string configsDirectory)
+        internal static void WriteCopertoConfig(string configsDirectory)
         {
             var folder = Directory.CreateDirectory(Path.Combine(Directory.GetParent(configsDirectory)!.FullName, "Brarovo.Front.Api.Coperto"));
             File.WriteAllText(Path.Combine(folder.FullName, "config.xml"),
@@ -50,8 +51,7 @@ namespace WaiterServer.Http.Tests
 
         private async Task<int> Send(string method, string path) => (await _plugin.SendAsWaiter(method, path, Waiter)).Status;
 
-        private static string[] Names(JsonElement list, string property = "name") =>
-            list.EnumerateArray().Select(x => x.GetProperty(property).GetString()).ToArray();
+        private static string[] Names(JsonElement list) => list.EnumerateArray().Select(x => x.GetProperty("name").GetString()).ToArray();
 
         private void OpenCafeSession()
         {
@@ -173,16 +173,21 @@ namespace WaiterServer.Http.Tests
         [Fact]
         public async Task MenuUpdateRunsInTheBackgroundAndAnswersConflictWhileOneRuns()
         {
-            var answers = await Task.WhenAll(Enumerable.Range(0, 16).Select(_ => _plugin.Api.PostAsync("api/v1/restaurant/menu/update", null)));
+            // An update that is still running holds the provider's flag.
+            var updating = typeof(MenuProvider).GetField("_isMenuUpdating", BindingFlags.NonPublic | BindingFlags.Static);
+            updating.SetValue(null, 1);
+            var whileRunning = await _plugin.Api.PostAsync("api/v1/restaurant/menu/update", null);
+            updating.SetValue(null, 0);
+            var started = await _plugin.Api.PostAsync("api/v1/restaurant/menu/update", null);
 
-            Assert.Contains(answers, x => x.StatusCode == HttpStatusCode.NoContent);
-            Assert.Contains(answers, x => x.StatusCode == HttpStatusCode.Conflict);
+            Assert.Equal(HttpStatusCode.Conflict, whileRunning.StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, started.StatusCode);
             // The update ends: a later one runs again.
             Assert.True(SpinWait.SpinUntil(() => Program.Services.GetRequiredService<IMenuProvider>().TryUpdateMenu(), 10000));
         }
 
         [Fact]
-        public async Task UpdateMenuButtonOnTheFrontUpdatesTheMenuAndSaysSo()
+        public void UpdateMenuButtonOnTheFrontUpdatesTheMenuAndSaysSo()
         {
             var output = new StringWriter();
             var saved = _plugin.Host.Output;

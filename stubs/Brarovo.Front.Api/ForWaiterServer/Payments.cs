@@ -1,6 +1,7 @@
 // Stands in for the front's plug-in API: the payments, cheques and fiscal printing members WaiterServer (009)
 // calls, with the in-memory host's behaviour behind them: an order is paid with the payment items it holds
-// (external ones through their registered payment system), the cash cheque is printed and the order closed.
+// (external ones through their registered payment system), the cash cheque is printed and the order closed;
+// and for the fiscal, SBP and alcohol marking plug-ins whose external operations 009 calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +18,7 @@ using Brarovo.Front.Api.Editors;
 using Brarovo.Front.Api.Editors.Stubs;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Host;
+using Brarovo.Front.Api.Host.AlcoholMarking;
 using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api.Data.Payments
@@ -168,8 +170,8 @@ namespace Brarovo.Front.Api.Host
 
     public partial class InMemoryHost
     {
-        /// <summary>Module ids of the fiscal and SBP plug-ins the in-memory front can run beside the plug-ins.</summary>
-        public const int FiscalModuleId = 21016318, SbpModuleId = 9003;
+        /// <summary>Module ids of the fiscal, SBP and alcohol marking plug-ins the in-memory front can run beside the plug-ins.</summary>
+        public const int FiscalModuleId = 21016318, SbpModuleId = 9003, AlcoholMarkingModuleId = 21059501;
 
         /// <summary>
         /// Runs the fiscal plug-in beside the plug-ins: Waiter2Fiscal.Ping answers, PrintFiscalCheque((order id, user id))
@@ -200,6 +202,25 @@ namespace Brarovo.Front.Api.Host
             Operations.RegisterExternalOperation<string, string>("SbpPluginOperations", "GetSbpLogo", call =>
                 "<svg xmlns=\"http://www.w3.org/2000/svg\"><text>SBP</text></svg>")
         });
+
+        /// <summary>
+        /// Runs the alcohol marking plug-in beside the plug-ins with draught beer on: each product (by number) is poured
+        /// in portions of the volume (litres) from one tap whose keg has the commodity mark. GetConfig,
+        /// GetAllMenuItemProductInfos and GetAllKegTaps answer from them in the plug-in's own types.
+        /// </summary>
+        public IDisposable InstallAlcoholMarkingPlugin(params (string productNumber, decimal portionVolume, string kegMark)[] taps)
+        {
+            var kegs = taps.Select(t => (menuItem: Products.First(p => p.Number == t.productNumber).Id, keg: Guid.NewGuid(), t.portionVolume, t.kegMark)).ToList();
+            return AsPlugin(AlcoholMarkingModuleId, () => new[]
+            {
+                Operations.RegisterExternalOperation<byte[], AlcoholMarkingPluginConfig>("AlcoholMarkingPlugin", "GetConfig", call =>
+                    new AlcoholMarkingPluginConfig { IsUseDraughtBeer = kegs.Count > 0 }),
+                Operations.RegisterExternalOperation<byte[], List<MenuItemProductInfoEntityItem>>("AlcoholMarkingPlugin", "GetAllMenuItemProductInfos", call =>
+                    kegs.Select(k => new MenuItemProductInfoEntityItem { MenuItemId = k.menuItem, RawProductId = k.keg, Volume = k.portionVolume, IsUse = true }).ToList()),
+                Operations.RegisterExternalOperation<byte[], List<TapKegEntityItem>>("AlcoholMarkingPlugin", "GetAllKegTaps", call =>
+                    kegs.Select(k => new TapKegEntityItem { ProductId = k.keg, CommodityMark = k.kegMark }).ToList())
+            });
+        }
 
         private IDisposable AsPlugin(int moduleId, Func<IDisposable[]> register)
         {
@@ -373,6 +394,41 @@ namespace Brarovo.Front.Api.Host
                 o.CloseTime = DateTime.Now;
             });
         }
+    }
+}
+
+// The alcohol marking plug-in's own types of its answers (the caller reads them into its copies by name).
+namespace Brarovo.Front.Api.Host.AlcoholMarking
+{
+    [Serializable]
+    public class AlcoholMarkingPluginConfig
+    {
+        public bool IsUseDraughtBeer { get; set; }
+    }
+
+    [Serializable]
+    public enum AlcoholProductType
+    {
+        DraughtBeer,
+    }
+
+    /// <summary>A menu item poured from a keg of the raw product, in portions of the volume.</summary>
+    [Serializable]
+    public class MenuItemProductInfoEntityItem
+    {
+        public Guid MenuItemId { get; set; }
+        public Guid RawProductId { get; set; }
+        public decimal Volume { get; set; }
+        public bool IsUse { get; set; }
+        public AlcoholProductType AlcoholProductType { get; set; }
+    }
+
+    /// <summary>A tap with a keg of the raw product.</summary>
+    [Serializable]
+    public class TapKegEntityItem
+    {
+        public Guid? ProductId { get; set; }
+        public string CommodityMark { get; set; } = string.Empty;
     }
 }
 
