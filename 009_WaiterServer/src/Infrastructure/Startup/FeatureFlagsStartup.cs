@@ -6,11 +6,14 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Arbus.JetBrains.Annotations;
 using Flagsmith;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Brarovo.Front.Api;
 using WaiterServer.Application;
 using WaiterServer.Application.UserLicensing;
+using WaiterServer.Infrastructure.ConfigJson;
 using WaiterServer.Infrastructure.Logging;
 
 namespace WaiterServer.Infrastructure.Startup
@@ -80,7 +83,7 @@ namespace WaiterServer.Infrastructure.Startup
                 new FlagsmithConfiguration
                 {
                     EnvironmentKey = "<FLAGSMITH_ENVIRONMENT_KEY>",
-                    ApiUrl = "https://flags.example/api/v1/",
+                    ApiUrl = Program.Services.GetRequiredService<IOptionsMonitor<WaiterServerConfig>>().CurrentValue.FeatureFlagsUrl,
                     Logger = LogHost.GetLogger<FlagsmithClient>()
                 }
             );
