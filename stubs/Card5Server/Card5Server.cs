@@ -7,10 +7,11 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StandIns;
 
 namespace Card5Server
 {
-    public sealed class Card5Server : IDisposable
+    public sealed class Card5Server : LoopbackServer
     {
         private static readonly string[] ProgramTypes = { "Money", "Bonus", "Product", "Discount" };
 
@@ -22,7 +23,6 @@ namespace Card5Server
         private sealed class Session { public DateTime Expires; public Guest LastGuest; }
         private sealed class Refusal : Exception { public readonly int Status; public Refusal(int status, string message) : base(message) => Status = status; }
 
-        private readonly HttpListener _listener = new();
         private readonly string _dataFile;
         private readonly Data _data;
         private readonly Dictionary<string, Session> _sessions = new();
@@ -33,13 +33,11 @@ namespace Card5Server
         /// <summary>Requests and their answers, newest last: "POST api/v1/pay 200".</summary>
         public List<string> Log { get; } = new();
 
-        public Card5Server(string prefix, string dataFile)
+        public Card5Server(string prefix, string dataFile) : base(prefix)
         {
             _dataFile = dataFile;
             _data = JsonConvert.DeserializeObject<Data>(File.ReadAllText(dataFile));
-            _listener.Prefixes.Add(prefix.EndsWith("/") ? prefix : prefix + "/");
-            _listener.Start();
-            Task.Run(Loop);
+            Start();
         }
 
         public static void Main(string[] args)
@@ -47,10 +45,7 @@ namespace Card5Server
             var prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:7001/";
             var data = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "card5-data.json");
             using (new Card5Server(prefix, data))
-            {
-                Console.WriteLine($"Card5 POS server stand-in on {prefix}; Enter stops it (without a console it runs until killed)");
-                if (Console.ReadLine() == null) Thread.Sleep(Timeout.Infinite);
-            }
+                PrintAndWait($"Card5 POS server stand-in on {prefix}");
         }
 
         public decimal Balance(Guid walletId)
@@ -58,20 +53,7 @@ namespace Card5Server
             lock (_lock) return _data.Guests.SelectMany(g => g.Wallets).First(w => w.Id == walletId).Balance;
         }
 
-        public void Dispose() => _listener.Close();
-
-        private async Task Loop()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync().ConfigureAwait(false); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Handle(ctx));
-            }
-        }
-
-        private void Handle(HttpListenerContext ctx)
+        protected override void Handle(HttpListenerContext ctx)
         {
             var request = ctx.Request;
             var path = request.Url.AbsolutePath.Trim('/');

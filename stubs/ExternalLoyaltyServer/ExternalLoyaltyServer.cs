@@ -7,17 +7,17 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StandIns;
 
 namespace ExternalLoyaltyServer
 {
-    public sealed class ExternalLoyaltyServer : IDisposable
+    public sealed class ExternalLoyaltyServer : LoopbackServer
     {
         private sealed class Wallet { public Guid Id; public string Name; public string Kind; public decimal Balance; }
         private sealed class Guest { public string Name; public List<string> Identifiers = new(); public int Visits; public List<string> Suggestions = new(); public string Photo; public List<Wallet> Wallets = new(); }
         private sealed class Data { public int VisitsForGift; public string GiftSku; public Guid? BonusPaymentTypeId; public Guid? DepositPaymentTypeId; public List<Guest> Guests = new(); }
         private sealed class CheckIn { public Guest Guest; public int Visit; }
 
-        private readonly HttpListener _listener = new();
         private readonly Data _data;
         private readonly Dictionary<Guid, CheckIn> _orders = new();
         private readonly object _lock = new();
@@ -25,12 +25,10 @@ namespace ExternalLoyaltyServer
         /// <summary>Requests and their answers, newest last: "POST orders/{id}/checkin 200".</summary>
         public List<string> Log { get; } = new();
 
-        public ExternalLoyaltyServer(string prefix, string dataFile)
+        public ExternalLoyaltyServer(string prefix, string dataFile) : base(prefix)
         {
             _data = JsonConvert.DeserializeObject<Data>(File.ReadAllText(dataFile));
-            _listener.Prefixes.Add(prefix.EndsWith("/") ? prefix : prefix + "/");
-            _listener.Start();
-            Task.Run(Loop);
+            Start();
         }
 
         public static void Main(string[] args)
@@ -38,26 +36,10 @@ namespace ExternalLoyaltyServer
             var prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:8141/";
             var data = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "external-loyalty-data.json");
             using (new ExternalLoyaltyServer(prefix, data))
-            {
-                Console.WriteLine($"External loyalty server stand-in on {prefix}; Enter stops it (without a console it runs until killed)");
-                if (Console.ReadLine() == null) Thread.Sleep(Timeout.Infinite);
-            }
+                PrintAndWait($"External loyalty server stand-in on {prefix}");
         }
 
-        public void Dispose() => _listener.Close();
-
-        private async Task Loop()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync().ConfigureAwait(false); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Handle(ctx));
-            }
-        }
-
-        private void Handle(HttpListenerContext ctx)
+        protected override void Handle(HttpListenerContext ctx)
         {
             var path = ctx.Request.Url.AbsolutePath.Trim('/');
             var parts = path.Split('/');

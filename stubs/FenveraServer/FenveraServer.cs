@@ -10,10 +10,11 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using StandIns;
 
 namespace FenveraServer
 {
-    public sealed class FenveraServer : IDisposable
+    public sealed class FenveraServer : LoopbackServer
     {
         private sealed class Operation
         {
@@ -26,7 +27,6 @@ namespace FenveraServer
             public string Status = "open";
         }
 
-        private readonly HttpListener _listener = new HttpListener();
         private readonly string _url;
         private readonly string _authorization;
         private readonly JObject _data;
@@ -39,15 +39,13 @@ namespace FenveraServer
         /// <summary>Requests and their answers, newest last: "POST operation 200".</summary>
         public List<string> Log { get; } = new List<string>();
 
-        public FenveraServer(string url, string authorization, string dataFile)
+        public FenveraServer(string url, string authorization, string dataFile) : base(url)
         {
             _url = url.EndsWith("/") ? url : url + "/";
             _authorization = authorization;
             _data = JObject.Parse(File.ReadAllText(dataFile));
             _users = _data["users"].Cast<JObject>().ToDictionary(u => (string)u["user_id"]);
-            _listener.Prefixes.Add(_url);
-            _listener.Start();
-            Task.Run(Loop);
+            Start();
         }
 
         public static void Main(string[] args)
@@ -56,10 +54,7 @@ namespace FenveraServer
             var key = args.Length > 1 ? args[1] : "local-key";
             var data = args.Length > 2 ? args[2] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fenvera-data.json");
             using (new FenveraServer(url, key, data))
-            {
-                Console.WriteLine($"Fenvera stand-in on {url}; Enter stops it (without a console it runs until killed)");
-                if (Console.ReadLine() == null) System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
-            }
+                PrintAndWait($"Fenvera stand-in on {url}");
         }
 
         public decimal Balance(string userId)
@@ -67,18 +62,7 @@ namespace FenveraServer
             lock (_lock) return (decimal)_users[userId]["balance"];
         }
 
-        private async Task Loop()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Handle(ctx));
-            }
-        }
-
-        private void Handle(HttpListenerContext ctx)
+        protected override void Handle(HttpListenerContext ctx)
         {
             var path = ctx.Request.Url.AbsolutePath.Trim('/');
             int status;
@@ -346,12 +330,6 @@ namespace FenveraServer
             if (by != "sms" && by != "email") return Message(400, "Неизвестный способ выдачи: " + by);
             Console.WriteLine($"Card {account["barcode"]} sent by {by} to {account["phone"]}");
             return Message(200, $"Карта отправлена ({by})");
-        }
-
-        public void Dispose()
-        {
-            _listener.Stop();
-            _listener.Close();
         }
     }
 }

@@ -8,15 +8,15 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StandIns;
 
 namespace LoyaltyPlantServer
 {
-    public sealed class LoyaltyPlantServer : IDisposable
+    public sealed class LoyaltyPlantServer : LoopbackServer
     {
         private sealed class Code { public string QrCode; public string Guest; public string Reward; public bool SingleUse; }
         private sealed class Data { public List<Code> Codes = new(); }
 
-        private readonly HttpListener _listener = new();
         private readonly Data _data;
         private readonly Dictionary<string, Guid> _used = new();
         private readonly object _lock = new();
@@ -24,12 +24,10 @@ namespace LoyaltyPlantServer
         /// <summary>Requests and their answers, newest last: "POST quickresponsecode 200".</summary>
         public List<string> Log { get; } = new();
 
-        public LoyaltyPlantServer(string prefix, string dataFile)
+        public LoyaltyPlantServer(string prefix, string dataFile) : base(prefix)
         {
             _data = JsonConvert.DeserializeObject<Data>(File.ReadAllText(dataFile));
-            _listener.Prefixes.Add(prefix.EndsWith("/") ? prefix : prefix + "/");
-            _listener.Start();
-            Task.Run(Loop);
+            Start();
         }
 
         public static void Main(string[] args)
@@ -37,26 +35,10 @@ namespace LoyaltyPlantServer
             var prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:8151/";
             var data = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "loyaltyplant-data.json");
             using (new LoyaltyPlantServer(prefix, data))
-            {
-                Console.WriteLine($"LoyaltyPlant server stand-in on {prefix}; Enter stops it (without a console it runs until killed)");
-                if (Console.ReadLine() == null) Thread.Sleep(Timeout.Infinite);
-            }
+                PrintAndWait($"LoyaltyPlant server stand-in on {prefix}");
         }
 
-        public void Dispose() => _listener.Close();
-
-        private async Task Loop()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync().ConfigureAwait(false); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Handle(ctx));
-            }
-        }
-
-        private void Handle(HttpListenerContext ctx)
+        protected override void Handle(HttpListenerContext ctx)
         {
             var path = ctx.Request.Url.AbsolutePath.Trim('/');
             var status = 200;

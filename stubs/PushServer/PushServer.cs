@@ -8,53 +8,30 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StandIns;
 
 namespace PushServer
 {
-    public sealed class PushServer : IDisposable
+    public sealed class PushServer : LoopbackServer
     {
         private const string Root = "api/v1/notifications/mobile";
 
         /// <summary>The notification kinds, one per Dishes* endpoint of 009.</summary>
         public static readonly string[] Kinds = { "dishes-ready", "dishes-out-of-stock", "dishes-will-be-out-of-stock", "dishes-back-in-stock" };
 
-        private readonly HttpListener _listener = new();
-
         /// <summary>Each accepted notification: {service, kind, userId, body}, newest last.</summary>
         public List<JObject> Received { get; } = new();
 
-        public PushServer(params string[] prefixes)
-        {
-            foreach (var prefix in prefixes)
-                _listener.Prefixes.Add(prefix.EndsWith("/") ? prefix : prefix + "/");
-            _listener.Start();
-            Task.Run(Loop);
-        }
+        public PushServer(params string[] prefixes) : base(prefixes) => Start();
 
         public static void Main(string[] args)
         {
             var prefixes = args.Length > 0 ? args : new[] { "http://127.0.0.1:8131/", "http://127.0.0.1:8132/" };
             using (new PushServer(prefixes))
-            {
-                Console.WriteLine($"Mobile push services stand-in on {string.Join(", ", prefixes)}; Enter stops it (without a console it runs until killed)");
-                if (Console.ReadLine() == null) Thread.Sleep(Timeout.Infinite);
-            }
+                PrintAndWait($"Mobile push services stand-in on {string.Join(", ", prefixes)}");
         }
 
-        public void Dispose() => _listener.Close();
-
-        private async Task Loop()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync().ConfigureAwait(false); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Handle(ctx));
-            }
-        }
-
-        private void Handle(HttpListenerContext ctx)
+        protected override void Handle(HttpListenerContext ctx)
         {
             var request = ctx.Request;
             var path = request.Url.AbsolutePath.Trim('/');
