@@ -5,8 +5,5 @@ namespace Arbus.JetBrains.Annotations
     public sealed class NotNullAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class CanBeNullAttribute : Attribute { }
-
-    [AttributeUsage(AttributeTargets.All)]
     public sealed class UsedImplicitlyAttribute : Attribute { }
 }

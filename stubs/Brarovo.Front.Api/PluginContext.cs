@@ -29,11 +29,8 @@ namespace Brarovo.Front.Api
         void Info(string message);
         void InfoFormat(string format, params object[] args);
         void Warn(string message);
-        void Warn(string message, Exception exception);
-        void WarnFormat(string format, params object[] args);
         void Error(string message);
         void Error(string message, Exception exception);
-        void ErrorFormat(string format, params object[] args);
     }
 
     public partial interface IPluginIntegrationService

@@ -42,7 +42,6 @@ namespace Flagsmith
     public interface IFlags
     {
         Task<string> GetFeatureValue(string featureName);
-        Task<bool> IsFeatureEnabled(string featureName);
     }
 
     public class FlagsmithClient
@@ -93,9 +92,6 @@ namespace Flagsmith
 
             public Task<string> GetFeatureValue(string featureName) =>
                 Task.FromResult(Find(featureName)["feature_state_value"]?.ToString());
-
-            public Task<bool> IsFeatureEnabled(string featureName) =>
-                Task.FromResult((bool?)Find(featureName)["enabled"] ?? false);
         }
     }
 

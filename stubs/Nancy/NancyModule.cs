@@ -10,8 +10,6 @@ namespace Nancy
 {
     public interface INancyModule
     {
-        NancyContext Context { get; set; }
-        Request Request { get; }
         ViewRenderer View { get; }
     }
 
@@ -19,10 +17,6 @@ namespace Nancy
     {
         internal readonly List<(string Method, string Path, Func<dynamic, Task<object>> Action)> Routes = new();
         private readonly string _modulePath;
-
-        protected NancyModule() : this(string.Empty)
-        {
-        }
 
         protected NancyModule(string modulePath)
         {
@@ -49,17 +43,13 @@ namespace Nancy
 
     public class Request
     {
-        public Request(string method, string path, Stream body, dynamic query, dynamic form)
+        public Request(Stream body, dynamic query, dynamic form)
         {
-            Method = method;
-            Path = path;
             Body = body;
             Query = query;
             Form = form;
         }
 
-        public string Method { get; }
-        public string Path { get; }
         public Stream Body { get; }
         public dynamic Query { get; }
         public dynamic Form { get; }

@@ -33,7 +33,7 @@ namespace Nancy.Owin
             body.Position = 0;
             var context = new NancyContext
             {
-                Request = new Request(method, path, body, DynamicDictionary.FromQueryString((string)env["owin.RequestQueryString"]), form)
+                Request = new Request(body, DynamicDictionary.FromQueryString((string)env["owin.RequestQueryString"]), form)
             };
 
             var match = bootstrapper.CreateModules()

@@ -10,8 +10,6 @@ namespace Owin
 
     public interface IAppBuilder
     {
-        IDictionary<string, object> Properties { get; }
-
         /// <summary>Adds a middleware; this stand-in takes it as Func&lt;AppFunc, AppFunc&gt;.</summary>
         IAppBuilder Use(object middleware, params object[] args);
     }
@@ -20,8 +18,6 @@ namespace Owin
     public sealed class AppBuilder : IAppBuilder
     {
         private readonly List<Func<AppFunc, AppFunc>> _middleware = new List<Func<AppFunc, AppFunc>>();
-
-        public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
 
         public IAppBuilder Use(object middleware, params object[] args)
         {

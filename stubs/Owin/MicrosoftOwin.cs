@@ -70,16 +70,12 @@ namespace Microsoft.Owin
 
     public interface IOwinRequest
     {
-        IDictionary<string, object> Environment { get; }
         string Method { get; }
-        string Scheme { get; }
         HostString Host { get; }
-        PathString PathBase { get; }
         PathString Path { get; }
         QueryString QueryString { get; }
         Uri Uri { get; }
         IHeaderDictionary Headers { get; }
-        Stream Body { get; }
         IPrincipal User { get; set; }
         T Get<T>(string key);
         IOwinRequest Set<T>(string key, T value);
@@ -89,8 +85,6 @@ namespace Microsoft.Owin
     {
         int StatusCode { get; set; }
         string ContentType { get; set; }
-        IHeaderDictionary Headers { get; }
-        Stream Body { get; }
         Task WriteAsync(string text);
     }
 
@@ -99,8 +93,6 @@ namespace Microsoft.Owin
         IDictionary<string, object> Environment { get; }
         IOwinRequest Request { get; }
         IOwinResponse Response { get; }
-        T Get<T>(string key);
-        IOwinContext Set<T>(string key, T value);
     }
 
     public class OwinContext : IOwinContext
@@ -115,13 +107,6 @@ namespace Microsoft.Owin
         public IDictionary<string, object> Environment { get; }
         public IOwinRequest Request { get; }
         public IOwinResponse Response { get; }
-        public T Get<T>(string key) => Environment.TryGetValue(key, out var value) ? (T)value : default;
-
-        public IOwinContext Set<T>(string key, T value)
-        {
-            Environment[key] = value;
-            return this;
-        }
     }
 
     public class OwinRequest : IOwinRequest
@@ -140,7 +125,6 @@ namespace Microsoft.Owin
         public QueryString QueryString => new QueryString(Get<string>("owin.RequestQueryString"));
         public Uri Uri => new Uri($"{Scheme}://{(Host.Value ?? "localhost")}{PathBase}{Path}{QueryString}");
         public IHeaderDictionary Headers => new HeaderDictionary(Get<IDictionary<string, string[]>>("owin.RequestHeaders"));
-        public Stream Body => Get<Stream>("owin.RequestBody");
 
         public IPrincipal User
         {

@@ -9,15 +9,11 @@ namespace Microsoft.Owin.Security
     {
         protected AuthenticationOptions(string authenticationType)
         {
-            AuthenticationType = authenticationType;
         }
-
-        public string AuthenticationType { get; set; }
     }
 
     public class AuthenticationProperties
     {
-        public IDictionary<string, string> Dictionary { get; } = new Dictionary<string, string>();
     }
 
     public class AuthenticationTicket
@@ -25,11 +21,9 @@ namespace Microsoft.Owin.Security
         public AuthenticationTicket(ClaimsIdentity identity, AuthenticationProperties properties)
         {
             Identity = identity;
-            Properties = properties;
         }
 
         public ClaimsIdentity Identity { get; }
-        public AuthenticationProperties Properties { get; }
     }
 }
 
@@ -39,17 +33,14 @@ namespace Microsoft.Owin.Security.Infrastructure
     {
         protected AuthenticationMiddleware(OwinMiddleware next, TOptions options) : base(next)
         {
-            Options = options;
         }
-
-        public TOptions Options { get; set; }
 
         protected abstract AuthenticationHandler<TOptions> CreateHandler();
 
         public override async Task Invoke(IOwinContext context)
         {
             var handler = CreateHandler();
-            handler.Initialize(Options, context);
+            handler.Initialize(context);
             var ticket = await handler.AuthenticateAsync();
             if (ticket?.Identity != null)
                 context.Request.User = new ClaimsPrincipal(ticket.Identity);
@@ -61,12 +52,9 @@ namespace Microsoft.Owin.Security.Infrastructure
     {
         protected IOwinContext Context { get; private set; }
         protected IOwinRequest Request => Context.Request;
-        protected IOwinResponse Response => Context.Response;
-        public TOptions Options { get; private set; }
 
-        internal void Initialize(TOptions options, IOwinContext context)
+        internal void Initialize(IOwinContext context)
         {
-            Options = options;
             Context = context;
         }
 

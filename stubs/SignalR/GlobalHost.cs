@@ -37,14 +37,12 @@ namespace Microsoft.AspNet.SignalR
     public interface IHubContext
     {
         IHubConnectionContext Clients { get; }
-        IGroupManager Groups { get; }
     }
 
     public interface IHubConnectionContext
     {
         IClientProxy All { get; }
         IClientProxy User(string userId);
-        IClientProxy Group(string groupName);
     }
 
     public interface IClientProxy
@@ -64,14 +62,11 @@ namespace Microsoft.AspNet.SignalR
         public HubContext(string hubName)
         {
             _hubName = hubName;
-            Groups = new GroupManager(hubName);
         }
 
         public IHubConnectionContext Clients => this;
-        public IGroupManager Groups { get; }
         public IClientProxy All => new ClientProxy(_hubName, "all");
         public IClientProxy User(string userId) => new ClientProxy(_hubName, "user " + userId);
-        public IClientProxy Group(string groupName) => new ClientProxy(_hubName, "group " + groupName);
     }
 
     internal sealed class ClientProxy : IClientProxy

@@ -11,9 +11,6 @@ namespace Waiter.Shared.Domain.Food
 
     public record DeletionReason(Guid Id, string Name, WriteoffType WriteoffType, bool CommentRequired);
 
-    /// <summary>A product on the stop list with the amount left.</summary>
-    public record StopListProduct(Guid ProductId, decimal Amount);
-
     /// <summary>Request to delete order items; printed items need a reason and a write-off type.</summary>
     public class OrderItemsDeletion
     {

@@ -98,12 +98,6 @@ namespace Waiter.Shared.Domain.OrderAggregate
         public Guid Id { get; }
         public string Name { get; }
         public List<OrderItem> Items { get; }
-
-        [JsonIgnore]
-        public IEnumerable<OrderProduct> Products => Items.OfType<OrderProduct>();
-
-        [JsonIgnore]
-        public IEnumerable<OrderCombo> Combos => Items.OfType<OrderCombo>();
     }
 
     public class Client

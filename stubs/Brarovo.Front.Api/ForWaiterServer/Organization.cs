@@ -25,8 +25,6 @@ namespace Brarovo.Front.Api
         bool CheckPermission(IUser user, string permissionCode, ITerminal terminal = null);
         IReadOnlyList<IOrderType> GetOrderTypes();
         IReadOnlyList<IPaymentType> GetPaymentTypes();
-        /// <summary>Name of the plug-in payment system that serves the type, or null.</summary>
-        string GetPaymentSystemName(IPaymentType paymentType);
         /// <summary>The open cafe session of the cash register, or null.</summary>
         ICafeSession TryGetCafeSessionByCashRegister(ICashRegister cashRegister);
         /// <summary>Runs the callback with the front's view manager (the front shows the popups).</summary>
@@ -175,13 +173,5 @@ namespace Brarovo.Front.Api.Host
         public void TryExecuteUiOperation(Action<IViewManager> callback) => callback(_host.ViewManager);
 
         public IReadOnlyList<IPaymentType> GetPaymentTypes() => _host.PaymentTypes;
-
-        public string GetPaymentSystemName(IPaymentType paymentType)
-        {
-            lock (_host.Sync)
-                return paymentType.PaymentSystemKey != null && _host.PaymentProcessors.TryGetValue(paymentType.PaymentSystemKey, out var processor)
-                    ? processor.PaymentSystemName
-                    : null;
-        }
     }
 }

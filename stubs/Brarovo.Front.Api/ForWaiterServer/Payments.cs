@@ -458,7 +458,6 @@ namespace Brarovo.Framework.Common.Print.Tags.Xml
     public class AlignAttr : XAttribute
     {
         private AlignAttr(string align) : base("align", align) { }
-        public static AlignAttr Left => new AlignAttr("left");
         public static AlignAttr Center => new AlignAttr("center");
         public static AlignAttr Right => new AlignAttr("right");
     }

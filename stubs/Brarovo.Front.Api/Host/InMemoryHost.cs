@@ -231,11 +231,8 @@ namespace Brarovo.Front.Api.Host
         public void Info(string message) => Write("INFO ", message);
         public void InfoFormat(string format, params object[] args) => Write("INFO ", string.Format(format, args));
         public void Warn(string message) => Write("WARN ", message);
-        public void Warn(string message, Exception exception) => Write("WARN ", message, exception);
-        public void WarnFormat(string format, params object[] args) => Write("WARN ", string.Format(format, args));
         public void Error(string message) => Write("ERROR", message);
         public void Error(string message, Exception exception) => Write("ERROR", message, exception);
-        public void ErrorFormat(string format, params object[] args) => Write("ERROR", string.Format(format, args));
     }
 
     /// <summary>Shows popups on the console; the cashier answers on the next input line (no line: no / cancel).</summary>
