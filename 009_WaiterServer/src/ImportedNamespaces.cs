@@ -67,3 +67,5 @@ namespace Brarovo.Front.Api.PluginSettings { }
 namespace Brarovo.Front.Api.V9Preview4Model.UiModel { }
 namespace Autofac { }
 namespace WaiterServer.SelfHost.WebApi.Extensions { }
+namespace WaiterServer.SelfHost.Infrastructure.RouteConstraintResolvers { }
+namespace Arbus.Network.Extensions { }

@@ -1,9 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using Brarovo.Front.Api;
-using WaiterServer.Infrastructure.MscolibWrappers.Directories;
-using WaiterServer.Infrastructure.MscolibWrappers.FileWatcher;
 
 namespace WaiterServer.Infrastructure.ConfigWatcher
 {
