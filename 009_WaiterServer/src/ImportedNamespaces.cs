@@ -19,7 +19,6 @@ namespace WaiterServer.Application.Integrations.LoyaltyPlant { }
 namespace WaiterServer.Application.Integrations.SbpPayment { }
 namespace WaiterServer.Application.Licensing.UserLicensing { }
 namespace WaiterServer.Application.Licensing.WaiterProfessionalLicensing { }
-namespace WaiterServer.Application.LoyaltySystems.Brd { }
 namespace WaiterServer.Application.LoyaltySystems.Dictionary { }
 namespace WaiterServer.Application.LoyaltySystems.Extensions { }
 namespace WaiterServer.Application.LoyaltySystems.ExternalData { }

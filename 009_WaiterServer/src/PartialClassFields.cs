@@ -39,6 +39,7 @@ namespace WaiterServer.Application.FiscalCheque.Cashier
     }
 }
 
+#if WITH_WPF
 namespace WaiterServer.Infrastructure.PluginButtons
 {
     public partial class QrButton
@@ -46,3 +47,4 @@ namespace WaiterServer.Infrastructure.PluginButtons
         private readonly IOperationService _operationService;
     }
 }
+#endif

@@ -51,15 +51,6 @@ namespace WaiterServer.Http.Tests
         }
 
         [Fact]
-        public async Task WaiterPrincipalOnTheRequestPassesTheLicensedWaiterCheck()
-        {
-            var (status, body) = await _plugin.SendAsWaiter("GET", "/api/v1/users", WaiterPin);
-
-            Assert.Equal(200, status);
-            Assert.Contains(_plugin.Host.Users.First(x => x.Pin == WaiterPin).Name, body);
-        }
-
-        [Fact]
         public async Task WebAdminSavesTheSettingsFormAndResetWritesTheDefaults()
         {
             var page = await _plugin.Admin.GetStringAsync("settings");

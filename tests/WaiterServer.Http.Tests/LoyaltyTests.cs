@@ -145,9 +145,10 @@ namespace WaiterServer.Http.Tests
             Assert.Equal(new[] { 300m, 1000m }, loyalty.GetProperty("wallets").EnumerateArray().Select(x => x.GetProperty("balance").GetDecimal()));
             Assert.Contains("earns 35", loyalty.GetProperty("loyaltyResult").GetProperty("programResults")[0].GetProperty("upsales")[0].GetProperty("suggestionText").GetString());
 
-            var limits = Json(await Call("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits")).GetProperty("paymentLimits");
-            Assert.Equal(300m, limits.GetProperty(BankCard.ToString()).GetDecimal()); // bonus: balance 300 < 50% of 700
-            Assert.Equal(700m, limits.GetProperty(Cash.ToString()).GetDecimal()); // deposit 1000, capped by the order's sum
+            var limits = Json(await Call("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits"));
+            Assert.Equal(300m, limits.GetProperty("paymentLimits").GetProperty(BankCard.ToString()).GetDecimal()); // bonus: balance 300 < 50% of 700
+            Assert.Equal(700m, limits.GetProperty("paymentLimits").GetProperty(Cash.ToString()).GetDecimal()); // deposit 1000, capped by the order's sum
+            Assert.Equal((300m, 700m), (limits.GetProperty("bonusSum").GetDecimal(), limits.GetProperty("depositSum").GetDecimal()));
 
             Assert.Equal(new[] { BankCard, Cash }, Program.Services.GetRequiredService<ILoyaltySystem>().GetPaymentTypes().Select(x => x.Id));
         }

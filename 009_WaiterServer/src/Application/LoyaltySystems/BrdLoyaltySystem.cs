@@ -1,38 +1,39 @@
 using Microsoft.Extensions.Logging;
 using Brarovo.Front.Api;
+using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Security;
+using Waiter.Shared.Domain;
 using Waiter.Shared.Domain.Exceptions;
-using Waiter.Shared.Dto;
+using Waiter.Shared.Domain.OrderPaymentAggregate;
+using Waiter.Shared.Network.DTO;
 using WaiterServer.Application.Orders;
 using WaiterServer.Domain.Models;
 using WaiterServer.Domain.Services.ClientService;
 using WaiterServer.Infrastructure.Logging;
 using WaiterServer.Infrastructure.Orders;
 
-namespace WaiterServer.Application.LoyaltySystems
+namespace WaiterServer.Application.LoyaltySystems.Brd
 {
     [Transient]
     public class BrdLoyaltySystem : ILoyaltySystem
     {
-        protected readonly IClientService _clientService;
-        private readonly IOrderEditor _orderEditor;
-        private readonly IOrderCache _ordersCache;
-        private readonly ILogger<BrdLoyaltySystem> _logger = LogHost.GetLogger<BrdLoyaltySystem>();
+        protected readonly IClientRepository _clientService;
+        protected readonly IOrderEditorFactory _orderEditorFactory;
+        protected ILogger _logger = LogHost.GetLogger<BrdLoyaltySystem>();
 
-        public BrdLoyaltySystem(IClientService clientService, IOrderEditor orderEditor, IOrderCache ordersCache)
+        public BrdLoyaltySystem(IClientRepository clientService, IOrderEditorFactory orderEditorFactory)
         {
             _clientService = clientService;
-            _orderEditor = orderEditor;
-            _ordersCache = ordersCache;
+            _orderEditorFactory = orderEditorFactory;
         }
 
-        public virtual Task Checkin(Guid orderId, string scannedValue, ICredentials credentials)
+        public virtual Task Checkin(PluginOrder order, string scannedValue, ICredentials credentials)
         {
             // An unknown value is treated as a failure here. The subclasses handle it in their own
             // ways.
             var client = FindClient(scannedValue) ?? throw new ClientNotFoundException(scannedValue);
-            LinkClient(orderId, client, credentials);
+            LinkClient(order, client, credentials);
             return Task.CompletedTask;
         }
 
@@ -41,14 +42,14 @@ namespace WaiterServer.Application.LoyaltySystems
         /// has at least 11 characters. For example, a 10-character value that matches no card
         /// returns null without a phone lookup.
         /// </summary>
-        protected ClientV2? FindClient(string value)
+        protected IClient? FindClient(string value)
         {
-            var client = _clientService.SearchByCard(value);
+            var client = _clientService.GetByCard(value);
             if (client is null)
             {
                 if (value.Length < 11) return null;
 
-                client = _clientService.SearchByPhone(value);
+                client = _clientService.GetByPhone(value);
             }
 
             return client;
@@ -58,10 +59,9 @@ namespace WaiterServer.Application.LoyaltySystems
         /// Subclasses override this to push the order to another system after the local link is
         /// made.
         /// </summary>
-        protected virtual Task LinkClient(Guid orderId, ClientV2 client, ICredentials credentials)
+        protected virtual Task LinkClient(PluginOrder order, IClient client, ICredentials credentials)
         {
-            var order = _ordersCache.Find(orderId);
-            _orderEditor.LinkClient(order, client.Id, credentials);
+            _orderEditorFactory.Create(order, credentials).LinkClient(client);
             return Task.CompletedTask;
         }
 
@@ -69,17 +69,16 @@ namespace WaiterServer.Application.LoyaltySystems
         /// The defaults return empty results. Subclasses that talk to a loyalty service replace
         /// them.
         /// </summary>
-        public virtual Task<WaiterLoyaltyResult> GetLoyalty(Guid orderId) => 
-            Task.FromResult(new WaiterLoyaltyResult());
+        public virtual Task<ClientLoyalty> GetClientLoyalty(PluginOrder order) =>
+            Task.FromResult(new ClientLoyalty(new WaiterLoyaltyResult(new LoyaltyResult(), Array.Empty<ClientWallet>()), null));
 
-        public virtual Task<PaymentLimitsResponseDto> GetPaymentLimits(Guid orderId) =>
+        public virtual Task<PaymentLimitsResponseDto> GetPaymentLimits(PluginOrder order) =>
             Task.FromResult(new PaymentLimitsResponseDto());
 
-        public Task Uncheckin(Guid orderId, ICredentials credentials)
+        public Task Uncheckin(PluginOrder order, ICredentials credentials)
         {
-            _logger.LogInformation("Guest uncheck-in. Order '{orderId}'.", orderId);
-            var order = _ordersCache.Find(orderId);
-            _orderEditor.UnlinkClient(order, credentials);
+            _logger.LogInformation("Guest uncheck-in. Order '{orderId}'.", order.Id);
+            _orderEditorFactory.Create(order, credentials).UnlinkClient();
 
             return Task.CompletedTask;
         }
@@ -87,6 +86,8 @@ namespace WaiterServer.Application.LoyaltySystems
         /// <summary>
         /// Null means this system computes no loyalty result for the order.
         /// </summary>
-        public virtual Task<LoyaltyResult?> GetLoyaltyForOrder(Guid orderId) => Task.FromResult<LoyaltyResult?>(null);
+        public virtual Task<LoyaltyResult?> GetOrderLoyalty(Guid orderId) => Task.FromResult<LoyaltyResult?>(null);
+
+        public virtual IEnumerable<PaymentType> GetPaymentTypes() => Enumerable.Empty<PaymentType>();
     }
 }

@@ -3,6 +3,7 @@ using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Extensions;
 using WaiterServer.Application.Orders;
 using WaiterServer.Domain.Services.ClientService;
+using WaiterServer.Infrastructure.Orders;
 using WaiterServer.Application.LoyaltySystems.Brd;
 using WaiterServer.Domain.Models;
 
@@ -28,7 +29,7 @@ namespace WaiterServer.Application.LoyaltySystems.ExternalData
             // When the value matches no client, a new one is created with the value as both phone
             // and card, named after the card number.
             var client = FindClient(scannedValue) ?? _clientService.Create($"Карта № {scannedValue}", string.Empty, scannedValue, scannedValue, credentials)!;
-            _orderEditorFactory.Create(order, credentials).LinkClient(client);
+            LinkClient(order, client, credentials);
             return Task.CompletedTask;
         }
     }

@@ -102,11 +102,6 @@ namespace WaiterServer.Infrastructure.ConfigJson
         public string TalrodexMobileNotificationsHost { get; set; } = "http://127.0.0.1:8132";
 
         /// <summary>
-        /// Address of the feature flags service (the remote kill switch); by default this machine, where none listens.
-        /// </summary>
-        public string FeatureFlagsUrl { get; set; } = "http://127.0.0.1:8161/api/v1/";
-
-        /// <summary>
         /// Appends information about current configuration
         /// </summary>
         public void AppendConfiguration(StringBuilder builder)

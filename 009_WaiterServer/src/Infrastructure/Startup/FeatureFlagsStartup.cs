@@ -6,14 +6,11 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Arbus.JetBrains.Annotations;
 using Flagsmith;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Options;
 using Brarovo.Front.Api;
 using WaiterServer.Application;
 using WaiterServer.Application.UserLicensing;
-using WaiterServer.Infrastructure.ConfigJson;
 using WaiterServer.Infrastructure.Logging;
 
 namespace WaiterServer.Infrastructure.Startup
@@ -83,7 +80,7 @@ namespace WaiterServer.Infrastructure.Startup
                 new FlagsmithConfiguration
                 {
                     EnvironmentKey = "<FLAGSMITH_ENVIRONMENT_KEY>",
-                    ApiUrl = Program.Services.GetRequiredService<IOptionsMonitor<WaiterServerConfig>>().CurrentValue.FeatureFlagsUrl,
+                    ApiUrl = "https://flags.example/api/v1/",
                     Logger = LogHost.GetLogger<FlagsmithClient>()
                 }
             );

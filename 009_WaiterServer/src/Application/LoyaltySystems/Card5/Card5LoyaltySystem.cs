@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using WaiterServer.Application.Integrations.Card5;
 using WaiterServer.Application.Integrations.Card5.Entities;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -75,7 +74,7 @@ namespace WaiterServer.Application.LoyaltySystems.Card5
             }
         }
 
-        private Task LinkClient(PluginOrder order, IClient client, ICredentials credentials)
+        protected override Task LinkClient(PluginOrder order, IClient client, ICredentials credentials)
         {
             // The local link must be made before the POS server is asked to update, so that the
             // update sees the client on the order.
@@ -120,7 +119,12 @@ namespace WaiterServer.Application.LoyaltySystems.Card5
             var wallets = await _posServer.GetPaymentLimits(order.Id).ConfigureAwait(false);
             _operations.SaveCardWallets(wallets, order);
             order.ForceUpdate(_operations);
-            return new PaymentLimitsResponseDto {PaymentLimits = GetPaymentLimitsForPaymentTypes(order, wallets)};
+            return new PaymentLimitsResponseDto
+            {
+                PaymentLimits = GetPaymentLimitsForPaymentTypes(order, wallets),
+                BonusSum = GetPaymentLimitForPaymentType(ProgramType.Bonus, wallets, order),
+                DepositSum = GetPaymentLimitForPaymentType(ProgramType.Money, wallets, order)
+            };
         }
 
         public override async Task<LoyaltyResult> GetOrderLoyalty(Guid orderId)

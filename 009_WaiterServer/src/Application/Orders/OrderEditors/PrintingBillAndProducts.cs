@@ -34,7 +34,7 @@ namespace WaiterServer.Application.Orders.OrderEditors
 			    if (productsToPrint.Count > 0)
 			    {
 				    // Order items are sent to print only when there is at least one.
-				    PluginContext.Operations.PrintOrderItems(credentials, finalOrder, productsToPrint);
+				    PluginContext.Operations.PrintOrderItems(finalOrder, productsToPrint, credentials);
 				    logger.LogInformation($"Products printed.");
 			    }
 		    }
@@ -45,7 +45,7 @@ namespace WaiterServer.Application.Orders.OrderEditors
 			    logger.LogInformation("Print guest bill.");
 			    // The guest bill is printed independently of whether any kitchen items were
 			    // printed.
-			    Program.Services.GetRequiredService<IOrderEditor>().PrintGuestBill(new PluginOrder(finalOrder), credentials);
+			    Program.Services.GetRequiredService<IOrderEditorFactory>().Create(new PluginOrder(finalOrder), credentials).PrintGuestBill();
 			    logger.LogInformation($"Printing bill cheque for order №{finalOrder.Number} {finalOrder.Id}");
 		    }
 	    }
