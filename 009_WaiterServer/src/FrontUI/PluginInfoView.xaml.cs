@@ -7,7 +7,7 @@ using Waiter.Shared.Resources;
 using WaiterServer.Application;
 using WaiterServer.Infrastructure;
 using WaiterServer.Infrastructure.ConfigJson;
-using XamlQRCode = QRCoder.XamlQRCode; // QRCoder 1.4 keeps it in QRCoder (QRCoder.Xaml is a later, unserved package)
+using XamlQRCode = QRCoder.XamlQRCode;
 
 namespace WaiterServer.FrontUI
 {

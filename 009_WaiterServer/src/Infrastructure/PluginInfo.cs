@@ -17,6 +17,6 @@ namespace WaiterServer.Infrastructure
         public static string LogsDirectory => Path.GetFullPath(Path.Combine(Integration.GetConfigsDirectoryPath(), @"..\..\", "Logs"));
 
         public static Version Version { get; } = Assembly.GetExecutingAssembly().GetName().Version;
-        public static Version FrontVersion { get; } = new Version(Process.GetCurrentProcess().MainModule.FileVersionInfo.FileVersion ?? "0.0"); // null where the process file has no version resource (Mono)
+        public static Version FrontVersion { get; } = new Version(Process.GetCurrentProcess().MainModule.FileVersionInfo.FileVersion ?? "0.0");
     }
 }

@@ -6,7 +6,7 @@ using Arbus.Network;
 namespace WaiterCloudClient.Network.HttpContexts
 {
 	/// <summary>
-	/// Supplies the fixed base address and Authorization header for waiter cloud endpoints.
+	/// Supplies the base address (appSetting WaiterCloudUrl) and Authorization header for waiter cloud endpoints.
 	/// </summary>
 	internal class WaiterCloudHttpClientContext : HttpClientContext
 	{

@@ -13,7 +13,7 @@ using WaiterServer.Shared.UIModels;
 
 namespace WaiterServer.Application.Extensions
 {
-    using Menu = Waiter.Shared.Domain.MenuAggregate.Menu; // WaiterServer.Application.Menu (a namespace) would hide the type
+    using Menu = Waiter.Shared.Domain.MenuAggregate.Menu;
 
     static class ISimpleModifierExtensions
     {

@@ -6,7 +6,7 @@ using Waiter.Shared.Domain.MenuAggregate;
 
 namespace WaiterServer.Application.MenuService
 {
-    using Menu = Waiter.Shared.Domain.MenuAggregate.Menu; // WaiterServer.Application.Menu (a namespace) would hide the type
+    using Menu = Waiter.Shared.Domain.MenuAggregate.Menu;
 
     public static class MenuFileHandler
     {

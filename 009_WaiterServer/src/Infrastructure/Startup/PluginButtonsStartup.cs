@@ -29,7 +29,7 @@ namespace WaiterServer.Infrastructure.Startup
         public Task StartAsync(CancellationToken cancellationToken)
         {
             _buttons.Add(operationService.AddButtonToPluginsMenu(new UpdateMenuButton(services.GetRequiredService<IMenuProvider>())));
-#if WITH_WPF // QrButton opens a WPF window: built only with -p:WithWpf=true (Mono has no WPF)
+#if WITH_WPF
             _buttons.Add(operationService.AddButtonToPluginsMenu(new QrButton(services.GetRequiredService<IUserLicenseService>(),
                 services.GetRequiredService<IOptionsMonitor<WaiterServerConfig>>().CurrentValue,
                 operationService)));

@@ -448,7 +448,7 @@ namespace Brarovo.Front.ConfigManagement.ConfigurationFormat.AppConfig
 				//	settings provider. See SettingsProviderCollection() implementation and SettingsBase.Initialize() / SettingsBase.EnsureInit() methods.
 				//	Issues like this are one more drawback of default mechanisms and the source of reasons why people love to reinvent wheels when
 				//	it comes to configuration/settings handling.
-				if (provider.Name != null && providers[provider.Name] == null) // Mono: the base constructor gets here before Initialize names the provider
+				if (provider.Name != null && providers[provider.Name] == null)
 				{
 					providers.Add(provider);
 				}
@@ -827,7 +827,6 @@ namespace Brarovo.Front.ConfigManagement.ConfigurationFormat.AppConfig
 					value.SerializedValue = xmlString;
 					// Marked dirty only while in this working collection; the merged value
 					// returned to callers is reset to clean.
-					// (Mono re-serializes a dirty value from its still empty PropertyValue when SerializedValue is read.)
 					value.IsDirty = Type.GetType("Mono.Runtime") == null;
 					values.Add(value);
 				}

@@ -19,11 +19,11 @@ namespace WaiterServer.SelfHost.WebApi.Controllers.V2.OrdersAggregate
         /// <summary>
         /// Finds the order linked to the client card, in the context of the given user.
         /// </summary>
+        Order GetOrderByClientCard(string clientCard, Guid userId);
         Order CreateOrder(Waiter.Shared.Network.DTO.OrderCreation.OrderDto orderToCreate, Brarovo.Front.Api.Data.Security.ICredentials credentials);
         FastFoodOrder CreateFastFoodOrder(Guid? orderTypeId, string orderName, Brarovo.Front.Api.Data.Security.ICredentials credentials);
         /// <summary>Null when no open order has the table.</summary>
         Order CreateAdditionalOrder(Guid parentOrderTableId, Brarovo.Front.Api.Data.Security.ICredentials credentials);
-        Order GetOrderByClientCard(string clientCard, Guid userId);
         IReadOnlyList<Order> GetOrders();
         IReadOnlyList<Order> GetOrdersForUser(Guid user);
         IReadOnlyList<Order> GetRecentOrdersForUser(Guid userId);
