@@ -17,3 +17,6 @@ namespace FoodPairings.Services
         Task<bool> DeleteFoodPairing(Guid id);
     }
 }
+
+// 009's menu provider imports this namespace without using a type of it (a namespace exists by its types).
+namespace FoodPairings.Extensions { internal static class NamespaceAnchor { } }

@@ -67,3 +67,6 @@ namespace Arbus.Network.ContentSerializers
         }
     }
 }
+
+// 009's controllers import this namespace of the library without using a type of it (a namespace exists by its types).
+namespace Arbus.Network.Extensions { internal static class NamespaceAnchor { } }

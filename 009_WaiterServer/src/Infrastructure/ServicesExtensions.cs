@@ -7,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using WaiterServer.Infrastructure.ConfigJson;
-using WaiterServer.Infrastructure.ConfigJson;
 using WaiterServer.SelfHost.WebAdmin;
 using WaiterServer.SelfHost.WebApi;
 

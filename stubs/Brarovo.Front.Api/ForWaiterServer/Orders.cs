@@ -1209,8 +1209,10 @@ namespace Brarovo.Front.Api.Host
     }
 }
 
-// Namespaces of the front's API the order files import without using a type of them (a namespace exists by its types).
+// Namespaces of the front's API that 009's files import without using a type of them (a namespace exists by its types).
 namespace Brarovo.Front.Api.Data.View { internal static class NamespaceAnchor { } }
 namespace Brarovo.Front.Api.Data.Produce { internal static class NamespaceAnchor { } }
 namespace Brarovo.Front.Api.Data.Terminal { internal static class NamespaceAnchor { } }
+namespace Brarovo.Front.Api.PluginSettings { internal static class NamespaceAnchor { } }
+namespace Brarovo.Front.Api.V9Preview4Model.UiModel { internal static class NamespaceAnchor { } }
 namespace Brarovo.Front.Api.V9Preview7Model.UiModel { internal static class NamespaceAnchor { } }

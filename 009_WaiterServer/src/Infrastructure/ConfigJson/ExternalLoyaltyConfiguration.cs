@@ -1,5 +1,5 @@
 using System;
-using WaiterServer.Infrastructure.ConfigJson;
+using WaiterServer.Shared;
 
 namespace WaiterServer.Infrastructure.ConfigJson;
 

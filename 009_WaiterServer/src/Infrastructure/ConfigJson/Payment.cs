@@ -1,4 +1,4 @@
-using WaiterServer.Infrastructure.ConfigJson;
+using WaiterServer.Shared;
 
 namespace WaiterServer.Infrastructure.ConfigJson;
 

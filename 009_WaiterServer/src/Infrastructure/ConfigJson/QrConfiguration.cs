@@ -8,7 +8,7 @@ using QRCoder;
 using Brarovo.Front.Api;
 using Waiter.Shared.Domain;
 using WaiterServer.Infrastructure.Logging;
-using WaiterServer.Infrastructure.ConfigJson;
+using WaiterServer.Shared;
 
 namespace WaiterServer.Infrastructure.ConfigJson;
 

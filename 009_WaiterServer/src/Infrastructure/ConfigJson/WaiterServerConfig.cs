@@ -11,7 +11,7 @@ using Brarovo.Front.Api;
 using Waiter.Shared;
 using Waiter.Shared.Domain;
 using Waiter.Shared.Enums;
-using WaiterServer.Infrastructure.ConfigJson;
+using WaiterServer.Shared;
 
 namespace WaiterServer.Infrastructure.ConfigJson
 {
