@@ -1,4 +1,5 @@
 using System.Globalization;
+using Brarovo.Front.Api.Data.Brd;
 using Waiter.Shared.Domain.OrderAggregate;
 using Waiter.Shared.Enums;
 
@@ -36,13 +37,6 @@ namespace Waiter.Shared.Domain
         public bool FiscalChequeBeforePaymentEnabled { get; set; }
     }
 
-    public enum BookingStatus
-    {
-        New,
-        Started,
-        Closed
-    }
-
     public class Booking
     {
         public Booking(Guid id, List<Table> tables)
@@ -56,7 +50,7 @@ namespace Waiter.Shared.Domain
         public DateTime EstimatedStartTime { get; set; }
         public int GuestsCount { get; set; }
         public TimeSpan Duration { get; set; }
-        public BookingStatus Status { get; set; }
+        public ReserveStatus Status { get; set; }
         /// <summary>Null while the booking has no order.</summary>
         public Guid? OrderId { get; set; }
         public bool IsBanquet { get; set; }

@@ -159,7 +159,7 @@ namespace Brarovo.Front.Api.Data.Payments
 {
     public enum PaymentTypeKind { Cash, Card, External }
 
-    public enum PaymentItemStatus { New, Processed, Cancelled }
+    public enum PaymentStatus { New, Processed, Cancelled }
 
     public partial interface IPaymentType
     {
@@ -174,7 +174,7 @@ namespace Brarovo.Front.Api.Data.Payments
     {
         IPaymentType Type { get; }
         decimal Sum { get; }
-        PaymentItemStatus Status { get; }
+        PaymentStatus Status { get; }
         bool IsExternal { get; }
         string CustomData { get; }
     }

@@ -34,7 +34,6 @@ using Waiter.Shared.Domain.OrderPaymentAggregate;
 using Waiter.Shared.Marking;
 using Waiter.Shared.Network.DTO;
 using PaymentTypeKind = Waiter.Shared.Domain.OrderPaymentAggregate.PaymentTypeKind;
-using PaymentStatus = Brarovo.Front.Api.Data.Payments.PaymentItemStatus;
 
 
 namespace WaiterServer.Infrastructure

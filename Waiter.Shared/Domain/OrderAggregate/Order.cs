@@ -1,27 +1,9 @@
 using System.Text.Json.Serialization;
+using Brarovo.Front.Api.Data.Orders;
 using Waiter.Shared.Domain.Users;
 
 namespace Waiter.Shared.Domain.OrderAggregate
 {
-    public enum OrderState
-    {
-        New,
-        Bill,
-        Closed,
-        Deleted
-    }
-
-    public enum DeliveryState
-    {
-        Unconfirmed,
-        New,
-        Waiting,
-        OnWay,
-        Delivered,
-        Closed,
-        Cancelled
-    }
-
     /// <summary>
     /// An order as the waiter's app sees it: guests with their items, tables, discounts. The JSON
     /// of a tab, delivery or fast food order names its kind in "$type".
@@ -36,7 +18,7 @@ namespace Waiter.Shared.Domain.OrderAggregate
         public int Revision { get; set; }
         public int Number { get; set; }
         public DateTime OpenTime { get; set; }
-        public OrderState Status { get; set; }
+        public OrderStatus Status { get; set; }
         public Client Client { get; set; }
         public List<OrderDiscount> Discounts { get; set; } = new();
         public List<Table> Tables { get; set; } = new();
@@ -82,7 +64,7 @@ namespace Waiter.Shared.Domain.OrderAggregate
         public DateTime? CookingFinishTime { get; set; }
         public DateTime? ExpectedDeliverTime { get; set; }
         public DateTime? SendTime { get; set; }
-        public DeliveryState DeliveryStatus { get; set; }
+        public DeliveryStatus DeliveryStatus { get; set; }
         public User Courier { get; set; }
     }
 

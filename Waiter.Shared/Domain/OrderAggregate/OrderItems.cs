@@ -1,18 +1,10 @@
 using System.Text.Json.Serialization;
+using Brarovo.Front.Api.Data.Orders;
 using Waiter.Shared.Domain.MenuAggregate;
 using Waiter.Shared.Enums;
 
 namespace Waiter.Shared.Domain.OrderAggregate
 {
-    public enum OrderItemState
-    {
-        Added,
-        PrintedNotCooking,
-        CookingStarted,
-        CookingCompleted,
-        Served
-    }
-
     /// <summary>
     /// Anything a guest has on the order: a product, a combo, a coperto or a service. The JSON of
     /// an item names its kind in "$type", so the app reads the fields of that kind.
@@ -52,7 +44,7 @@ namespace Waiter.Shared.Domain.OrderAggregate
         public DateTime? CookingStartTime { get; set; }
         public DateTime? CookingFinishTime { get; set; }
         public DateTime? ServeTime { get; set; }
-        public OrderItemState Status { get; set; }
+        public OrderItemStatus Status { get; set; }
         public ProductSize Size { get; set; }
         public decimal ResultSum { get; set; }
         public string MarkingCode { get; set; }
@@ -110,7 +102,7 @@ namespace Waiter.Shared.Domain.OrderAggregate
         public DateTime? CookingStartTime { get; set; }
         public DateTime? CookingFinishTime { get; set; }
         public DateTime? ServeTime { get; set; }
-        public OrderItemState Status { get; set; }
+        public OrderItemStatus Status { get; set; }
         public bool Deleted { get; set; }
     }
 

@@ -197,7 +197,7 @@ namespace Brarovo.Front.Api.Host
             Operations.RegisterExternalOperation<Guid, string>("SbpPluginOperations", "GetSbpPaymentUrl", call =>
             {
                 var order = Operations.GetOrderById(call.request);
-                return $"http://127.0.0.1/sbp/pay?order={order.Number}&sum={order.ResultSum - order.Payments.Where(p => p.Status == PaymentItemStatus.Processed).Sum(p => p.Sum):0.00}";
+                return $"http://127.0.0.1/sbp/pay?order={order.Number}&sum={order.ResultSum - order.Payments.Where(p => p.Status == PaymentStatus.Processed).Sum(p => p.Sum):0.00}";
             }),
             Operations.RegisterExternalOperation<string, string>("SbpPluginOperations", "GetSbpLogo", call =>
                 "<svg xmlns=\"http://www.w3.org/2000/svg\"><text>SBP</text></svg>")
@@ -361,7 +361,7 @@ namespace Brarovo.Front.Api.Host
                 throw new PaymentActionFailedException("Payment failed", "Sum mismatch", $"Payment items of order {stored.Number} sum to {paid:0.00}, the order to {stored.ResultSum:0.00}");
 
             var user = (User)GetUser(credentials);
-            foreach (var payment in stored.Payments.Where(p => p.Status == PaymentItemStatus.New && p.IsExternal).ToList())
+            foreach (var payment in stored.Payments.Where(p => p.Status == PaymentStatus.New && p.IsExternal).ToList())
             {
                 IPaymentProcessor processor;
                 lock (_host.Sync) _host.PaymentProcessors.TryGetValue(payment.Type.PaymentSystemKey ?? "", out processor);
@@ -389,7 +389,7 @@ namespace Brarovo.Front.Api.Host
 
             Submit(GetOrderById(order.Id), credentials, o =>
             {
-                foreach (var payment in o.PaymentList.Cast<PaymentItem>()) payment.Status = PaymentItemStatus.Processed;
+                foreach (var payment in o.PaymentList.Cast<PaymentItem>()) payment.Status = PaymentStatus.Processed;
                 o.Status = OrderStatus.Closed;
                 o.CloseTime = DateTime.Now;
             });

@@ -163,7 +163,7 @@ namespace Brarovo.Front.Api.Host
                 else Edit(order, s =>
                 {
                     var payment = s.AddPaymentItem(rest, type, order);
-                    s.ChangePaymentItemStatus(PaymentItemStatus.Processed, payment, order);
+                    s.ChangePaymentItemStatus(PaymentStatus.Processed, payment, order);
                 });
             }
             order = Operations.GetOrderById(order.Id);
@@ -208,14 +208,14 @@ namespace Brarovo.Front.Api.Host
                 if (current.Payments.Any(p => p.Id == item.Id)) Edit(current, s => s.DeletePaymentItem(item, current));
             }
             var updated = Operations.GetOrderById(order.Id);
-            foreach (var payment in updated.Payments.Where(p => p.IsExternal && p.Status == PaymentItemStatus.New && p.Type.PaymentSystemKey == type.PaymentSystemKey).ToList())
+            foreach (var payment in updated.Payments.Where(p => p.IsExternal && p.Status == PaymentStatus.New && p.Type.PaymentSystemKey == type.PaymentSystemKey).ToList())
             {
                 var paymentContext = new PaymentDataContext(payment.CustomData);
                 processor.Pay(payment.Sum, updated, payment, Guid.NewGuid(), PointsOfSale.First(), CashierCredentials.User, operations, ReceiptPrinter, ViewManager, paymentContext);
                 updated = Edit(updated, s =>
                 {
                     s.ChangePaymentItemCustomData(paymentContext.GetCustomData(), payment, updated);
-                    s.ChangePaymentItemStatus(PaymentItemStatus.Processed, payment, updated);
+                    s.ChangePaymentItemStatus(PaymentStatus.Processed, payment, updated);
                 });
             }
         }

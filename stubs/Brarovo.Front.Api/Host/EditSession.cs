@@ -102,7 +102,7 @@ namespace Brarovo.Front.Api.Host
                 Sum = sum,
                 Type = paymentType,
                 IsExternal = true,
-                Status = isProcessed ? PaymentItemStatus.Processed : PaymentItemStatus.New,
+                Status = isProcessed ? PaymentStatus.Processed : PaymentStatus.New,
                 CustomData = additionalData?.CustomData
             }));
             return stub;
@@ -154,7 +154,7 @@ namespace Brarovo.Front.Api.Host
                 if (status == OrderStatus.Closed || status == OrderStatus.Deleted) o.CloseTime = DateTime.Now;
             });
 
-        internal void ChangePaymentItemStatus(PaymentItemStatus status, IPaymentItemStub paymentItem, IOrderStub order) =>
+        internal void ChangePaymentItemStatus(PaymentStatus status, IPaymentItemStub paymentItem, IOrderStub order) =>
             Add(order, o => Payment(o, paymentItem).Status = status);
 
         private static ProductItem Item(Order order, IOrderItemStub item) =>

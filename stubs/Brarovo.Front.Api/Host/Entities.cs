@@ -117,7 +117,7 @@ namespace Brarovo.Front.Api.Host
         public decimal Sum { get; set; }
         public decimal? MinSum { get; set; }
         public decimal? MaxSum { get; set; }
-        public PaymentItemStatus Status { get; set; }
+        public PaymentStatus Status { get; set; }
         public bool IsExternal { get; set; }
         public string CustomData { get; set; }
         internal PaymentItem Clone() => (PaymentItem)MemberwiseClone();

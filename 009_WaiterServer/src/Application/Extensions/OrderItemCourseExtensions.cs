@@ -7,7 +7,7 @@ namespace WaiterServer.Application.Extensions
     {
         public static CourseNumber ToCourse(this OrderItemCourse orderItemCourse)
         {
-            // Relies on an implicit conversion from OrderItemCourse to CourseNumber.
+            // OrderItemCourse and CourseNumber number the courses alike.
             return (CourseNumber)orderItemCourse;
         }
     }

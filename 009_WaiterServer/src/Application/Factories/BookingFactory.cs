@@ -18,7 +18,7 @@ namespace WaiterServer.Application.Factories
 				EstimatedStartTime = frontBooking.EstimatedStartTime,
 				GuestsCount = frontBooking.GuestsCount,
 				Duration = frontBooking.Duration,
-				Status = (BookingStatus)frontBooking.Status,
+				Status = frontBooking.Status,
 				OrderId = frontBooking.Order?.Id,
 				IsBanquet = frontBooking.IsBanquet,
 				ActivityType = frontBooking.ActivityType,

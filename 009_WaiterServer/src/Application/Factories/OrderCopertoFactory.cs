@@ -19,7 +19,7 @@ namespace WaiterServer.Application.Factories
                 CookingStartTime = item.CookingStartTime,
                 CookingFinishTime = item.CookingFinishTime,
                 ServeTime = item.ServeTime,
-                Status = (OrderItemState)item.Status,
+                Status = item.Status,
                 Deleted = item.Deleted
             };
         }

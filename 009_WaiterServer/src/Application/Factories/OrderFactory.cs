@@ -198,9 +198,9 @@ namespace WaiterServer.Application.Factories
                 CookingFinishTime = deliveryOrder.CookingFinishTime,
                 ExpectedDeliverTime = deliveryOrder.ExpectedDeliverTime,
                 SendTime = deliveryOrder.SendTime,
-                DeliveryStatus = (DeliveryState)deliveryOrder.DeliveryStatus,
+                DeliveryStatus = deliveryOrder.DeliveryStatus,
                 Courier = GetUserOrNull(deliveryOrder.Courier, userRepository),
-                Status = (OrderState)order.Status,
+                Status = order.Status,
                 Guests = guests,
                 OrderType = OrderTypeFactory.CreateSafe(order.OrderType),
                 EstimatedGuestsCount = order.EstimatedGuestsCount
@@ -225,7 +225,7 @@ namespace WaiterServer.Application.Factories
                 User = GetUserOrNull(order.Waiter, userRepository),
                 Number = order.Number,
                 OpenTime = order.OpenTime,
-                Status = (OrderState)order.Status,
+                Status = order.Status,
                 // Все блюда при создании счёта
                 // добавляются в первого гостя по умолчанию
                 Guests = MergeIntoFirstGuest(guests),
@@ -253,7 +253,7 @@ namespace WaiterServer.Application.Factories
                 User = GetUserOrNull(order.Waiter, userRepository),
                 Number = order.Number,
                 OpenTime = order.OpenTime,
-                Status = (OrderState)order.Status,
+                Status = order.Status,
                 Guests = guests,
                 OrderType = OrderTypeFactory.CreateSafe(order.OrderType),
                 EstimatedGuestsCount = order.EstimatedGuestsCount,
@@ -279,7 +279,7 @@ namespace WaiterServer.Application.Factories
                 User = GetUserOrNull(order.Waiter, userRepository),
                 Number = order.Number,
                 OpenTime = order.OpenTime,
-                Status = (OrderState)order.Status,
+                Status = order.Status,
                 Guests = guests,
                 OrderType = OrderTypeFactory.CreateSafe(order.OrderType),
                 EstimatedGuestsCount = order.EstimatedGuestsCount,

@@ -32,7 +32,7 @@ namespace WaiterServer.Application.Factories
                                 CookingFinishTime = item.CookingFinishTime,
                                 CookingStartTime = item.CookingStartTime,
                                 ServeTime = item.ServeTime,
-                                Status = (OrderItemState)item.Status,
+                                Status = item.Status,
                                 Size = ProductSizeFactory.CreateSafe(item.Size, item.Product),
                                 ResultSum = item.ResultSum,
                                 MarkingCode = product.IsMarked ? Program.SafeServices?.GetRequiredService<IMarkingProvider>().GetOrderItemMarkingCode(order, item) : null
@@ -59,7 +59,7 @@ namespace WaiterServer.Application.Factories
                                          CookingFinishTime = item.CookingFinishTime,
                                          CookingStartTime = item.CookingStartTime,
                                          ServeTime = item.ServeTime,
-                                         Status = (OrderItemState)item.Status,
+                                         Status = item.Status,
                                          Size = ProductSizeFactory.CreateSafe(item.Size, item.PrimaryComponent.Product),
                                          PriceDto = item.SecondaryComponent != null
                                                         ? item.SecondaryComponent.Price
