@@ -11,8 +11,6 @@ using WaiterServer.Application.LoyaltySystems;
 using WaiterServer.Application.Marking;
 using WaiterServer.Application.OrderPayment.Extensions;
 using WaiterServer.Application.PreviewFeatures;
-using WaiterServer.Application.Licensing.UserLicensing;
-using WaiterServer.Application.UserLicensing;
 using WaiterServer.Domain.Models;
 using WaiterServer.Infrastructure;
 using WaiterServer.Infrastructure.Logging;
@@ -54,7 +52,6 @@ namespace WaiterServer
                     .EnableConcurrentHostedServices()
                     .AddAll<SingletonAttribute>()
                     .AddAll<TransientAttribute>()
-                    .AddSingleton<IUserLicenseService>(sp => sp.GetRequiredService<ILicenseService>())
                     .AddMediatR(cfg => cfg.RegisterServicesFromAssembly(typeof(Program).Assembly))
                     .AddSingleton<IFoodPairingsService>(sp => new FoodPairingsService(sp.GetRequiredService<IPluginIntegrationService>().GetDataStorageDirectoryPath()))
                     .AddSingleton<IFoodPairingsAnalyticsService>(sp => new FoodPairingsAnalyticsService(sp.GetRequiredService<IPluginIntegrationService>().GetDataStorageDirectoryPath(), sp.GetRequiredService<IFoodPairingsService>()))

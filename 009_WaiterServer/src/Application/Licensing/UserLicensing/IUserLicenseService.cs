@@ -1,3 +1,6 @@
+// The files name this one interface ILicenseService as well: one service type, so the container creates and disposes
+// the one LicenseService once.
+global using ILicenseService = WaiterServer.Application.Licensing.UserLicensing.IUserLicenseService;
 using System;
 using System.Collections.Generic;
 using Waiter.Shared.Domain.Users;
@@ -5,7 +8,7 @@ using WaiterServer.Application.UserLicensing;
 
 namespace WaiterServer.Application.Licensing.UserLicensing;
 
-/// <summary>The waiters' licence slots, as the log-in, the web admin and the QR button use them.</summary>
+/// <summary>The waiters' licence slots, as the log-in, the web admin and the QR button use them, and the remote kill switch.</summary>
 public interface IUserLicenseService
 {
     int LicensesInUseCount { get; }
@@ -17,4 +20,5 @@ public interface IUserLicenseService
     void ReleaseClockedOutUsers();
     bool HasLicense(Guid userId, out LicenseSlot? licenseSlot);
     void ReleaseLicense(Guid userId);
+    void BlockPlugin();
 }
