@@ -40,6 +40,16 @@ namespace StandIns
 
         public void Dispose() => _listener.Close();
 
+        /// <summary>Writes the answer with its status and content type and closes the response.</summary>
+        protected static void Respond(HttpListenerContext ctx, int status, byte[] bytes, string contentType = "application/json; charset=utf-8")
+        {
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = contentType;
+            ctx.Response.ContentLength64 = bytes.Length;
+            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            ctx.Response.Close();
+        }
+
         /// <summary>Main's wait: prints the line, then runs until Enter, or without a console until killed.</summary>
         protected static void PrintAndWait(string line)
         {

@@ -72,12 +72,7 @@ namespace Card5Server
                 answer = new JObject { ["errorMessage"] = e.Message };
             }
             lock (_lock) Log.Add($"{request.HttpMethod} {path} {status}");
-            var bytes = Encoding.UTF8.GetBytes(answer.ToString(Formatting.None));
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            Respond(ctx, status, Encoding.UTF8.GetBytes(answer.ToString(Formatting.None)));
         }
 
         private JToken Route(HttpListenerRequest request, string path, JObject body)

@@ -2,7 +2,7 @@
 // reaches the cloud: it registers the cloud connector's external operation CloudApiOut.CloudApiCall
 // (module 21035801) with the host, keeps each plug-in's schema and settings, answers get-settings,
 // update-settings-schema, update-settings and settings-update-state from what it holds, and pushes a
-// configuration to the front's cloud operation PluginConfigManagement.SetConfiguration.
+// configuration to the front's cloud operation PluginConfigManagement.SetConfiguration (module 0).
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
@@ -29,23 +29,13 @@ namespace CloudSettings
         private readonly ConcurrentDictionary<int, PluginEntry> plugins = new ConcurrentDictionary<int, PluginEntry>();
         private readonly IDisposable registration;
 
-        /// <param name="frontModuleId">Module under which the front registered its cloud operations.</param>
-        public CloudSettingsService(int frontModuleId = 0)
+        public CloudSettingsService()
         {
-            FrontModuleId = frontModuleId;
-            var caller = InMemoryHost.PluginModuleId;
-            InMemoryHost.PluginModuleId = TransportClient.CloudConnectorModuleId;
-            try
+            registration = InMemoryHost.AsPlugin(TransportClient.CloudConnectorModuleId, () => new[]
             {
-                registration = PluginContext.Operations.RegisterExternalOperation<Request, Response>("CloudApiOut", "CloudApiCall", call => Handle(call.request));
-            }
-            finally
-            {
-                InMemoryHost.PluginModuleId = caller;
-            }
+                PluginContext.Operations.RegisterExternalOperation<Request, Response>("CloudApiOut", "CloudApiCall", call => Handle(call.request))
+            });
         }
-
-        public int FrontModuleId { get; }
 
         /// <summary>What the service holds for the plug-in, or null.</summary>
         public PluginEntry Get(int moduleId) => plugins.TryGetValue(moduleId, out var entry) ? entry : null;
@@ -128,7 +118,7 @@ namespace CloudSettings
                     ["OverwriteToken"] = overwriteToken,
                 };
             }
-            PluginContext.Operations.CallExternalOperation<Request, Response>(FrontModuleId, "PluginConfigManagement", "SetConfiguration",
+            PluginContext.Operations.CallExternalOperation<Request, Response>(0, "PluginConfigManagement", "SetConfiguration",
                 new Request(new CallSettings(), "PluginConfigManagement.SetConfiguration", message.ToString()),
                 PluginContext.Operations.GetHostTerminalsGroup().MainTerminal);
         }

@@ -75,11 +75,7 @@ namespace ExternalLoyaltyServer
                 bytes = Encoding.UTF8.GetBytes(new JObject { ["waiterMessage"] = e.Message }.ToString(Formatting.None));
             }
             lock (_lock) Log.Add($"{ctx.Request.HttpMethod} {path} {status}");
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = contentType;
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            Respond(ctx, status, bytes, contentType);
         }
 
         private static JObject Refuse(string message) => new() { ["waiterMessage"] = message };

@@ -36,9 +36,6 @@ namespace FenveraServer
         private readonly Random _random = new Random();
         private readonly object _lock = new object();
 
-        /// <summary>Requests and their answers, newest last: "POST operation 200".</summary>
-        public List<string> Log { get; } = new List<string>();
-
         public FenveraServer(string url, string authorization, string dataFile) : base(url)
         {
             _url = url.EndsWith("/") ? url : url + "/";
@@ -91,13 +88,7 @@ namespace FenveraServer
                 answer = Message(500, ex.Message);
             }
 
-            lock (_lock) Log.Add($"{ctx.Request.HttpMethod} {path} {status}");
-            var bytes = Encoding.UTF8.GetBytes(answer.ToString());
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            Respond(ctx, status, Encoding.UTF8.GetBytes(answer.ToString()));
         }
 
         private JToken Route(string route, JObject r)

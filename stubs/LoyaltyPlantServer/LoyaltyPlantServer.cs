@@ -21,9 +21,6 @@ namespace LoyaltyPlantServer
         private readonly Dictionary<string, Guid> _used = new();
         private readonly object _lock = new();
 
-        /// <summary>Requests and their answers, newest last: "POST quickresponsecode 200".</summary>
-        public List<string> Log { get; } = new();
-
         public LoyaltyPlantServer(string prefix, string dataFile) : base(prefix)
         {
             _data = JsonConvert.DeserializeObject<Data>(File.ReadAllText(dataFile));
@@ -59,13 +56,7 @@ namespace LoyaltyPlantServer
                 status = e is KeyNotFoundException ? 404 : e is JsonException or ArgumentException or FormatException ? 400 : 500;
                 answer = Answer(false, e.Message);
             }
-            lock (_lock) Log.Add($"{ctx.Request.HttpMethod} {path} {status}");
-            var bytes = Encoding.UTF8.GetBytes(answer.ToString(Formatting.None));
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            Respond(ctx, status, Encoding.UTF8.GetBytes(answer.ToString(Formatting.None)));
         }
 
         private static JObject Answer(bool success, string message) => new() { ["success"] = success, ["message"] = message };

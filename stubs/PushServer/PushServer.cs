@@ -66,12 +66,7 @@ namespace PushServer
                 status = e is UnauthorizedAccessException ? 401 : e is KeyNotFoundException ? 404 : e is JsonException or ArgumentException or FormatException or InvalidCastException ? 400 : 500;
                 answer = new JObject { ["error"] = e.Message };
             }
-            var bytes = Encoding.UTF8.GetBytes(answer.ToString(Formatting.None));
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            Respond(ctx, status, Encoding.UTF8.GetBytes(answer.ToString(Formatting.None)));
         }
 
         private static JToken P(JToken o, string name) => (o as JObject)?.GetValue(name, StringComparison.OrdinalIgnoreCase);

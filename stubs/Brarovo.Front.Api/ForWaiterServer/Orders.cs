@@ -600,11 +600,9 @@ namespace Brarovo.Front.Api.Host
         /// </summary>
         public IDisposable InstallCardOnEntryPlugin()
         {
-            var previous = PluginModuleId;
-            PluginModuleId = CardOnEntryModuleId;
-            try
+            return AsPlugin(CardOnEntryModuleId, () => new[]
             {
-                return Operations.RegisterExternalOperation<(string uuid, Guid departmentId), Guid>("CardOnEntry", "FindOrder", call =>
+                Operations.RegisterExternalOperation<(string uuid, Guid departmentId), Guid>("CardOnEntry", "FindOrder", call =>
                 {
                     if (call.request.departmentId != Restaurant.DepartmentId)
                         throw new InvalidOperationException($"Department {call.request.departmentId} is not this restaurant's");
@@ -613,12 +611,8 @@ namespace Brarovo.Front.Api.Host
                     return client == null ? Guid.Empty : Operations.GetOrders()
                         .Where(o => o.Status == OrderStatus.New && o.Clients.Any(c => c.Id == client.Id))
                         .OrderByDescending(o => o.OpenTime).Select(o => o.Id).FirstOrDefault();
-                });
-            }
-            finally
-            {
-                PluginModuleId = previous;
-            }
+                })
+            });
         }
 
         /// <summary>
@@ -630,9 +624,7 @@ namespace Brarovo.Front.Api.Host
         public IDisposable InstallMarkingPlugin()
         {
             bool IsMarked(Guid productId) => Products.FirstOrDefault(p => p.Id == productId)?.OuterEconomicActivityNomenclatureCode?.IsMarked ?? false;
-            var previous = PluginModuleId;
-            PluginModuleId = MarkingModuleId;
-            try
+            return AsPlugin(MarkingModuleId, () =>
             {
                 var registrations = new[]
                 {
@@ -660,12 +652,8 @@ namespace Brarovo.Front.Api.Host
                         return Newtonsoft.Json.JsonConvert.SerializeObject(new { ReqId = Guid.NewGuid().ToString(), CodeCheckStatus = allowed ? 0 : 1 });
                     })
                 };
-                return new Unsubscriber(() => { foreach (var registration in registrations) registration.Dispose(); });
-            }
-            finally
-            {
-                PluginModuleId = previous;
-            }
+                return registrations;
+            });
         }
 
         /// <summary>The kitchen finishes cooking the order's item: it becomes Ready (the kitchen order too).</summary>

@@ -222,7 +222,8 @@ namespace Brarovo.Front.Api.Host
             });
         }
 
-        private IDisposable AsPlugin(int moduleId, Func<IDisposable[]> register)
+        /// <summary>Registers another plug-in's operations under its module id; disposing the answer removes them.</summary>
+        public static IDisposable AsPlugin(int moduleId, Func<IDisposable[]> register)
         {
             var previous = PluginModuleId;
             PluginModuleId = moduleId;
@@ -376,7 +377,20 @@ namespace Brarovo.Front.Api.Host
                 Submit(GetOrderById(order.Id), credentials, o => ((PaymentItem)o.PaymentList.First(p => p.Id == payment.Id)).CustomData = context.GetCustomData());
             }
 
-            var additions = _host.Notifications.CashChequePrinting.Fire(order.Id);
+            PrintCashCheque(stored, additionalInfo);
+
+            Submit(GetOrderById(order.Id), credentials, o =>
+            {
+                foreach (var payment in o.PaymentList.Cast<PaymentItem>()) payment.Status = PaymentStatus.Processed;
+                o.Status = OrderStatus.Closed;
+                o.CloseTime = DateTime.Now;
+            });
+        }
+
+        /// <summary>Asks CashChequePrinting for additions and prints the cash cheque of the paid order.</summary>
+        internal void PrintCashCheque(IOrder stored, ChequeAdditionalInfo additionalInfo)
+        {
+            var additions = _host.Notifications.CashChequePrinting.Fire(stored.Id);
             var doc = new XElement("doc", new XElement("center", _host.Restaurant.Name), new XElement("center", $"Cash cheque, order #{stored.Number}"), new XElement("line"));
             foreach (var part in additions.Where(a => a?.BeforeCheque != null)) doc.AddFirst(part.BeforeCheque.Elements());
             foreach (var item in stored.Items.OfType<IOrderProductItem>())
@@ -386,13 +400,6 @@ namespace Brarovo.Front.Api.Host
                 doc.Add(new XElement("f0", $"E-receipt to {additionalInfo.Phone ?? additionalInfo.Email}"));
             foreach (var part in additions.Where(a => a?.AfterCheque != null)) doc.Add(part.AfterCheque.Elements());
             _host.PrintText(_host.ReceiptPrinter.Name, InMemoryHost.Render(doc));
-
-            Submit(GetOrderById(order.Id), credentials, o =>
-            {
-                foreach (var payment in o.PaymentList.Cast<PaymentItem>()) payment.Status = PaymentStatus.Processed;
-                o.Status = OrderStatus.Closed;
-                o.CloseTime = DateTime.Now;
-            });
         }
     }
 }

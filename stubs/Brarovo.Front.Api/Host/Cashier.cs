@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml.Linq;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Orders;
@@ -121,19 +120,8 @@ namespace Brarovo.Front.Api.Host
         public IOrder PrintBill(int number)
         {
             var order = FindOpenOrder(number);
-            Notifications.BeforeOrderBill.Fire((order, CashierCredentials.User, new OperationService(this, order.Id), ViewManager));
-            var additions = Notifications.BillChequePrinting.Fire(order.Id);
-            order = Operations.GetOrderById(order.Id);
-            var doc = new XElement("doc");
-            Add(doc, additions.Select(a => a.BeforeHeader));
-            doc.Add(new XElement("center", Restaurant.Name), new XElement("center", $"Bill for order #{order.Number}"));
-            Add(doc, additions.Select(a => a.AfterHeader));
-            AddItems(doc, order);
-            Add(doc, additions.Select(a => a.BeforeFooter));
-            doc.Add(new XElement("line"), new XElement("f0", $"Total: {order.ResultSum:0.00}"));
-            Add(doc, additions.Select(a => a.AfterFooter));
-            PrintText(ReceiptPrinter.Name, Render(doc));
-            return Edit(order, s => s.ChangeOrderStatus(OrderStatus.Bill, order));
+            FrontOperations.PrintBill(order, CashierCredentials, ViewManager);
+            return Operations.GetOrderById(order.Id);
         }
 
         /// <summary>Fires NavigatingToPaymentScreen; shows the payment screen unless a handler cancelled.</summary>
@@ -172,15 +160,7 @@ namespace Brarovo.Front.Api.Host
                 Show("Payment", "Order #" + order.Number, $"{order.ResultSum - order.Payments.Sum(p => p.Sum):0.00} left to pay");
                 return order;
             }
-            var additions = Notifications.CashChequePrinting.Fire(order.Id);
-            var doc = new XElement("doc");
-            Add(doc, additions.Select(a => a.BeforeCheque));
-            doc.Add(new XElement("center", Restaurant.Name), new XElement("center", $"Cash cheque, order #{order.Number}"));
-            AddItems(doc, order);
-            doc.Add(new XElement("line"));
-            foreach (var payment in order.Payments) doc.Add(new XElement("f0", $"{payment.Type.Name}: {payment.Sum:0.00}"));
-            Add(doc, additions.Select(a => a.AfterCheque));
-            PrintText(ReceiptPrinter.Name, Render(doc));
+            FrontOperations.PrintCashCheque(order, null);
             order = Edit(order, s => s.ChangeOrderStatus(OrderStatus.Closed, order));
             ShowMainScreen();
             return order;
@@ -241,18 +221,6 @@ namespace Brarovo.Front.Api.Host
             if (!(CurrentScreen is IOrderEditScreen screen)) throw new InvalidOperationException("Open an order first: the button is on the order edit screen");
             var order = Operations.GetOrderById(screen.Order.Id);
             button.OrderEditCallback((order, new OperationService(this, order.Id), ViewManager));
-        }
-
-        private static void Add(XElement doc, IEnumerable<XElement> parts)
-        {
-            foreach (var part in parts.Where(p => p != null)) doc.Add(part.Elements());
-        }
-
-        private static void AddItems(XElement doc, IOrder order)
-        {
-            doc.Add(new XElement("line"));
-            foreach (var item in order.Items.OfType<IOrderProductItem>())
-                doc.Add(new XElement("f0", $"{item.Product.Name} x {item.Amount:0.###} = {item.Cost:0.00}"));
         }
     }
 }
