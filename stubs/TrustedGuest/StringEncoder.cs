@@ -19,10 +19,6 @@ namespace TrustedGuest
             _configsDirectory = configsDirectory;
         }
 
-        /// <summary>Makes the code a guest's app would show for this value now.</summary>
-        public static string Encode(string value, DateTime issuedUtc) =>
-            Convert.ToBase64String(Encoding.UTF8.GetBytes($"{new DateTimeOffset(issuedUtc).ToUnixTimeSeconds()}:{value}"));
-
         public Tuple<string, string> DecodeValue(string encodedValue)
         {
             string text;

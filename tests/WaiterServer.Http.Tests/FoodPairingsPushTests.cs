@@ -19,11 +19,12 @@ using Waiter.Shared.Network.DTO;
 using Waiter.Shared.Network.DTO.FoodPairings;
 using WaiterServer.Infrastructure.FrontNotifications.KitchenOrderChanged;
 using Xunit;
+using static WaiterServer.Http.Tests.PluginFixture;
 
 namespace WaiterServer.Http.Tests
 {
     /// <summary>
-    /// Issue 11: food pairings and their metrics through the routes, and each mobile push kind reaching
+    /// Food pairings and their metrics through the routes, and each mobile push kind reaching
     /// the push services (the stand-in, in-process on the ports the default settings name) and the hub.
     /// </summary>
     [Collection(PluginCollection.Name)]
@@ -33,15 +34,6 @@ namespace WaiterServer.Http.Tests
         private readonly PluginFixture _plugin;
 
         public FoodPairingsPushTests(PluginFixture plugin) => _plugin = plugin;
-
-        private static Guid G(string tail) => Guid.Parse("6b1f0a52-3c1e-4d55-9f0e-2f6a1c0d" + tail);
-
-        private async Task<JsonElement> Call(string method, string path, object body = null, int expected = 200)
-        {
-            var (status, text) = await _plugin.SendAsWaiter(method, path, PluginFixture.WaiterPin, body == null ? null : JsonSerializer.Serialize(body, GlobalJsonSerializerOptions.Options));
-            Assert.True(status == expected, $"{method} {path}: {status} {text}");
-            return string.IsNullOrEmpty(text) ? default : JsonDocument.Parse(text).RootElement.Clone();
-        }
 
         /// <summary>An order the waiter makes on the front (Table 1) with one of each product, and a modifier on the first item.</summary>
         private static (Guid Order, Guid First, Guid Second) FrontOrder(Guid product, Guid product2, Guid modifier)
@@ -59,31 +51,31 @@ namespace WaiterServer.Http.Tests
         [Fact]
         public async Task FoodPairingsAreCreatedListedUpdatedAndDeletedAndAnUnknownIdIsNotFound()
         {
-            var created = await Call("POST", "/api/v1/food-pairings", new FoodPairingRequestDto { TriggerProducts = { Borscht }, SuggestedProducts = { Tea } });
+            var created = await _plugin.CallJson("POST", "/api/v1/food-pairings", new FoodPairingRequestDto { TriggerProducts = { Borscht }, SuggestedProducts = { Tea } });
             var id = created.GetProperty("id").GetGuid();
 
-            await Call("PUT", $"/api/v1/food-pairings/{id}", new FoodPairingRequestDto { TriggerProducts = { Pelmeni }, SuggestedProducts = { Tea } });
-            var listed = (await Call("GET", "/api/v1/food-pairings")).EnumerateArray().Single(x => x.GetProperty("id").GetGuid() == id);
-            await Call("DELETE", $"/api/v1/food-pairings/{id}");
+            await _plugin.CallJson("PUT", $"/api/v1/food-pairings/{id}", new FoodPairingRequestDto { TriggerProducts = { Pelmeni }, SuggestedProducts = { Tea } });
+            var listed = (await _plugin.CallJson("GET", "/api/v1/food-pairings")).EnumerateArray().Single(x => x.GetProperty("id").GetGuid() == id);
+            await _plugin.CallJson("DELETE", $"/api/v1/food-pairings/{id}");
 
             Assert.Equal(Pelmeni, listed.GetProperty("triggerProducts")[0].GetGuid());
-            await Call("PUT", $"/api/v1/food-pairings/{id}", new FoodPairingRequestDto(), 404);
-            await Call("DELETE", $"/api/v1/food-pairings/{id}", expected: 404);
-            Assert.DoesNotContain((await Call("GET", "/api/v1/food-pairings")).EnumerateArray(), x => x.GetProperty("id").GetGuid() == id);
+            await _plugin.CallJson("PUT", $"/api/v1/food-pairings/{id}", new FoodPairingRequestDto(), 404);
+            await _plugin.CallJson("DELETE", $"/api/v1/food-pairings/{id}", expected: 404);
+            Assert.DoesNotContain((await _plugin.CallJson("GET", "/api/v1/food-pairings")).EnumerateArray(), x => x.GetProperty("id").GetGuid() == id);
         }
 
         [Fact]
         public async Task TwoAddedItemsMakeTheAnalyticsAndTheRefusedProfessionalLicenceLeavesAClosedOrderUntracked()
         {
             var from = DateTime.Now.AddSeconds(-1).ToString("s");
-            var pairing = await Call("POST", "/api/v1/food-pairings", new FoodPairingRequestDto { TriggerProducts = { Borscht }, SuggestedProducts = { Tea } });
+            var pairing = await _plugin.CallJson("POST", "/api/v1/food-pairings", new FoodPairingRequestDto { TriggerProducts = { Borscht }, SuggestedProducts = { Tea } });
             var (order, soup, tea) = FrontOrder(Borscht, Tea, SourCream);
 
-            await Call("POST", "/api/v1/metrics/food-pairing-item-added", new FoodPairingItemAddedEventDto { OrderId = order, ItemId = soup }, 202);
-            await Call("POST", "/api/v1/metrics/food-pairing-item-added", new FoodPairingItemAddedEventDto { OrderId = order, ItemId = tea }, 202);
+            await _plugin.CallJson("POST", "/api/v1/metrics/food-pairing-item-added", new FoodPairingItemAddedEventDto { OrderId = order, ItemId = soup }, 202);
+            await _plugin.CallJson("POST", "/api/v1/metrics/food-pairing-item-added", new FoodPairingItemAddedEventDto { OrderId = order, ItemId = tea }, 202);
             Assert.Equal(OrderStatus.Closed, _plugin.Host.Pay(PluginContext.Operations.GetOrderById(order).Number, "Cash").Status);
-            var analytics = await Call("GET", $"/api/v1/metrics/food-pairings?from={from}&to={DateTime.Now.AddMinutes(1):s}");
-            await Call("DELETE", $"/api/v1/food-pairings/{pairing.GetProperty("id").GetGuid()}");
+            var analytics = await _plugin.CallJson("GET", $"/api/v1/metrics/food-pairings?from={from}&to={DateTime.Now.AddMinutes(1):s}");
+            await _plugin.CallJson("DELETE", $"/api/v1/food-pairings/{pairing.GetProperty("id").GetGuid()}");
 
             Assert.Equal(2, analytics.GetProperty("itemsAdded").GetInt32());
             Assert.Equal(0, analytics.GetProperty("ordersWithPairings").GetInt32()); // tracked only with the licence or the feature flag
@@ -138,13 +130,13 @@ namespace WaiterServer.Http.Tests
             using var hub = new HubLog();
             var waiter = _plugin.Host.Users.Single(x => x.Pin == PluginFixture.WaiterPin).Id;
 
-            await Call("POST", $"/api/v1/restaurant/out-of-stock-list/{Pelmeni}", expected: 204);
-            await Call("POST", $"/api/v1/restaurant/out-of-stock-list/{Caesar}", expected: 204);
-            await Call("PUT", $"/api/v1/restaurant/out-of-stock-list/{Caesar}?amount=3", expected: 204);
+            await _plugin.CallJson("POST", $"/api/v1/restaurant/out-of-stock-list/{Pelmeni}", expected: 204);
+            await _plugin.CallJson("POST", $"/api/v1/restaurant/out-of-stock-list/{Caesar}", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/restaurant/out-of-stock-list/{Caesar}?amount=3", expected: 204);
             // Sent 15 s after the last change, against the list of the last send.
             Assert.True(SpinWait.SpinUntil(() => push.Got("dishes-out-of-stock", waiter, "Pelmeni") && push.Got("dishes-will-be-out-of-stock", waiter, "Caesar salad"), 25000), push.All());
-            await Call("DELETE", $"/api/v1/restaurant/out-of-stock-list/{Pelmeni}", expected: 204);
-            await Call("DELETE", $"/api/v1/restaurant/out-of-stock-list/{Caesar}", expected: 204);
+            await _plugin.CallJson("DELETE", $"/api/v1/restaurant/out-of-stock-list/{Pelmeni}", expected: 204);
+            await _plugin.CallJson("DELETE", $"/api/v1/restaurant/out-of-stock-list/{Caesar}", expected: 204);
             Assert.True(SpinWait.SpinUntil(() => push.Got("dishes-back-in-stock", waiter, "Pelmeni"), 25000), push.All());
 
             Assert.True(hub.Has("all: DishesOutOfStock(", "Pelmeni") && hub.Has("all: DishesRunningOut(", "Caesar salad") && hub.Has("all: DishesBackInStock(", "Pelmeni"), hub.ToString());

@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
-using Arbus.Network;
 using Brarovo.Front.Api;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,14 +13,14 @@ using Waiter.Shared.Network.DTO;
 using WaiterServer.Application.Integrations.Card5;
 using WaiterServer.Application.LoyaltySystems;
 using WaiterServer.Application.LoyaltySystems.TrustedGuest;
-using WaiterServer.Infrastructure.Orders;
 using WaiterServer.Infrastructure.Servers.Card5;
 using Xunit;
+using static WaiterServer.Http.Tests.PluginFixture;
 
 namespace WaiterServer.Http.Tests
 {
     /// <summary>
-    /// Issue 10: the loyalty routes through the real plug-in, with the loyalty stand-in servers
+    /// The loyalty routes through the real plug-in, with the loyalty stand-in servers
     /// started in process and the plug-in's settings pointing at them.
     /// </summary>
     [Collection(PluginCollection.Name)]
@@ -34,8 +32,6 @@ namespace WaiterServer.Http.Tests
         private readonly List<IDisposable> _servers = new();
 
         public LoyaltyTests(PluginFixture plugin) => _plugin = plugin;
-
-        private static Guid G(string tail) => Guid.Parse("6b1f0a52-3c1e-4d55-9f0e-2f6a1c0d" + tail.PadLeft(4, '0'));
 
         private static string Data(string file) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
 
@@ -66,30 +62,11 @@ namespace WaiterServer.Http.Tests
             UseLoyalty();
         }
 
-        private async Task<string> Call(string method, string path, object body = null, int expected = 200)
-        {
-            var (status, text) = await _plugin.SendAsWaiter(method, path, PluginFixture.WaiterPin, body == null ? null : JsonSerializer.Serialize(body, GlobalJsonSerializerOptions.Options));
-            Assert.True(status == expected, $"{method} {path}: {status} {text}");
-            return text;
-        }
-
         private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement.Clone();
 
         /// <summary>The "loyalty" part of the multipart answer.</summary>
         private static JsonElement Loyalty(string multipart) =>
             Json(Regex.Match(multipart, @"name=loyalty\r\n(?:[^\r\n]+\r\n)*\r\n(.*?)\r\n--", RegexOptions.Singleline).Groups[1].Value);
-
-        /// <summary>The cashier opens an order on the front with borscht (350 each); the plug-in's order repository follows.</summary>
-        private Task<Guid> NewOrder(int borschts)
-        {
-            if (_plugin.Host.CafeSession == null)
-                _plugin.Host.OpenCafeSession();
-            var order = _plugin.Host.CreateOrder(3);
-            _plugin.Host.AddProduct(order.Number, "101", borschts);
-            var orders = Program.Services.GetRequiredService<IOrderRepository>();
-            SpinWait.SpinUntil(() => orders.TryGet(order.Id)?.FrontOrder.ResultSum == 350 * borschts, TimeSpan.FromSeconds(5));
-            return Task.FromResult(order.Id);
-        }
 
         private static Brarovo.Front.Api.Data.Brd.IClient Client(Guid order) =>
             PluginContext.Operations.GetOrderById(order).Clients.SingleOrDefault();
@@ -98,37 +75,37 @@ namespace WaiterServer.Http.Tests
         public async Task WithNoLoyaltySystemAFrontClientIsLinkedByCardReadAndUnlinked()
         {
             UseLoyalty();
-            var order = await NewOrder(1);
+            var order = _plugin.NewOrder(3, "101").Id;
 
-            var linked = Loyalty(await Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=CARD-1001"));
+            var linked = Loyalty(await _plugin.Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=CARD-1001"));
             Assert.Equal("Irina", Client(order).Name);
             Assert.Empty(linked.GetProperty("wallets").EnumerateArray());
-            Loyalty(await Call("GET", $"/api/v1/orders/{order}/loyalty/client"));
-            Assert.Equal(0m, Json(await Call("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits")).GetProperty("bonusSum").GetDecimal());
-            Assert.Equal(JsonValueKind.Object, Json(await Call("GET", $"/api/loyalty/forOrder/{order}")).ValueKind);
+            Loyalty(await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/client"));
+            Assert.Equal(0m, Json(await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits")).GetProperty("bonusSum").GetDecimal());
+            Assert.Equal(JsonValueKind.Object, Json(await _plugin.Call("GET", $"/api/loyalty/forOrder/{order}")).ValueKind);
 
-            await Call("DELETE", $"/api/v1/orders/{order}/loyalty/client", expected: 204);
+            await _plugin.Call("DELETE", $"/api/v1/orders/{order}/loyalty/client", expected: 204);
             Assert.Null(Client(order));
-            await Call("GET", $"/api/v1/orders/{order}/loyalty/client", expected: 204);
+            await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/client", expected: 204);
         }
 
         [Fact]
         public async Task AnUnknownClientOrOrderIsRefused()
         {
             UseLoyalty();
-            var order = await NewOrder(1);
+            var order = _plugin.NewOrder(3, "101").Id;
 
-            Assert.Contains("ClientIdentifier", await Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=NO-SUCH-CARD", expected: 400));
-            await Call("PUT", $"/api/v1/orders/{Guid.NewGuid()}/loyalty/client?identifier=CARD-1001", expected: 404);
-            await Call("POST", "/api/op/checkin", new WaiterCheckinRequest { OrderId = order, ScannedValue = "NO-SUCH-CARD" }, expected: 400);
+            Assert.Contains("ClientIdentifier", await _plugin.Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=NO-SUCH-CARD", expected: 400));
+            await _plugin.Call("PUT", $"/api/v1/orders/{Guid.NewGuid()}/loyalty/client?identifier=CARD-1001", expected: 404);
+            await _plugin.Call("POST", "/api/op/checkin", new WaiterCheckinRequest { OrderId = order, ScannedValue = "NO-SUCH-CARD" }, expected: 400);
         }
 
         [Fact]
         public async Task CombosOfferedAreTheGroupsOfTheActiveCombos()
         {
-            var order = await NewOrder(1);
+            var order = _plugin.NewOrder(3, "101").Id;
 
-            var combos = Json(await Call("GET", $"/api/v1/orders/{order}/loyalty/combo")).EnumerateArray().Select(x => x.GetProperty("name").GetString());
+            var combos = Json(await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/combo")).EnumerateArray().Select(x => x.GetProperty("name").GetString());
 
             Assert.Equal(new[] { "Lunch: Soup", "Lunch: Main" }, combos);
         }
@@ -138,14 +115,14 @@ namespace WaiterServer.Http.Tests
         {
             var card5 = Start(new Card5Server.Card5Server(Card5Url, Data("card5-data.json")));
             UseLoyalty(card5: true);
-            var order = await NewOrder(2); // 700
+            var order = _plugin.NewOrder(3, "101", "101").Id; // 700
 
-            var loyalty = Loyalty(await Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=500001"));
+            var loyalty = Loyalty(await _plugin.Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=500001"));
             Assert.Equal("+79990000001", Client(order).Phones.Single().Value); // the POS guest, made a front client
             Assert.Equal(new[] { 300m, 1000m }, loyalty.GetProperty("wallets").EnumerateArray().Select(x => x.GetProperty("balance").GetDecimal()));
             Assert.Contains("earns 35", loyalty.GetProperty("loyaltyResult").GetProperty("programResults")[0].GetProperty("upsales")[0].GetProperty("suggestionText").GetString());
 
-            var limits = Json(await Call("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits")).GetProperty("paymentLimits");
+            var limits = Json(await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits")).GetProperty("paymentLimits");
             Assert.Equal(300m, limits.GetProperty(BankCard.ToString()).GetDecimal()); // bonus: balance 300 < 50% of 700
             Assert.Equal(700m, limits.GetProperty(Cash.ToString()).GetDecimal()); // deposit 1000, capped by the order's sum
 
@@ -157,7 +134,7 @@ namespace WaiterServer.Http.Tests
         {
             var card5 = Start(new Card5Server.Card5Server(Card5Url, Data("card5-data.json")));
             UseLoyalty(card5: true);
-            var order = await NewOrder(2); // 700
+            var order = _plugin.NewOrder(3, "101", "101").Id; // 700
             var pos = Program.Services.GetRequiredService<ICard5PosServer>();
 
             Assert.Equal("500002", (await pos.FindClient("+79990000002")).CardMumber);
@@ -178,9 +155,9 @@ namespace WaiterServer.Http.Tests
         {
             var card5 = Start(new Card5Server.Card5Server(Card5Url, Data("card5-data.json")));
             UseLoyalty(card5: true);
-            var order = await NewOrder(1);
+            var order = _plugin.NewOrder(3, "101").Id;
 
-            Assert.Contains("No guest linked", await Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=999999", expected: 500));
+            Assert.Contains("No guest linked", await _plugin.Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=999999", expected: 500));
             Assert.Equal(4, card5.Log.Count(x => x == "POST api/org/finduser 400"));
             Assert.Contains("POST api/v1/posConfiguration/forceSynchronize 200", card5.Log);
         }
@@ -189,9 +166,9 @@ namespace WaiterServer.Http.Tests
         public async Task Card5UnreachableFailsTheRequest()
         {
             UseLoyalty(card5: true, card5Url: "http://127.0.0.1:7009");
-            var order = await NewOrder(1);
+            var order = _plugin.NewOrder(3, "101").Id;
 
-            await Call("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits", expected: 500);
+            await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits", expected: 500);
             await Assert.ThrowsAnyAsync<Exception>(() => Program.Services.GetRequiredService<Card5PosConnectionChecker>().CheckConnection("http://127.0.0.1:7009"));
         }
 
@@ -200,21 +177,21 @@ namespace WaiterServer.Http.Tests
         {
             var external = Start(new ExternalLoyaltyServer.ExternalLoyaltyServer(ExternalUrl, Data("external-loyalty-data.json")));
             UseLoyalty(external: true);
-            var order = await NewOrder(1);
+            var order = _plugin.NewOrder(3, "101").Id;
 
             // The server takes the check-in; the front's order gets its guest from the cashier.
-            Assert.Contains("No guest linked", await Call("POST", "/api/op/checkin", new WaiterCheckinRequest { OrderId = order, ScannedValue = "QR-ANNA" }, expected: 500));
+            Assert.Contains("No guest linked", await _plugin.Call("POST", "/api/op/checkin", new WaiterCheckinRequest { OrderId = order, ScannedValue = "QR-ANNA" }, expected: 500));
             Assert.Contains($"POST orders/{order}/checkin 200", external.Log);
             PluginContext.Operations.AddClientToOrder(PluginContext.Operations.GetOrderById(order), PluginContext.Operations.GetClientById(G("a001")), PluginContext.Operations.AuthenticateByPin(PluginFixture.WaiterPin));
 
-            var multipart = await Call("GET", $"/api/v1/orders/{order}/loyalty/client");
+            var multipart = await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/client");
             Assert.Contains("name=photo", multipart);
             Assert.Equal(250m, Loyalty(multipart).GetProperty("wallets")[0].GetProperty("balance").GetDecimal());
-            Assert.Equal(250m, Json(await Call("GET", $"/api/orders/{order}/loyalty/paymentLimits")).GetProperty("bonusSum").GetDecimal());
-            Assert.Equal(500m, Json(await Call("POST", "/api/op/getLoyalty", new WaiterUncheckinRequest { OrderId = order })).GetProperty("wallets")[1].GetProperty("balance").GetDecimal());
+            Assert.Equal(250m, Json(await _plugin.Call("GET", $"/api/orders/{order}/loyalty/paymentLimits")).GetProperty("bonusSum").GetDecimal());
+            Assert.Equal(500m, Json(await _plugin.Call("POST", "/api/op/getLoyalty", new WaiterUncheckinRequest { OrderId = order })).GetProperty("wallets")[1].GetProperty("balance").GetDecimal());
 
             // The cashier's guest stays on the front's order: the server checks out, the plug-in's check fails.
-            await Call("POST", "/api/op/uncheckin", new WaiterUncheckinRequest { OrderId = order }, expected: 500);
+            await _plugin.Call("POST", "/api/op/uncheckin", new WaiterUncheckinRequest { OrderId = order }, expected: 500);
             Assert.Contains($"DELETE orders/{order}/checkin 200", external.Log);
         }
 
@@ -223,29 +200,31 @@ namespace WaiterServer.Http.Tests
         {
             var external = Start(new ExternalLoyaltyServer.ExternalLoyaltyServer(ExternalUrl, Data("external-loyalty-data.json")));
             UseLoyalty(external: true);
-            var order = await NewOrder(1);
+            var order = _plugin.NewOrder(3, "101").Id;
 
-            Assert.Contains("Guest 'QR-NOBODY' not found", Json(await Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=QR-NOBODY", expected: 500)).GetProperty("detail").GetString());
+            Assert.Contains("Guest 'QR-NOBODY' not found", Json(await _plugin.Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=QR-NOBODY", expected: 500)).GetProperty("detail").GetString());
             external.Dispose();
-            await Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=QR-ANNA", expected: 500);
+            await _plugin.Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=QR-ANNA", expected: 500);
         }
 
         [Fact]
         public async Task TrustedGuestCodesAreDecodedBeforeTheCheckin()
         {
             UseLoyalty();
-            var order = await NewOrder(1);
+            var order = _plugin.NewOrder(3, "101").Id;
             var library = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "TrustedGuest.dll");
             File.Copy(Data("TrustedGuest.dll"), library, true);
             var assembly = (TrustedGuestAssembly)Program.Services.GetRequiredService<ITrustedGuestAssembly>();
+            // A guest's code: base64 of "<issued, unix seconds>:<card>", good for five minutes.
+            string Code(DateTimeOffset issued) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{issued.ToUnixTimeSeconds()}:CARD-1001"));
             try
             {
-                var expired = TrustedGuest.StringEncoder.Encode("CARD-1001", DateTime.UtcNow.AddMinutes(-10));
-                Assert.Contains("expired", await Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier={Uri.EscapeDataString(expired)}", expected: 500));
-                await Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=CARD-1001", expected: 500); // not a code
+                var expired = Code(DateTimeOffset.UtcNow.AddMinutes(-10));
+                Assert.Contains("expired", await _plugin.Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier={Uri.EscapeDataString(expired)}", expected: 500));
+                await _plugin.Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=CARD-1001", expected: 500); // not a code
 
-                var code = TrustedGuest.StringEncoder.Encode("CARD-1001", DateTime.UtcNow);
-                await Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier={Uri.EscapeDataString(code)}");
+                var code = Code(DateTimeOffset.UtcNow);
+                await _plugin.Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier={Uri.EscapeDataString(code)}");
                 Assert.Equal("Irina", Client(order).Name);
             }
             finally
@@ -261,12 +240,12 @@ namespace WaiterServer.Http.Tests
         {
             Start(new LoyaltyPlantServer.LoyaltyPlantServer(PlantUrl, Data("loyaltyplant-data.json")));
             UseLoyalty(plant: true);
-            var order = await NewOrder(1);
+            var order = _plugin.NewOrder(3, "101").Id;
 
-            var applied = Json(await Call("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = order, QrCode = "LP-ANNA-10" }));
-            var again = Json(await Call("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = Guid.NewGuid(), QrCode = "LP-ANNA-10" }));
+            var applied = Json(await _plugin.Call("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = order, QrCode = "LP-ANNA-10" }));
+            var again = Json(await _plugin.Call("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = Guid.NewGuid(), QrCode = "LP-ANNA-10" }));
             UseLoyalty();
-            var disabled = Json(await Call("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = order, QrCode = "LP-IGOR-CARD" }));
+            var disabled = Json(await _plugin.Call("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = order, QrCode = "LP-IGOR-CARD" }));
 
             Assert.True(applied.GetProperty("success").GetBoolean());
             Assert.Contains("already used", again.GetProperty("message").GetString());

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Arbus.Network;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Orders;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,10 +16,11 @@ using WaiterServer.Domain.Models;
 using WaiterServer.Infrastructure.KitchenOrders;
 using WaiterServer.Infrastructure.Orders;
 using Xunit;
+using static WaiterServer.Http.Tests.PluginFixture;
 
 namespace WaiterServer.Http.Tests
 {
-    /// <summary>Issue 8: the order routes and the front's order events, through the real plug-in.</summary>
+    /// <summary>The order routes and the front's order events, through the real plug-in.</summary>
     [Collection(PluginCollection.Name)]
     public class OrdersTests
     {
@@ -31,25 +31,16 @@ namespace WaiterServer.Http.Tests
 
         public OrdersTests(PluginFixture plugin) => _plugin = plugin;
 
-        private static Guid G(string tail) => Guid.Parse("6b1f0a52-3c1e-4d55-9f0e-2f6a1c0d" + tail.PadLeft(4, '0'));
-
-        private async Task<JsonElement> Call(string method, string path, object body = null, int expected = 200)
-        {
-            var (status, text) = await _plugin.SendAsWaiter(method, path, PluginFixture.WaiterPin, body == null ? null : JsonSerializer.Serialize(body, GlobalJsonSerializerOptions.Options));
-            Assert.True(status == expected, $"{method} {path}: {status} {text}");
-            return string.IsNullOrEmpty(text) ? default : JsonDocument.Parse(text).RootElement.Clone();
-        }
-
         private async Task<(Guid Order, Guid[] Guests)> NewOrder(Guid table, params string[] guests)
         {
-            var order = await Call("POST", "/api/v2/orders", new OrderDto(new[] { table }, guests.Select(g => new GuestDto(g, new List<Guid>())).ToList(), null, guests.Length));
+            var order = await _plugin.CallJson("POST", "/api/v2/orders", new OrderDto(new[] { table }, guests.Select(g => new GuestDto(g, new List<Guid>())).ToList(), null, guests.Length));
             return (order.GetProperty("id").GetGuid(), order.GetProperty("guests").EnumerateArray().Select(x => x.GetProperty("id").GetGuid()).ToArray());
         }
 
         private async Task<Guid> AddItem(Guid order, Guid guest, Guid product, decimal amount = 1)
         {
             var id = Guid.NewGuid();
-            await Call("POST", $"/api/v1/orders/{order}/guests/{guest}/items", new OrderProduct(id, new Product(product, "", 0, 0, "")) { Amount = amount }, 204);
+            await _plugin.CallJson("POST", $"/api/v1/orders/{order}/guests/{guest}/items", new OrderProduct(id, new Product(product, "", 0, 0, "")) { Amount = amount }, 204);
             return id;
         }
 
@@ -62,10 +53,10 @@ namespace WaiterServer.Http.Tests
             var (order, guests) = await NewOrder(Table1, "Anna", "Boris");
             await AddItem(order, guests[0], Pelmeni);
 
-            var read = await Call("GET", $"/api/v1/orders/{order}");
-            var all = await Call("GET", "/api/v2/orders");
-            var mine = await Call("GET", $"/api/v2/orders?user={Vera}");
-            var recent = await Call("GET", $"/api/v2/orders/recent?userId={Vera}");
+            var read = await _plugin.CallJson("GET", $"/api/v1/orders/{order}");
+            var all = await _plugin.CallJson("GET", "/api/v2/orders");
+            var mine = await _plugin.CallJson("GET", $"/api/v2/orders?user={Vera}");
+            var recent = await _plugin.CallJson("GET", $"/api/v2/orders/recent?userId={Vera}");
 
             Assert.Equal("Pelmeni", read.GetProperty("guests")[0].GetProperty("items")[0].GetProperty("product").GetProperty("name").GetString());
             Assert.All(new[] { all, mine, recent }, list => Assert.Contains(list.EnumerateArray(), x => x.GetProperty("id").GetGuid() == order));
@@ -80,7 +71,7 @@ namespace WaiterServer.Http.Tests
 
             using (_plugin.Host.InstallCardOnEntryPlugin())
             {
-                var found = await Call("GET", "/api/v2/orders/byClientCard/CARD-1001");
+                var found = await _plugin.CallJson("GET", "/api/v2/orders/byClientCard/CARD-1001");
                 Assert.Equal(order, found.GetProperty("id").GetGuid());
             }
         }
@@ -90,7 +81,7 @@ namespace WaiterServer.Http.Tests
         {
             await NewOrder(Table3, "Anna", "Boris");
 
-            var additional = await Call("POST", $"/api/v2/orders?parentOrderTableId={Table3}");
+            var additional = await _plugin.CallJson("POST", $"/api/v2/orders?parentOrderTableId={Table3}");
 
             Assert.Equal(new[] { "Anna", "Boris" }, additional.GetProperty("guests").EnumerateArray().Select(x => x.GetProperty("name").GetString()));
             Assert.NotNull(((Brarovo.Front.Api.Host.Order)Front(additional.GetProperty("id").GetGuid())).ParentOrderId);
@@ -99,7 +90,7 @@ namespace WaiterServer.Http.Tests
         [Fact]
         public async Task CreatesAFastFoodOrderOfOneNamelessGuestOfTheGivenType()
         {
-            var order = await Call("POST", $"/api/v2/orders/fastfood?orderTypeId={TakeAway}");
+            var order = await _plugin.CallJson("POST", $"/api/v2/orders/fastfood?orderTypeId={TakeAway}");
 
             Assert.Equal("FastFoodOrder", order.GetProperty("$type").GetString());
             Assert.Equal(TakeAway, Front(order.GetProperty("id").GetGuid()).OrderType.Id);
@@ -108,7 +99,7 @@ namespace WaiterServer.Http.Tests
         [Fact]
         public async Task ActivatingAReserveOpensItsOrderAndStartsTheReserve()
         {
-            var order = await Call("POST", $"/api/v2/reserves/{G("7001")}/activate", new ActivateReserveRequestDto());
+            var order = await _plugin.CallJson("POST", $"/api/v2/reserves/{G("7001")}/activate", new ActivateReserveRequestDto());
 
             var reserve = PluginContext.Operations.GetReserveById(G("7001"));
             Assert.Equal(order.GetProperty("id").GetGuid(), reserve.Order.Id);
@@ -119,7 +110,7 @@ namespace WaiterServer.Http.Tests
         [Fact]
         public async Task StartingABanquetOpensItsOrderWithAGuestPerPersonAndTheClient()
         {
-            var order = await Call("POST", $"/api/v2/banquets/{G("7002")}/start", new ActivateReserveRequestDto());
+            var order = await _plugin.CallJson("POST", $"/api/v2/banquets/{G("7002")}/start", new ActivateReserveRequestDto());
 
             var front = Front(order.GetProperty("id").GetGuid());
             Assert.Equal(12, front.Guests.Count);
@@ -133,11 +124,11 @@ namespace WaiterServer.Http.Tests
         {
             var (order, _) = await NewOrder(Table1, "Anna");
 
-            await Call("PATCH", $"/api/v1/orders/{order}?orderTypeId={TakeAway}", expected: 204);
-            await Call("PATCH", $"/api/v1/orders/{order}?waiterId={Anna}", expected: 204);
-            await Call("PATCH", $"/api/v1/orders/{order}?orderName=Window", expected: 204);
-            await Call("PUT", $"/api/v1/orders/{order}/table", new ChangeOrderTableRequestDto { Id = Table3 }, 204);
-            await Call("PUT", $"/api/v1/orders/{order}/comment?value=No%20onions");
+            await _plugin.CallJson("PATCH", $"/api/v1/orders/{order}?orderTypeId={TakeAway}", expected: 204);
+            await _plugin.CallJson("PATCH", $"/api/v1/orders/{order}?waiterId={Anna}", expected: 204);
+            await _plugin.CallJson("PATCH", $"/api/v1/orders/{order}?orderName=Window", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/table", new ChangeOrderTableRequestDto { Id = Table3 }, 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/comment?value=No%20onions");
 
             var front = Front(order);
             Assert.Equal((TakeAway, Anna, "Window", Table3, "No onions"), (front.OrderType.Id, front.Waiter.Id, front.TabName, front.Tables.Single().Id, front.Comment));
@@ -148,10 +139,10 @@ namespace WaiterServer.Http.Tests
         {
             var (order, _) = await NewOrder(Table1, "Anna");
 
-            await Call("DELETE", $"/api/v1/orders/{order}", expected: 204);
+            await _plugin.CallJson("DELETE", $"/api/v1/orders/{order}", expected: 204);
 
             Assert.Equal(OrderStatus.Deleted, Front(order).Status);
-            await Call("GET", $"/api/v1/orders/{order}", expected: 404);
+            await _plugin.CallJson("GET", $"/api/v1/orders/{order}", expected: 404);
         }
 
         [Fact]
@@ -160,10 +151,10 @@ namespace WaiterServer.Http.Tests
             var (order, _) = await NewOrder(Table1, "Anna");
             var guest = Guid.NewGuid();
 
-            await Call("POST", $"/api/v1/orders/{order}/guests?id={guest}&name=Boris", expected: 204);
-            await Call("PATCH", $"/api/v1/orders/{order}/guests/{guest}/name?value=Bob", expected: 204);
+            await _plugin.CallJson("POST", $"/api/v1/orders/{order}/guests?id={guest}&name=Boris", expected: 204);
+            await _plugin.CallJson("PATCH", $"/api/v1/orders/{order}/guests/{guest}/name?value=Bob", expected: 204);
             Assert.Equal("Bob", Front(order).Guests.Single(x => x.Id == guest).Name);
-            await Call("DELETE", $"/api/v1/orders/{order}/guests/{guest}", expected: 204);
+            await _plugin.CallJson("DELETE", $"/api/v1/orders/{order}/guests/{guest}", expected: 204);
 
             Assert.DoesNotContain(Front(order).Guests, x => x.Id == guest);
         }
@@ -177,18 +168,18 @@ namespace WaiterServer.Http.Tests
             var salad = await AddItem(order, guests[0], Caesar);
             var modifier = new OrderModifier(Guid.NewGuid(), new Product(SourCream, "", 0, 0, ""), 2, false);
 
-            await Call("PUT", $"/api/v1/orders/{order}/items/{soup}/amount?value=2", expected: 204);
-            await Call("PUT", $"/api/v1/orders/{order}/items/{soup}/comment?value=Hot", expected: 204);
-            await Call("PUT", $"/api/v1/orders/{order}/items/{soup}/course?value=Second", expected: 204);
-            await Call("PUT", $"/api/v1/orders/{order}/items/{soup}/modifiers", new[] { modifier }, 204);
-            await Call("PUT", $"/api/v1/orders/{order}/items/{tea}/size?value={G("4512")}", expected: 204);
-            await Call("PUT", $"/api/v1/orders/{order}/items/{salad}/openPrice?value=99", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{soup}/amount?value=2", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{soup}/comment?value=Hot", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{soup}/course?value=Second", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{soup}/modifiers", new[] { modifier }, 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{tea}/size?value={G("4512")}", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{salad}/openPrice?value=99", expected: 204);
 
             var item = Item(order, soup);
             Assert.Equal((2m, "Hot", OrderItemCourse.Second, 4m), (item.Amount, item.Comment.Comment, item.Course, item.AssignedModifiers.Single().Amount));
             Assert.Equal("Large", Item(order, tea).Size.Name);
             Assert.Equal(99m, Item(order, salad).Cost);
-            await Call("DELETE", $"/api/v1/orders/{order}/items/{soup}/comment", expected: 204);
+            await _plugin.CallJson("DELETE", $"/api/v1/orders/{order}/items/{soup}/comment", expected: 204);
             Assert.Null(Item(order, soup).Comment);
         }
 
@@ -198,8 +189,8 @@ namespace WaiterServer.Http.Tests
             var (order, guests) = await NewOrder(Table1, "Anna", "Boris");
             var beer = await AddItem(order, guests[0], Beer, 3);
 
-            await Call("PATCH", $"/api/v1/orders/{order}/items/{beer}/split?amount=1", expected: 204);
-            await Call("PATCH", $"/api/v1/orders/{order}/items/{beer}/splitBetweenGuests", new[] { new GuestSplit(guests[1], 1) }, 204);
+            await _plugin.CallJson("PATCH", $"/api/v1/orders/{order}/items/{beer}/split?amount=1", expected: 204);
+            await _plugin.CallJson("PATCH", $"/api/v1/orders/{order}/items/{beer}/splitBetweenGuests", new[] { new GuestSplit(guests[1], 1) }, 204);
 
             var beers = Front(order).Items.OfType<IOrderProductItem>().ToList();
             Assert.Equal(new[] { 1m, 1m, 1m }, beers.Select(x => x.Amount));
@@ -215,13 +206,13 @@ namespace WaiterServer.Http.Tests
             var tea = await AddItem(order, guests[0], Tea);
             var (other, _) = await NewOrder(Table3, "Vera");
 
-            await Call("PATCH", $"/api/v1/orders/{order}/guests/{guests[1]}/items", new[] { salad }, 204);
-            await Call("PUT", $"/api/v1/orders/{order}/items/mix", new[] { soup, salad }, 204);
-            var mixed = await Call("GET", $"/api/v1/orders/{order}");
+            await _plugin.CallJson("PATCH", $"/api/v1/orders/{order}/guests/{guests[1]}/items", new[] { salad }, 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/mix", new[] { soup, salad }, 204);
+            var mixed = await _plugin.CallJson("GET", $"/api/v1/orders/{order}");
             Assert.Contains(mixed.GetProperty("guests")[0].GetProperty("items").EnumerateArray(), x => x.GetProperty("id").GetGuid() == soup && x.GetProperty("isMix").GetBoolean());
-            await Call("PUT", $"/api/v1/orders/{order}/items/print", new[] { soup }, 204);
-            await Call("DELETE", $"/api/v1/orders/{order}/items/{tea}", expected: 204);
-            await Call("PATCH", $"/api/v1/orders/{other}/items", new MoveOrderItemsRequestDto { SourceOrder = order, Items = { salad } }, 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/print", new[] { soup }, 204);
+            await _plugin.CallJson("DELETE", $"/api/v1/orders/{order}/items/{tea}", expected: 204);
+            await _plugin.CallJson("PATCH", $"/api/v1/orders/{other}/items", new MoveOrderItemsRequestDto { SourceOrder = order, Items = { salad } }, 204);
 
             Assert.Equal(OrderItemStatus.Printed, Item(order, soup).Status);
             Assert.Equal(new[] { soup }, Front(order).Items.Select(x => x.Id));
@@ -233,10 +224,10 @@ namespace WaiterServer.Http.Tests
         {
             var (order, guests) = await NewOrder(Table1, "Anna");
             var soup = await AddItem(order, guests[0], Pelmeni);
-            await Call("PUT", $"/api/v1/orders/{order}/items/print", new[] { soup }, 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/print", new[] { soup }, 204);
 
-            await Call("DELETE", $"/api/v1/orders/{order}/items", new OrderItemsDeletion { OrderItemIds = { soup } }, 500);
-            await Call("DELETE", $"/api/v1/orders/{order}/items", new OrderItemsDeletion { OrderItemIds = { soup }, DeletionReasonId = G("8002"), WriteoffType = WriteoffType.OrderWaiter }, 204);
+            await _plugin.CallJson("DELETE", $"/api/v1/orders/{order}/items", new OrderItemsDeletion { OrderItemIds = { soup } }, 500);
+            await _plugin.CallJson("DELETE", $"/api/v1/orders/{order}/items", new OrderItemsDeletion { OrderItemIds = { soup }, DeletionReasonId = G("8002"), WriteoffType = WriteoffType.OrderWaiter }, 204);
 
             Assert.True(Item(order, soup).Deleted);
             Assert.Equal(0m, Front(order).ResultSum);
@@ -247,8 +238,8 @@ namespace WaiterServer.Http.Tests
         {
             var (order, _) = await NewOrder(Table1, "Anna");
 
-            var requirement = await Call("GET", $"/api/v1/orders/{order}/split");
-            var split = await Call("POST", $"/api/v1/orders/{order}/split");
+            var requirement = await _plugin.CallJson("GET", $"/api/v1/orders/{order}/split");
+            var split = await _plugin.CallJson("POST", $"/api/v1/orders/{order}/split");
 
             Assert.Equal(0, requirement.GetProperty("splitRequirement").GetInt32());
             Assert.Equal(order, split.GetProperty("orders")[0].GetProperty("id").GetGuid());
@@ -264,11 +255,11 @@ namespace WaiterServer.Http.Tests
                 Skeleton = { [Guid.NewGuid()] = new OrderProduct(Guid.NewGuid(), new Product(Borscht, "", 0, 0, "")), [Guid.NewGuid()] = new OrderProduct(Guid.NewGuid(), new Product(Tea, "", 0, 0, "")) }
             };
 
-            await Call("POST", $"/api/v1/orders/{order}/guests/{guests[0]}/combos", combo, 204);
-            await Call("PUT", $"/api/v1/orders/{order}/combos/{combo.Id}/amount?value=2", expected: 204);
+            await _plugin.CallJson("POST", $"/api/v1/orders/{order}/guests/{guests[0]}/combos", combo, 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/combos/{combo.Id}/amount?value=2", expected: 204);
             Assert.Equal(2, Front(order).Combos.Single().Amount);
             Assert.Equal(new[] { 2m, 2m }, Front(order).Items.Select(x => x.Amount));
-            await Call("DELETE", $"/api/v1/orders/{order}/combos/{combo.Id}", expected: 204);
+            await _plugin.CallJson("DELETE", $"/api/v1/orders/{order}/combos/{combo.Id}", expected: 204);
 
             Assert.Empty(Front(order).Combos);
             Assert.Empty(Front(order).Items);
@@ -280,9 +271,9 @@ namespace WaiterServer.Http.Tests
             var (order, guests) = await NewOrder(Table1, "Anna");
             await AddItem(order, guests[0], Pelmeni, 2);
 
-            var percent = await Call("POST", $"/api/v1/orders/{order}/discounts?discountId={Staff20}");
-            var withSum = await Call("POST", $"/api/v1/orders/{order}/discounts?discountId={FreeSum}&sum=50");
-            var left = await Call("DELETE", $"/api/v1/orders/{order}/discounts/{Staff20}");
+            var percent = await _plugin.CallJson("POST", $"/api/v1/orders/{order}/discounts?discountId={Staff20}");
+            var withSum = await _plugin.CallJson("POST", $"/api/v1/orders/{order}/discounts?discountId={FreeSum}&sum=50");
+            var left = await _plugin.CallJson("DELETE", $"/api/v1/orders/{order}/discounts/{Staff20}");
 
             Assert.Equal(-168m, percent[0].GetProperty("sum").GetDecimal());
             Assert.Equal(2, withSum.GetArrayLength());
@@ -296,7 +287,7 @@ namespace WaiterServer.Http.Tests
             var (order, guests) = await NewOrder(Table1, "Anna");
             var coperto = new OrderCoperto(Guid.NewGuid(), new Product(Pelmeni, "", 0, 0, "")) { Amount = 1, Comment = "Bread" };
 
-            await Call("POST", $"/api/v1/orders/{order}/guests/{guests[0]}/coperto", coperto, 204);
+            await _plugin.CallJson("POST", $"/api/v1/orders/{order}/guests/{guests[0]}/coperto", coperto, 204);
 
             Assert.Equal("Bread", Item(order, coperto.Id).Comment.Comment);
         }
@@ -307,14 +298,14 @@ namespace WaiterServer.Http.Tests
             var (order, guests) = await NewOrder(Table1, "Anna");
             var soup = await AddItem(order, guests[0], Borscht);
             var tea = await AddItem(order, guests[0], Tea);
-            await Call("PUT", $"/api/v1/orders/{order}/items/{soup}/course?value=Second", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{soup}/course?value=Second", expected: 204);
 
-            await Call("PUT", $"/api/v1/orders/{order}/courses/2/cook", expected: 204);
-            await Call("PUT", $"/api/v1/orders/{order}/items/{tea}/cook", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/courses/2/cook", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{tea}/cook", expected: 204);
             Assert.Equal((OrderItemStatus.CookingStarted, OrderItemStatus.CookingStarted), (Item(order, soup).Status, Item(order, tea).Status));
-            await Call("PUT", $"/api/v1/orders/{order}/items/{soup}/serve", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{soup}/serve", expected: 204);
             Assert.Equal(OrderItemStatus.Served, Item(order, soup).Status);
-            await Call("PUT", $"/api/v1/orders/{order}/items/{soup}/unserve", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{soup}/unserve", expected: 204);
 
             Assert.Equal(OrderItemStatus.CookingStarted, Item(order, soup).Status);
             var kitchen = Program.Services.GetRequiredService<IKitchenOrderRepository>().TryGet(PluginContext.Operations.GetKitchenOrders().Single(x => x.BaseOrderId == order).Id);
@@ -330,12 +321,12 @@ namespace WaiterServer.Http.Tests
 
             using (_plugin.Host.InstallMarkingPlugin())
             {
-                var verified = await Call("GET", $"/api/v2/marking/verify?productId={Water}&markingCode={code}");
-                await Call("PATCH", $"/api/v1/orders/{order}/items/{water}?markingCode={code}&reqId={verified.GetProperty("gtin").GetString()}", expected: 204);
-                var read = await Call("GET", $"/api/v1/orders/{order}");
+                var verified = await _plugin.CallJson("GET", $"/api/v2/marking/verify?productId={Water}&markingCode={code}");
+                await _plugin.CallJson("PATCH", $"/api/v1/orders/{order}/items/{water}?markingCode={code}&reqId={verified.GetProperty("gtin").GetString()}", expected: 204);
+                var read = await _plugin.CallJson("GET", $"/api/v1/orders/{order}");
                 Assert.Equal(code, read.GetProperty("guests")[0].GetProperty("items")[0].GetProperty("markingCode").GetString());
             }
-            await Call("PUT", $"/api/v1/orders/{order}/skip-scanning-marking-codes", expected: 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/skip-scanning-marking-codes", expected: 204);
         }
 
         [Fact]
@@ -371,7 +362,7 @@ namespace WaiterServer.Http.Tests
         {
             var (order, guests) = await NewOrder(Table1, "Anna");
             var soup = await AddItem(order, guests[0], Borscht);
-            await Call("PUT", $"/api/v1/orders/{order}/items/print", new[] { soup }, 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/print", new[] { soup }, 204);
 
             _plugin.Host.CookItem(order, soup);
 
@@ -385,7 +376,7 @@ namespace WaiterServer.Http.Tests
         {
             var missing = Guid.NewGuid();
 
-            var problem = await Call("PUT", $"/api/v1/orders/{missing}/comment?value=x", expected: 404);
+            var problem = await _plugin.CallJson("PUT", $"/api/v1/orders/{missing}/comment?value=x", expected: 404);
 
             Assert.Equal($"Order with id {missing} not found.", problem.GetProperty("detail").GetString());
         }
@@ -395,7 +386,7 @@ namespace WaiterServer.Http.Tests
         {
             var (order, guests) = await NewOrder(Table1, "Anna");
 
-            var problem = await Call("POST", $"/api/v1/orders/{order}/guests/{guests[0]}/items",
+            var problem = await _plugin.CallJson("POST", $"/api/v1/orders/{order}/guests/{guests[0]}/items",
                 new OrderProduct(Guid.NewGuid(), new Product(Guid.NewGuid(), "", 0, 0, "")), 500);
 
             Assert.Equal("EntityNotFoundException", problem.GetProperty("type").GetString());
@@ -409,10 +400,10 @@ namespace WaiterServer.Http.Tests
             var number = Front(order).Number;
 
             _plugin.Host.OpenOrder(number);
-            await Call("PUT", $"/api/v1/orders/{order}/comment?value=Edited");
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/comment?value=Edited");
             Assert.Equal("Edited", Front(order).Comment);
             _plugin.Host.ShowScreen(new Brarovo.Front.Api.Host.PaymentScreen(Front(order)));
-            var problem = await Call("PUT", $"/api/v1/orders/{order}/comment?value=Late", expected: 423);
+            var problem = await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/comment?value=Late", expected: 423);
             _plugin.Host.ShowMainScreen();
 
             Assert.Equal("Object is in use.", problem.GetProperty("title").GetString());

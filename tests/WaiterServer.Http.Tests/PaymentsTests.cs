@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Arbus.Network;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
@@ -12,12 +11,12 @@ using Brarovo.Front.Api.Exceptions;
 using Microsoft.Extensions.DependencyInjection;
 using Waiter.Shared.Network.DTO;
 using WaiterServer.Application.Integrations.Card5;
-using WaiterServer.Infrastructure.Orders;
 using Xunit;
+using static WaiterServer.Http.Tests.PluginFixture;
 
 namespace WaiterServer.Http.Tests
 {
-    /// <summary>Issue 9: bills, fiscal cheques and payment through the real plug-in and the host stand-in.</summary>
+    /// <summary>Bills, fiscal cheques and payment through the real plug-in and the host stand-in.</summary>
     [Collection(PluginCollection.Name)]
     public class PaymentsTests
     {
@@ -30,28 +29,6 @@ namespace WaiterServer.Http.Tests
         {
             _plugin = plugin;
             _plugin.Host.Output = TextWriter.Synchronized(_printed);
-        }
-
-        private static Guid G(string tail) => Guid.Parse("6b1f0a52-3c1e-4d55-9f0e-2f6a1c0d" + tail);
-
-        private async Task<string> Call(string method, string path, object body = null, int expected = 200, string pin = PluginFixture.WaiterPin)
-        {
-            var (status, text) = await _plugin.SendAsWaiter(method, path, pin, body == null ? null : JsonSerializer.Serialize(body, GlobalJsonSerializerOptions.Options));
-            Assert.True(status == expected, $"{method} {path}: {status} {text}");
-            return text;
-        }
-
-        /// <summary>The cashier opens an order with the products (by number); the plug-in's order repository follows.</summary>
-        private IOrder NewOrder(int table, params string[] products)
-        {
-            if (_plugin.Host.CafeSession == null)
-                _plugin.Host.OpenCafeSession();
-            var order = _plugin.Host.CreateOrder(table);
-            foreach (var product in products)
-                order = _plugin.Host.AddProduct(order.Number, product, 1);
-            var orders = Program.Services.GetRequiredService<IOrderRepository>();
-            SpinWait.SpinUntil(() => orders.TryGet(order.Id)?.FrontOrder.Items.Count == products.Length, TimeSpan.FromSeconds(5));
-            return order;
         }
 
         private void PrintFiscalChequeBy(string method)
@@ -76,26 +53,26 @@ namespace WaiterServer.Http.Tests
         [Fact]
         public async Task GuestBillIsPrintedWithTheSavedPaymentsAndCancellingItDropsThem()
         {
-            var order = NewOrder(3, "101", "102").Id;
-            await Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (BankCard, 770m)), 204);
+            var order = _plugin.NewOrder(3, "101", "102").Id;
+            await _plugin.Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (BankCard, 770m)), 204);
 
-            await Call("PATCH", $"/api/v1/orders/{order}/guestBill", expected: 204);
+            await _plugin.Call("PATCH", $"/api/v1/orders/{order}/guestBill", expected: 204);
             Assert.Equal(OrderStatus.Bill, Front(order).Status);
             Assert.Contains("Pelmeni x 1 = 420.00", _printed.ToString());
             Assert.Contains("Total: 770.00", _printed.ToString());
 
-            await Call("DELETE", $"/api/v1/orders/{order}/guestBill", expected: 204);
+            await _plugin.Call("DELETE", $"/api/v1/orders/{order}/guestBill", expected: 204);
             Assert.Equal(OrderStatus.New, Front(order).Status);
-            var checkout = JsonDocument.Parse(await Call("GET", $"/api/v1/orders/{order}/payment/checkout")).RootElement;
+            var checkout = JsonDocument.Parse(await _plugin.Call("GET", $"/api/v1/orders/{order}/payment/checkout")).RootElement;
             Assert.All(checkout.GetProperty("paymentTypes").EnumerateArray(), x => Assert.Equal(0m, x.GetProperty("sum").GetDecimal()));
         }
 
         [Fact]
         public async Task BillFromTheAppKeepsTheDraughtBeerKegMarkAndVolumeFromTheAlcoholMarkingPlugin()
         {
-            var order = NewOrder(3, "101", "202").Id;
+            var order = _plugin.NewOrder(3, "101", "202").Id;
             using (_plugin.Host.InstallAlcoholMarkingPlugin(("202", 0.5m, "KEG-0001")))
-                await Call("PATCH", $"/api/v1/orders/{order}/guestBill", expected: 204);
+                await _plugin.Call("PATCH", $"/api/v1/orders/{order}/guestBill", expected: 204);
 
             var beer = JsonDocument.Parse(PluginContext.Operations.TryGetOrderExternalDataByKey(Front(order), "AlcoholMarkingPlugin")).RootElement.GetProperty("items").EnumerateArray().Single();
             Assert.Equal("KEG-0001", beer.GetProperty("commodityMark").GetString());
@@ -105,10 +82,10 @@ namespace WaiterServer.Http.Tests
         [Fact]
         public async Task GoingToThePaymentScreenGivesTheFrontTheEReceiptPhoneSavedByTheApp()
         {
-            var order = NewOrder(3, "101");
+            var order = _plugin.NewOrder(3, "101");
             var payment = Payment(order.Id, (BankCard, 350m));
             payment.EReceiptDestinations = new Waiter.Shared.Domain.OrderPaymentAggregate.EReceipt { PhoneNumber = "+7 999 000-00-01" };
-            await Call("PUT", $"/api/op/orderpayproto/{order.Id}", payment, 204);
+            await _plugin.Call("PUT", $"/api/op/orderpayproto/{order.Id}", payment, 204);
 
             var context = new Brarovo.Front.Api.Host.NavigatingToPaymentScreenContext();
             _plugin.Host.Notifications.NavigatingToPaymentScreen.Fire((Front(order.Id), _plugin.Host.PointsOfSale.First(), new Brarovo.Front.Api.Host.OperationService(_plugin.Host, order.Id), _plugin.Host.ViewManager, context));
@@ -120,22 +97,22 @@ namespace WaiterServer.Http.Tests
         [Fact]
         public async Task FiscalChequeBeforePaymentIsPrintedOnceThroughTheFiscalPluginAndPaymentWaitsForIt()
         {
-            var order = NewOrder(10, "101").Id; // the Terrace section fiscalizes before payment
+            var order = _plugin.NewOrder(10, "101").Id; // the Terrace section fiscalizes before payment
             _plugin.Host.Login(ManagerPin); // the manager opens a session on the front (F_FISC_BP)
             _plugin.Host.Login(PluginFixture.WaiterPin);
             var users = Program.Services.GetRequiredService<WaiterServer.Infrastructure.Users.IUserRepository>();
             SpinWait.SpinUntil(() => users.Get(G("2001"))?.IsSessionOpen == true, TimeSpan.FromSeconds(5));
-            Assert.Contains("before printing fiscal cheque", await Call("POST", "/api/op/payorder/1111", Payment(order, (BankCard, 350m)), 500, ManagerPin));
+            Assert.Contains("before printing fiscal cheque", await _plugin.Call("POST", "/api/op/payorder/1111", Payment(order, (BankCard, 350m)), 500, ManagerPin));
             Assert.Equal(OrderStatus.New, Front(order).Status);
 
-            await Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (BankCard, 350m)), 204); // the cheque's payments
+            await _plugin.Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (BankCard, 350m)), 204); // the cheque's payments
             // By cashier (the default) a cashier's licence slot is needed, which the front refuses.
-            Assert.Contains("Cashier not set yet", await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 500, pin: ManagerPin));
+            Assert.Contains("Cashier not set yet", await _plugin.Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 500, pin: ManagerPin));
             PrintFiscalChequeBy("ByWaiter");
             try
             {
                 using (_plugin.Host.InstallFiscalPlugin())
-                    await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 204, pin: ManagerPin);
+                    await _plugin.Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 204, pin: ManagerPin);
             }
             finally
             {
@@ -144,24 +121,24 @@ namespace WaiterServer.Http.Tests
             Assert.True(Front(order).IsFiscalizedBeforePayment);
             Assert.Contains($"Fiscal cheque, order #{Front(order).Number}", _printed.ToString());
 
-            await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 204, pin: ManagerPin); // nothing left to print
-            await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 403); // the waiter lacks F_FISC_BP
-            await Call("POST", "/api/op/payorder/1111", Payment(order, (BankCard, 350m)), 204, ManagerPin);
+            await _plugin.Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 204, pin: ManagerPin); // nothing left to print
+            await _plugin.Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 403); // the waiter lacks F_FISC_BP
+            await _plugin.Call("POST", "/api/op/payorder/1111", Payment(order, (BankCard, 350m)), 204, ManagerPin);
             Assert.Equal(OrderStatus.Closed, Front(order).Status);
         }
 
         [Fact]
         public async Task PayOrderClosesItWithACashChequeAndAPaymentTheFrontRefusesFails()
         {
-            var order = NewOrder(3, "101", "201").Id;
-            var checkout = JsonDocument.Parse(await Call("GET", $"/api/op/orderpayproto/{order}/token")).RootElement;
+            var order = _plugin.NewOrder(3, "101", "201").Id;
+            var checkout = JsonDocument.Parse(await _plugin.Call("GET", $"/api/op/orderpayproto/{order}/token")).RootElement;
             Assert.Equal(470m, checkout.GetProperty("resultSum").GetDecimal());
 
-            var refused = await Call("POST", "/api/op/payorder/3333", Payment(order, (Cash, 100m)), 500);
+            var refused = await _plugin.Call("POST", "/api/op/payorder/3333", Payment(order, (Cash, 100m)), 500);
             Assert.Contains("Payment failed.", refused);
             Assert.Equal(OrderStatus.New, Front(order).Status);
 
-            await Call("POST", "/api/op/payorder/3333", Payment(order, (Cash, 400m), (BankCard, 70m)), 204);
+            await _plugin.Call("POST", "/api/op/payorder/3333", Payment(order, (Cash, 400m), (BankCard, 70m)), 204);
             Assert.Equal(OrderStatus.Closed, Front(order).Status);
             Assert.Contains("Bank card: 70.00", _printed.ToString());
         }
@@ -169,15 +146,15 @@ namespace WaiterServer.Http.Tests
         [Fact]
         public async Task SplitByItemsAndByGuestsMakeLinkedOrdersThatTheV2CheckoutLists()
         {
-            var order = NewOrder(3, "101", "102", "103");
+            var order = _plugin.NewOrder(3, "101", "102", "103");
             var items = order.Items.Select(x => x.Id).ToList();
 
-            await Call("POST", $"/api/v1/orders/{order.Id}/payment/split-by-items", new MoveOrderItemsRequestDto { Items = { items[2] } });
-            var linked = JsonDocument.Parse(await Call("GET", $"/api/v2/orders/{order.Id}/payment/checkout")).RootElement;
+            await _plugin.Call("POST", $"/api/v1/orders/{order.Id}/payment/split-by-items", new MoveOrderItemsRequestDto { Items = { items[2] } });
+            var linked = JsonDocument.Parse(await _plugin.Call("GET", $"/api/v2/orders/{order.Id}/payment/checkout")).RootElement;
             Assert.Equal(new[] { 770m, 390m }, linked.EnumerateArray().Select(x => x.GetProperty("resultSum").GetDecimal()));
 
             var child = linked[1].GetProperty("orderId").GetGuid();
-            var fromChild = JsonDocument.Parse(await Call("GET", $"/api/v2/orders/{child}/payment/checkout")).RootElement;
+            var fromChild = JsonDocument.Parse(await _plugin.Call("GET", $"/api/v2/orders/{child}/payment/checkout")).RootElement;
             Assert.Equal(child, fromChild.EnumerateArray().Single().GetProperty("orderId").GetGuid()); // a child's linked orders are the children
             Assert.Equal(NotFound, (await _plugin.SendAsWaiter("POST", $"/api/v1/orders/{Guid.NewGuid()}/payment/split-by-guests", PluginFixture.WaiterPin)).Status);
         }
@@ -188,19 +165,19 @@ namespace WaiterServer.Http.Tests
         public async Task SbpPaymentUrlNeedsExactlyOneSbpPaymentItemAndComesFromTheSbpPlugin()
         {
             var sbp = SbpType();
-            var order = NewOrder(3, "101").Id;
-            Assert.Contains("NoSbpPaymentItemsException", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url", expected: 500));
+            var order = _plugin.NewOrder(3, "101").Id;
+            Assert.Contains("NoSbpPaymentItemsException", await _plugin.Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url", expected: 500));
 
-            await Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (sbp, 100m), (sbp, 250m)), 204);
-            Assert.Contains("MoreThanOneSbpPaymentItemException", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url", expected: 500));
+            await _plugin.Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (sbp, 100m), (sbp, 250m)), 204);
+            Assert.Contains("MoreThanOneSbpPaymentItemException", await _plugin.Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url", expected: 500));
 
-            await Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (sbp, 350m)), 204);
+            await _plugin.Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (sbp, 350m)), 204);
             using (_plugin.Host.InstallSbpPlugin())
             {
-                Assert.Equal($"http://127.0.0.1/sbp/pay?order={Front(order).Number}&sum=350.00", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url"));
-                Assert.StartsWith("<svg", JsonDocument.Parse(await Call("GET", $"/api/v1/orders/{order}/payment/sbp-logo")).RootElement.GetString());
+                Assert.Equal($"http://127.0.0.1/sbp/pay?order={Front(order).Number}&sum=350.00", await _plugin.Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url"));
+                Assert.StartsWith("<svg", JsonDocument.Parse(await _plugin.Call("GET", $"/api/v1/orders/{order}/payment/sbp-logo")).RootElement.GetString());
             }
-            await Call("GET", $"/api/v1/orders/{Guid.NewGuid()}/payment/sbp-payment-url", expected: 500); // an unknown order
+            await _plugin.Call("GET", $"/api/v1/orders/{Guid.NewGuid()}/payment/sbp-payment-url", expected: 500); // an unknown order
         }
 
         [Fact]
@@ -210,7 +187,7 @@ namespace WaiterServer.Http.Tests
                 _plugin.Host.AddPaymentType(Card5PaymentProcessor.Card5PaymentName, PaymentTypeKind.External, Card5PaymentProcessor.Card5PaymentKey);
             Assert.Equal(Card5PaymentProcessor.Card5PaymentName, Card5PaymentProcessor.GetPaymentTypes().Single().Name);
 
-            var order = NewOrder(3, "101");
+            var order = _plugin.NewOrder(3, "101");
             _plugin.Host.OpenOrder(order.Number);
             var refused = Assert.Throws<PaymentActionFailedException>(() => _plugin.Host.Pay(order.Number, Card5PaymentProcessor.Card5PaymentName));
             Assert.Contains("only be used within Waiter app", refused.Message);

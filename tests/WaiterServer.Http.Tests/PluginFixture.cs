@@ -5,13 +5,17 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Arbus.Network;
 using Brarovo.Front.Api;
+using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Host;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Owin;
+using WaiterServer.Infrastructure.Orders;
 using WaiterServer.Infrastructure.Users;
 using WaiterServer.SelfHost.Infrastructure;
 using WaiterServer.SelfHost.WebApi;
@@ -48,7 +52,7 @@ namespace WaiterServer.Http.Tests
         {
             Host = InMemoryHost.Install(rootDirectory: RootDirectory);
             Host.Integration.PluginName = "WaiterServer";
-            RestaurantMenuUsersTests.WriteCopertoConfig(Host.Integration.GetConfigsDirectoryPath()); // issue 7: the cover-charge plug-in is installed
+            RestaurantMenuUsersTests.WriteCopertoConfig(Host.Integration.GetConfigsDirectoryPath()); // the cover-charge plug-in is installed
             Plugin = new WaiterServerPlugin();
 
             // The same OWIN pipeline that the plug-in's Web API server runs, to be called in process.
@@ -105,6 +109,37 @@ namespace WaiterServer.Http.Tests
             await _webApi(env);
             var status = env.TryGetValue("owin.ResponseStatusCode", out var code) ? (int)code : 200;
             return (status, Encoding.UTF8.GetString(responseBody.ToArray()));
+        }
+
+        /// <summary>The id of an entity of the front's data (frontdata.json) by its last digits, e.g. G("3101") for table 1.</summary>
+        public static Guid G(string tail) => Guid.Parse("6b1f0a52-3c1e-4d55-9f0e-2f6a1c0d" + tail.PadLeft(4, '0'));
+
+        /// <summary>Sends the request (the body as JSON) as the user with this pin, checks the status and answers the body.</summary>
+        public async Task<string> Call(string method, string path, object body = null, int expected = 200, string pin = WaiterPin)
+        {
+            var (status, text) = await SendAsWaiter(method, path, pin, body == null ? null : JsonSerializer.Serialize(body, GlobalJsonSerializerOptions.Options));
+            Assert.True(status == expected, $"{method} {path}: {status} {text}");
+            return text;
+        }
+
+        /// <summary><see cref="Call"/> with the answer read as JSON (default when it is empty).</summary>
+        public async Task<JsonElement> CallJson(string method, string path, object body = null, int expected = 200)
+        {
+            var text = await Call(method, path, body, expected);
+            return string.IsNullOrEmpty(text) ? default : JsonDocument.Parse(text).RootElement.Clone();
+        }
+
+        /// <summary>The cashier opens an order on the table with the products (by number); the plug-in's order repository follows.</summary>
+        public IOrder NewOrder(int table, params string[] products)
+        {
+            if (Host.CafeSession == null)
+                Host.OpenCafeSession();
+            var order = Host.CreateOrder(table);
+            foreach (var product in products)
+                order = Host.AddProduct(order.Number, product, 1);
+            var orders = Program.Services.GetRequiredService<IOrderRepository>();
+            SpinWait.SpinUntil(() => orders.TryGet(order.Id)?.FrontOrder.Items.Count == products.Length, TimeSpan.FromSeconds(5));
+            return order;
         }
 
         public void Dispose()

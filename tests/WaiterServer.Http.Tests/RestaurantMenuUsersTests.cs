@@ -12,10 +12,11 @@ using Brarovo.Front.Api.Data.Brd;
 using Microsoft.Extensions.DependencyInjection;
 using WaiterServer.Application.MenuService;
 using Xunit;
+using static WaiterServer.Http.Tests.PluginFixture;
 
 namespace WaiterServer.Http.Tests
 {
-    /// <summary>Issue 7: restaurant, menu, stock, users and personal-sales routes against the in-memory front's data.</summary>
+    /// <summary>Restaurant, menu, stock, users and personal-sales routes against the in-memory front's data.</summary>
     [Collection(PluginCollection.Name)]
     public class RestaurantMenuUsersTests
     {
@@ -39,8 +40,6 @@ namespace WaiterServer.Http.Tests
                 $"<config><IsActive>true</IsActive><SectionIdsToProductIds><i><SectionId>{Hall}</SectionId><ProductId>{Borscht}</ProductId></i></SectionIdsToProductIds>" +
                 $"<ProductIds><id>{Borscht}</id><id>{Guid.Empty}</id></ProductIds></config>");
         }
-
-        private static Guid G(string tail) => Guid.Parse("6b1f0a52-3c1e-4d55-9f0e-2f6a1c0d" + tail);
 
         private async Task<JsonElement> Get(string path, int expected = 200)
         {
