@@ -73,7 +73,7 @@ namespace Brarovo.Front.Api
 
 namespace Brarovo.Front.Api.Attributes
 {
-    /// <summary>Module id of the plug-in's licence; the stand-in host does not check it.</summary>
+    /// <summary>Module id of the plug-in's licence: the front creates the plug-in only when the licensing service grants that module.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class PluginLicenseModuleIdAttribute : Attribute
     {

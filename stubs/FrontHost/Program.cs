@@ -8,6 +8,7 @@ using System.Reflection;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Attributes;
 using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Host;
 
 namespace FrontHost
@@ -76,7 +77,8 @@ namespace FrontHost
             return 0;
         }
 
-        private static IEnumerable<IFrontPlugin> LoadPlugins(InMemoryHost host, string path)
+        /// <summary>Creates the plug-in classes of the assembly; one whose licence module the licensing service refuses is not created.</summary>
+        public static IEnumerable<IFrontPlugin> LoadPlugins(InMemoryHost host, string path)
         {
             var assembly = Assembly.LoadFrom(Path.GetFullPath(path));
             Type[] types;
@@ -86,6 +88,16 @@ namespace FrontHost
             {
                 host.Integration.PluginName = assembly.GetName().Name;
                 InMemoryHost.PluginModuleId = type.GetCustomAttribute<PluginLicenseModuleIdAttribute>()?.ModuleId ?? 0;
+                if (InMemoryHost.PluginModuleId != 0)
+                {
+                    // The front's check of the plug-in's licence: a slot of its module for this terminal.
+                    try { host.Licensing.AcquireSlot(InMemoryHost.PluginModuleId, host.Terminal.Id); }
+                    catch (InsufficientLicenseException e)
+                    {
+                        host.Log.Warn($"Plug-in {type.FullName} not loaded: licence refused ({e.Message})");
+                        continue;
+                    }
+                }
                 IFrontPlugin plugin = null;
                 try
                 {

@@ -12,7 +12,8 @@ using Xunit;
 namespace Brarovo.Front.Api.Fenvera.Tests
 {
     /// <summary>
-    /// The plug-in as the front starts it, with its .config (BaseUrl at the Fenvera stand-in,
+    /// The plug-in created as the front creates it once its licence check passes (the licence stand-in
+    /// refuses it, so FrontHost does not load it), with its .config (BaseUrl at the Fenvera stand-in,
     /// IsBindingServer on): the in-memory host, the stand-in server, a logged-in cashier and an open
     /// cafe session.
     /// </summary>
