@@ -195,15 +195,15 @@ namespace Card5Server
 
         /// <summary>
         /// The order as the front last sent it. The real server learns which guest is on an order
-        /// through the front itself, which a stand-in cannot see: an order without a guest takes the
-        /// guest last found (find guest or wallets) with the same access token.
+        /// through the front itself, which a stand-in cannot see: an order takes the guest last found
+        /// (find guest or wallets) with the same access token, in place of one found before.
         /// </summary>
         private Order GetOrder(Session session, JToken id)
         {
             var orderId = (Guid)id;
             if (!_orders.TryGetValue(orderId, out var order))
                 throw new Refusal(400, $"Order {orderId} is unknown: send it with updateOrder first");
-            order.Guest ??= session?.LastGuest;
+            order.Guest = session?.LastGuest ?? order.Guest;
             return order;
         }
 
@@ -278,7 +278,7 @@ namespace Card5Server
             var id = (Guid)P(sent, "id");
             if (!_orders.TryGetValue(id, out var order))
                 _orders[id] = order = new Order();
-            order.Guest ??= session.LastGuest;
+            order.Guest = session.LastGuest ?? order.Guest;
             order.Items = P(sent, "items") as JArray ?? new JArray();
             order.Sum = order.Items.Sum(i => (decimal?)P(i, "sumAfterDiscount") ?? (decimal?)P(i, "sum") ?? 0);
 
