@@ -1,5 +1,6 @@
 // Stands in for the waiter cloud service: listens on loopback, keeps every JSON body it is sent
-// under its path, and answers a GET of that path with the bodies kept there as a JSON array.
+// under its path and answers with the kept resource, and answers a GET of that path with the bodies
+// kept there as a JSON array.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
@@ -17,19 +18,22 @@ namespace WaiterCloud
         {
             var path = context.Request.Url.AbsolutePath.Trim('/');
             var kept = Received.GetOrAdd(path, _ => new ConcurrentQueue<string>());
+            string answer;
             if (context.Request.HttpMethod == "POST")
             {
                 using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-                kept.Enqueue(reader.ReadToEnd());
+                answer = reader.ReadToEnd();
+                kept.Enqueue(answer);
                 Console.WriteLine($"received {path}");
                 context.Response.StatusCode = 201;
             }
             else
             {
-                var body = Encoding.UTF8.GetBytes("[" + string.Join(",", kept) + "]");
-                context.Response.ContentType = "application/json";
-                context.Response.OutputStream.Write(body, 0, body.Length);
+                answer = "[" + string.Join(",", kept) + "]";
             }
+            var body = Encoding.UTF8.GetBytes(answer);
+            context.Response.ContentType = "application/json";
+            context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
         }
 

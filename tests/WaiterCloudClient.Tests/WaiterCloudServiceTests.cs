@@ -1,6 +1,7 @@
 using Arbus.Network;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Host;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using WaiterCloud;
@@ -16,8 +17,20 @@ namespace WaiterCloudClient.Tests
         private static readonly ProductDto Soup = new(Guid.NewGuid(), "Soup");
         private static readonly ProductDto Bread = new(Guid.NewGuid(), "Bread");
 
-        private static IWaiterCloudService CreateService() =>
-            new WaiterCloudService(new WaiterCloudHttpClientContext(new NativeHttpClient()), NullLogger<WaiterCloudService>.Instance);
+        private static IWaiterCloudService CreateService(ILogger<WaiterCloudService> log = null) =>
+            new WaiterCloudService(new WaiterCloudHttpClientContext(new NativeHttpClient()), log ?? NullLogger<WaiterCloudService>.Instance);
+
+        /// <summary>The failures the service logs: it swallows a send that fails.</summary>
+        private sealed class FailureLog : ILogger<WaiterCloudService>
+        {
+            public List<Exception> Failures { get; } = new();
+            public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
+            public bool IsEnabled(LogLevel logLevel) => true;
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+            {
+                if (logLevel >= LogLevel.Error) Failures.Add(exception);
+            }
+        }
 
         [Fact]
         public async Task OrderUpsaleAndFoodPairingsReachTheCloud()
@@ -30,13 +43,15 @@ namespace WaiterCloudClient.Tests
             var group = operations.GetHostTerminalsGroup();
             var terminal = operations.GetHostTerminal();
             using var cloud = new WaiterCloudServer("http://127.0.0.1:8121/");
-            var service = CreateService();
+            var log = new FailureLog();
+            var service = CreateService(log);
 
             await service.SendOrder(new OrderDto(group.Id, "Company", "Restaurant", order, operations.GetHostRestaurant(), terminal, group));
             await service.SendUpsale(new UpsaleDto(terminal.Id, order.Id, Soup, Bread));
             await service.SendFoodPairingsConfiguration(new FoodPairingsConfigurationDto(terminal.Id, terminal.Name, group.Id, "Company",
                 [new FoodPairingDto(Guid.NewGuid(), [Soup], [Bread])]));
 
+            Assert.Empty(log.Failures);
             Assert.Equal(order.Id, JObject.Parse(Assert.Single(cloud.Received["orders"]))["Order"]["Id"].ToObject<Guid>());
             Assert.Equal("Bread", JObject.Parse(Assert.Single(cloud.Received["upsales"]))["suggestedProduct"]["name"].ToString());
             Assert.Equal("Soup", JObject.Parse(Assert.Single(cloud.Received["food-pairings/configuration"]))["foodPairings"][0]["triggerProducts"][0]["name"].ToString());
