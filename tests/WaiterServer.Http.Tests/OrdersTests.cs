@@ -186,7 +186,7 @@ namespace WaiterServer.Http.Tests
 
             var item = Item(order, soup);
             Assert.Equal((2m, "Hot", OrderItemCourse.Second, 4m), (item.Amount, item.Comment.Comment, item.Course, item.AssignedModifiers.Single().Amount));
-            Assert.Equal("Large", Item(order, tea).Size.Name);
+            Assert.Equal(("Large", 180m), (Item(order, tea).Size.Name, Item(order, tea).Cost));
             Assert.Equal(99m, Item(order, salad).Cost);
             await Call("DELETE", $"/api/v1/orders/{order}/items/{soup}/comment", expected: 204);
             Assert.Null(Item(order, soup).Comment);

@@ -975,7 +975,7 @@ namespace Brarovo.Front.Api.Host
                     GuestId = guest == null ? o.FirstGuest().Id : FindGuest(o, guest.Id).Id,
                     Product = product,
                     Amount = amount,
-                    Price = product.Price,
+                    Price = _host.Operations.GetPrice(product, size, null, DateTime.Now),
                     Size = size,
                     Course = course
                 });
@@ -1046,7 +1046,12 @@ namespace Brarovo.Front.Api.Host
             });
 
         public void ChangeOrderCookingItemCourse(OrderItemCourse course, IOrderCookingItemStub item, IOrderStub order) => ChangeItem(order, item, i => i.Course = course);
-        public void ChangeOrderCookingItemSize(IProductSize size, IOrderCookingItemStub item, IOrderStub order) => ChangeItem(order, item, i => i.Size = size);
+        public void ChangeOrderCookingItemSize(IProductSize size, IOrderCookingItemStub item, IOrderStub order) =>
+            ChangeItem(order, item, i =>
+            {
+                i.Size = size;
+                i.Price = i.OpenPrice ?? _host.Operations.GetPrice(i.Product, size, null, DateTime.Now);
+            });
         public void ChangeOrderItemComment(string comment, IOrderStub order, IOrderCookingItemStub item) => ChangeItem(order, item, i => i.Comment = new OrderItemComment(comment));
         public void DeleteOrderItemComment(IOrderStub order, IOrderCookingItemStub item) => ChangeItem(order, item, i => i.Comment = null);
 
