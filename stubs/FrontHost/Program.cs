@@ -43,6 +43,7 @@ namespace FrontHost
             }
 
             var host = InMemoryHost.Install();
+            host.InstallOtherPlugins();
             var pluginDirectories = args.Select(a => Path.GetDirectoryName(Path.GetFullPath(a))).Distinct().ToList();
             AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
             {

@@ -10,14 +10,10 @@ using Arbus.Network;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Device;
-using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Host;
-using MediatR;
-using Microsoft.Extensions.DependencyInjection;
 using Waiter.Shared.Network.DTO;
 using Waiter.Shared.Network.DTO.FoodPairings;
-using WaiterServer.Infrastructure.FrontNotifications.KitchenOrderChanged;
 using Xunit;
 
 namespace WaiterServer.Http.Tests
@@ -109,7 +105,7 @@ namespace WaiterServer.Http.Tests
         }
 
         [Fact]
-        public async Task DishesAndModifiersReadyReachThePushServiceAndTheWaitersHubUser()
+        public void DishesAndModifiersReadyReachThePushServiceAndTheWaitersHubUser()
         {
             using var push = new PushServer.PushServer("http://127.0.0.1:8131/", "http://127.0.0.1:8132/");
             using var hub = new HubLog();
@@ -121,11 +117,7 @@ namespace WaiterServer.Http.Tests
             item.CookingTime = TimeSpan.FromMinutes(5); // the front's cooking norm: a quicker finish counts as auto-completed
 
             _plugin.Host.CookItem(order, soup);
-            // The in-memory kitchen cooks no modifier apart: the kitchen order change of a separate one is published as the front's notification does.
-            var modifier = item.AssignedModifiers.Single();
-            KitchenOrder Kitchen(KitchenOrderItemProcessingStatus status) => new KitchenOrder { BaseOrderId = order, ItemList = { new KitchenProductItem { Id = soup, ModifierList = {
-                new KitchenModifier { Id = modifier.Id, Product = modifier.Product, IsSeparate = true, CookingTime = TimeSpan.FromMinutes(2), ProcessingStatus = status } } } } };
-            await Program.Services.GetRequiredService<IPublisher>().Publish(new KitchenOrderChangedNotificationModel(Kitchen(KitchenOrderItemProcessingStatus.Processing1), Kitchen(KitchenOrderItemProcessingStatus.Ready), EntityEventType.Updated));
+            _plugin.Host.CookItem(order, item.AssignedModifiers.Single().Id); // the data cooks sour cream separately
 
             Assert.True(SpinWait.SpinUntil(() => push.Got("dishes-ready", waiter, "Borscht") && push.Got("dishes-ready", waiter, "Sour cream"), 10000), push.All());
             Assert.True(SpinWait.SpinUntil(() => hub.Has($"user {waiter}: DishesReady", "Borscht") && hub.Has($"user {waiter}: DishesReady", "Sour cream"), 5000), hub.ToString());

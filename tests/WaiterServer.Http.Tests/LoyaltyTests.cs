@@ -28,7 +28,7 @@ namespace WaiterServer.Http.Tests
     [Collection(PluginCollection.Name)]
     public class LoyaltyTests : IDisposable
     {
-        private static readonly Guid Cash = G("6001"), BankCard = G("6002");
+        private static readonly Guid Card5Bonus = G("6004"), Card5Deposit = G("6005");
         private const string Card5Url = "http://127.0.0.1:7001", ExternalUrl = "http://127.0.0.1:8141/", PlantUrl = "http://127.0.0.1:8151";
         private readonly PluginFixture _plugin;
         private readonly List<IDisposable> _servers = new();
@@ -51,7 +51,7 @@ namespace WaiterServer.Http.Tests
             var config = JObject.Parse(File.ReadAllText(_plugin.ConfigFile));
             config["Loyalty"] = JObject.FromObject(new
             {
-                CardLoyalty = new { Enabled = card5, Url = card5Url, UserName = "waiter-local", UserSecret = "local-secret", BonusPaymentTypeId = BankCard, DepositPaymentTypeId = Cash,
+                CardLoyalty = new { Enabled = card5, Url = card5Url, UserName = "waiter-local", UserSecret = "local-secret", BonusPaymentTypeId = Card5Bonus, DepositPaymentTypeId = Card5Deposit,
                     Advanced = new { Url = Card5Url + "/advanced/guest/", AuthorizationHeader = "local-advanced-key" } },
                 ExternalLoyalty = new { Enabled = external, Url = ExternalUrl },
                 LoyaltyPlant = new { Enabled = plant, Url = PlantUrl }
@@ -134,7 +134,7 @@ namespace WaiterServer.Http.Tests
         }
 
         [Fact]
-        public async Task Card5LinksItsGuestGivesWalletsLimitsAndPaymentTypes()
+        public async Task Card5LinksItsGuestGivesWalletsLimitsAndPaymentTypesThatPayTheOrder()
         {
             var card5 = Start(new Card5Server.Card5Server(Card5Url, Data("card5-data.json")));
             UseLoyalty(card5: true);
@@ -146,10 +146,14 @@ namespace WaiterServer.Http.Tests
             Assert.Contains("earns 35", loyalty.GetProperty("loyaltyResult").GetProperty("programResults")[0].GetProperty("upsales")[0].GetProperty("suggestionText").GetString());
 
             var limits = Json(await Call("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits")).GetProperty("paymentLimits");
-            Assert.Equal(300m, limits.GetProperty(BankCard.ToString()).GetDecimal()); // bonus: balance 300 < 50% of 700
-            Assert.Equal(700m, limits.GetProperty(Cash.ToString()).GetDecimal()); // deposit 1000, capped by the order's sum
+            Assert.Equal(300m, limits.GetProperty(Card5Bonus.ToString()).GetDecimal()); // bonus: balance 300 < 50% of 700
+            Assert.Equal(700m, limits.GetProperty(Card5Deposit.ToString()).GetDecimal()); // deposit 1000, capped by the order's sum
+            Assert.Equal(new[] { Card5Bonus, Card5Deposit }, Program.Services.GetRequiredService<ILoyaltySystem>().GetPaymentTypes().Select(x => x.Id));
 
-            Assert.Equal(new[] { BankCard, Cash }, Program.Services.GetRequiredService<ILoyaltySystem>().GetPaymentTypes().Select(x => x.Id));
+            // The waiters' app pays with both: the front's Card5 payment system takes them from the guest's wallets.
+            await Call("POST", "/api/op/payorder/3333", new OrderPaymentDataRequestDto { OrderId = order, AddedPayments = {
+                new PaymentItemDto { PaymentType = Card5Bonus, Amount = 300m }, new PaymentItemDto { PaymentType = Card5Deposit, Amount = 400m } } }, 204);
+            Assert.Equal((0m, 600m), (card5.Balance(Guid.Parse("a479b981-8fd3-4630-a416-b4e1963860a2")), card5.Balance(Guid.Parse("d886436f-d99c-4dc2-8363-fd322e017bd5"))));
         }
 
         [Fact]

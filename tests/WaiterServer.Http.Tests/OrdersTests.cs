@@ -78,11 +78,8 @@ namespace WaiterServer.Http.Tests
             var client = PluginContext.Operations.GetClientById(G("a001"));
             PluginContext.Operations.AddClientToOrder(Front(order), client, PluginContext.Operations.AuthenticateByPin(PluginFixture.WaiterPin));
 
-            using (_plugin.Host.InstallCardOnEntryPlugin())
-            {
-                var found = await Call("GET", "/api/v2/orders/byClientCard/CARD-1001");
-                Assert.Equal(order, found.GetProperty("id").GetGuid());
-            }
+            var found = await Call("GET", "/api/v2/orders/byClientCard/CARD-1001");
+            Assert.Equal(order, found.GetProperty("id").GetGuid());
         }
 
         [Fact]
@@ -328,13 +325,10 @@ namespace WaiterServer.Http.Tests
             var water = await AddItem(order, guests[0], Water);
             const string code = "0104600000000039215abcdef";
 
-            using (_plugin.Host.InstallMarkingPlugin())
-            {
-                var verified = await Call("GET", $"/api/v2/marking/verify?productId={Water}&markingCode={code}");
-                await Call("PATCH", $"/api/v1/orders/{order}/items/{water}?markingCode={code}&reqId={verified.GetProperty("gtin").GetString()}", expected: 204);
-                var read = await Call("GET", $"/api/v1/orders/{order}");
-                Assert.Equal(code, read.GetProperty("guests")[0].GetProperty("items")[0].GetProperty("markingCode").GetString());
-            }
+            var verified = await Call("GET", $"/api/v2/marking/verify?productId={Water}&markingCode={code}");
+            await Call("PATCH", $"/api/v1/orders/{order}/items/{water}?markingCode={code}&reqId={verified.GetProperty("gtin").GetString()}", expected: 204);
+            var read = await Call("GET", $"/api/v1/orders/{order}");
+            Assert.Equal(code, read.GetProperty("guests")[0].GetProperty("items")[0].GetProperty("markingCode").GetString());
             await Call("PUT", $"/api/v1/orders/{order}/skip-scanning-marking-codes", expected: 204);
         }
 

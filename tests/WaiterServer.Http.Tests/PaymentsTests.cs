@@ -70,9 +70,6 @@ namespace WaiterServer.Http.Tests
             AddedPayments = items.Select(x => new PaymentItemDto { PaymentType = x.type, Amount = x.sum }).ToList()
         };
 
-        private Guid SbpType() =>
-            (_plugin.Host.PaymentTypes.FirstOrDefault(x => x.Name == "SBP") ?? _plugin.Host.AddPaymentType("SBP", PaymentTypeKind.External, "SBP")).Id;
-
         [Fact]
         public async Task GuestBillIsPrintedWithTheSavedPaymentsAndCancellingItDropsThem()
         {
@@ -94,8 +91,7 @@ namespace WaiterServer.Http.Tests
         public async Task BillFromTheAppKeepsTheDraughtBeerKegMarkAndVolumeFromTheAlcoholMarkingPlugin()
         {
             var order = NewOrder(3, "101", "202").Id;
-            using (_plugin.Host.InstallAlcoholMarkingPlugin(("202", 0.5m, "KEG-0001")))
-                await Call("PATCH", $"/api/v1/orders/{order}/guestBill", expected: 204);
+            await Call("PATCH", $"/api/v1/orders/{order}/guestBill", expected: 204);
 
             var beer = JsonDocument.Parse(PluginContext.Operations.TryGetOrderExternalDataByKey(Front(order), "AlcoholMarkingPlugin")).RootElement.GetProperty("items").EnumerateArray().Single();
             Assert.Equal("KEG-0001", beer.GetProperty("commodityMark").GetString());
@@ -134,8 +130,7 @@ namespace WaiterServer.Http.Tests
             PrintFiscalChequeBy("ByWaiter");
             try
             {
-                using (_plugin.Host.InstallFiscalPlugin())
-                    await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 204, pin: ManagerPin);
+                await Call("PATCH", $"/api/v1/orders/{order}/fiscalCheque", expected: 204, pin: ManagerPin);
             }
             finally
             {
@@ -187,7 +182,7 @@ namespace WaiterServer.Http.Tests
         [Fact]
         public async Task SbpPaymentUrlNeedsExactlyOneSbpPaymentItemAndComesFromTheSbpPlugin()
         {
-            var sbp = SbpType();
+            var sbp = G("6006");
             var order = NewOrder(3, "101").Id;
             Assert.Contains("NoSbpPaymentItemsException", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url", expected: 500));
 
@@ -195,24 +190,19 @@ namespace WaiterServer.Http.Tests
             Assert.Contains("MoreThanOneSbpPaymentItemException", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url", expected: 500));
 
             await Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (sbp, 350m)), 204);
-            using (_plugin.Host.InstallSbpPlugin())
-            {
-                Assert.Equal($"http://127.0.0.1/sbp/pay?order={Front(order).Number}&sum=350.00", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url"));
-                Assert.StartsWith("<svg", JsonDocument.Parse(await Call("GET", $"/api/v1/orders/{order}/payment/sbp-logo")).RootElement.GetString());
-            }
+            Assert.Equal($"http://127.0.0.1/sbp/pay?order={Front(order).Number}&sum=350.00", await Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url"));
+            Assert.StartsWith("<svg", JsonDocument.Parse(await Call("GET", $"/api/v1/orders/{order}/payment/sbp-logo")).RootElement.GetString());
             await Call("GET", $"/api/v1/orders/{Guid.NewGuid()}/payment/sbp-payment-url", expected: 500); // an unknown order
         }
 
         [Fact]
         public void Card5PaymentProcessorIsTheFrontsPaymentSystemOnlyForTheWaiterApp()
         {
-            if (!_plugin.Host.PaymentTypes.Any(x => x.PaymentSystemKey == Card5PaymentProcessor.Card5PaymentKey))
-                _plugin.Host.AddPaymentType(Card5PaymentProcessor.Card5PaymentName, PaymentTypeKind.External, Card5PaymentProcessor.Card5PaymentKey);
-            Assert.Equal(Card5PaymentProcessor.Card5PaymentName, Card5PaymentProcessor.GetPaymentTypes().Single().Name);
+            Assert.Equal(new[] { "Card5 bonus (Waiter)", "Card5 deposit (Waiter)" }, Card5PaymentProcessor.GetPaymentTypes().Select(x => x.Name));
 
             var order = NewOrder(3, "101");
             _plugin.Host.OpenOrder(order.Number);
-            var refused = Assert.Throws<PaymentActionFailedException>(() => _plugin.Host.Pay(order.Number, Card5PaymentProcessor.Card5PaymentName));
+            var refused = Assert.Throws<PaymentActionFailedException>(() => _plugin.Host.Pay(order.Number, "Card5 bonus (Waiter)"));
             Assert.Contains("only be used within Waiter app", refused.Message);
             _plugin.Host.ShowMainScreen();
         }

@@ -33,8 +33,8 @@ namespace WaiterServer.Http.Tests
     }
 
     /// <summary>
-    /// The real plug-in, fully wired, started by the in-memory host as the front starts it, with the
-    /// front's data in a temporary directory; its Web API (8105) and web admin (8100) listen on
+    /// The real plug-in, fully wired, started by the in-memory host as the front starts it (the other
+    /// plug-ins it calls installed), with the front's data in a temporary directory; its Web API (8105) and web admin (8100) listen on
     /// loopback; the waiter with <see cref="WaiterPin"/> has an open session.
     /// </summary>
     public sealed class PluginFixture : IDisposable
@@ -47,6 +47,7 @@ namespace WaiterServer.Http.Tests
         public PluginFixture()
         {
             Host = InMemoryHost.Install(rootDirectory: RootDirectory);
+            Host.InstallOtherPlugins();
             Host.Integration.PluginName = "WaiterServer";
             RestaurantMenuUsersTests.WriteCopertoConfig(Host.Integration.GetConfigsDirectoryPath()); // issue 7: the cover-charge plug-in is installed
             Plugin = new WaiterServerPlugin();

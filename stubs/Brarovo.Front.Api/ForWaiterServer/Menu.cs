@@ -215,6 +215,9 @@ namespace Brarovo.Front.Api.Host
         public bool CanSetOpenPrice { get; set; }
         public string BackgroundColor { get; set; }
         public bool IsModifier { get; set; }
+        /// <summary>A modifier the kitchen cooks apart from its dish, in its cooking norm.</summary>
+        public bool CookedSeparately { get; set; }
+        public TimeSpan CookingTime { get; set; }
         public List<string> Barcodes { get; set; } = new List<string>();
         public List<string> Allergens { get; set; } = new List<string>();
         /// <summary>Restaurant sections whose menu holds the product; null: every section.</summary>

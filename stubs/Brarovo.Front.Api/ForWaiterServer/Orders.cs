@@ -464,6 +464,8 @@ namespace Brarovo.Front.Api.Host
         public decimal Cost => Amount * Price;
         public decimal ResultSum => Cost;
         public bool Deleted { get; set; }
+        /// <summary>When the kitchen finished a modifier cooked separately.</summary>
+        public DateTime? CookingFinishTime { get; set; }
         internal ModifierItem Clone() => (ModifierItem)MemberwiseClone();
     }
 
@@ -668,14 +670,26 @@ namespace Brarovo.Front.Api.Host
             }
         }
 
-        /// <summary>The kitchen finishes cooking the order's item: it becomes Ready (the kitchen order too).</summary>
+        /// <summary>
+        /// The kitchen finishes cooking the order's item: it becomes Ready (the kitchen order too). Given the id of a
+        /// modifier that the data marks as cooked separately, the kitchen finishes that modifier on its own.
+        /// </summary>
         public IOrder CookItem(Guid orderId, Guid itemId)
         {
             var order = Operations.GetOrderById(orderId);
+            var dish = order.Items.OfType<ProductItem>().FirstOrDefault(i => i.ModifierList.Any(m => m.Id == itemId));
             var session = new EditSession(this);
-            session.Add(order, o => EditSession.ChangeItem(o, itemId, i =>
+            session.Add(order, o => EditSession.ChangeItem(o, dish?.Id ?? itemId, i =>
             {
                 if (i.Status < OrderItemStatus.Printed) throw new InvalidOperationException($"Item {i.Id} is not sent to the kitchen");
+                if (dish != null)
+                {
+                    var modifier = i.ModifierList.First(m => m.Id == itemId).Clone();
+                    if (!(modifier.Product is Product p && p.CookedSeparately)) throw new InvalidOperationException($"Modifier {modifier.Product.Name} is cooked with its dish");
+                    modifier.CookingFinishTime = DateTime.Now;
+                    i.ModifierList = i.ModifierList.Select(m => m.Id == itemId ? modifier : m).ToList();
+                    return;
+                }
                 i.CookingStartTime = i.CookingStartTime ?? DateTime.Now;
                 i.CookingFinishTime = DateTime.Now;
                 i.Status = OrderItemStatus.Ready;
@@ -707,10 +721,18 @@ namespace Brarovo.Front.Api.Host
                         Id = i.Id,
                         Product = i.Product,
                         ProcessingStatus = Status(i.Status),
-                        ModifierList = i.ModifierList.Select(m => new KitchenModifier
+                        ModifierList = i.ModifierList.Select(m =>
                         {
-                            Id = m.Id, Product = m.Product, ProcessingStatus = Status(i.Status),
-                            Processing1BeginTime = i.CookingStartTime, ProcessingCompleteTime = i.CookingFinishTime
+                            // A modifier cooked separately is ready when the kitchen finishes it; the others go with their dish.
+                            var product = m.Product as Product;
+                            var separate = product?.CookedSeparately == true;
+                            return new KitchenModifier
+                            {
+                                Id = m.Id, Product = m.Product, IsSeparate = separate, CookingTime = product?.CookingTime ?? TimeSpan.Zero,
+                                ProcessingStatus = m.CookingFinishTime != null ? KitchenOrderItemProcessingStatus.Ready
+                                    : Status(separate && i.Status > OrderItemStatus.CookingStarted ? OrderItemStatus.CookingStarted : i.Status),
+                                Processing1BeginTime = i.CookingStartTime, ProcessingCompleteTime = separate ? m.CookingFinishTime : i.CookingFinishTime
+                            };
                         }).ToList()
                     }).ToList()
                 };

@@ -125,6 +125,20 @@ namespace Brarovo.Front.Api.Host
             lock (Sync) return Buttons.ToList();
         }
 
+        /// <summary>
+        /// Runs beside the plug-ins the other front plug-ins that WaiterServer calls through external operations, as a
+        /// front with them installed does: card on entry, marking, fiscal, SBP, and alcohol marking with the data file's
+        /// draught beer taps.
+        /// </summary>
+        public void InstallOtherPlugins()
+        {
+            InstallCardOnEntryPlugin();
+            InstallMarkingPlugin();
+            InstallFiscalPlugin();
+            InstallSbpPlugin();
+            InstallAlcoholMarkingPlugin((Data["draughtBeerTaps"] ?? new JArray()).Select(t => ((string)t["product"], (decimal)t["portionVolume"], (string)t["kegMark"])).ToArray());
+        }
+
         /// <summary>Shows a screen and fires ScreenChanged.</summary>
         public void ShowScreen(IScreen screen)
         {
