@@ -69,11 +69,8 @@ namespace WaiterServer.Http.Tests
             var client = PluginContext.Operations.GetClientById(G("a001"));
             PluginContext.Operations.AddClientToOrder(Front(order), client, PluginContext.Operations.AuthenticateByPin(PluginFixture.WaiterPin));
 
-            using (_plugin.Host.InstallCardOnEntryPlugin())
-            {
-                var found = await _plugin.CallJson("GET", "/api/v2/orders/byClientCard/CARD-1001");
-                Assert.Equal(order, found.GetProperty("id").GetGuid());
-            }
+            var found = await _plugin.CallJson("GET", "/api/v2/orders/byClientCard/CARD-1001");
+            Assert.Equal(order, found.GetProperty("id").GetGuid());
         }
 
         [Fact]
@@ -177,7 +174,7 @@ namespace WaiterServer.Http.Tests
 
             var item = Item(order, soup);
             Assert.Equal((2m, "Hot", OrderItemCourse.Second, 4m), (item.Amount, item.Comment.Comment, item.Course, item.AssignedModifiers.Single().Amount));
-            Assert.Equal("Large", Item(order, tea).Size.Name);
+            Assert.Equal(("Large", 180m), (Item(order, tea).Size.Name, Item(order, tea).Cost));
             Assert.Equal(99m, Item(order, salad).Cost);
             await _plugin.CallJson("DELETE", $"/api/v1/orders/{order}/items/{soup}/comment", expected: 204);
             Assert.Null(Item(order, soup).Comment);
@@ -319,13 +316,10 @@ namespace WaiterServer.Http.Tests
             var water = await AddItem(order, guests[0], Water);
             const string code = "0104600000000039215abcdef";
 
-            using (_plugin.Host.InstallMarkingPlugin())
-            {
-                var verified = await _plugin.CallJson("GET", $"/api/v2/marking/verify?productId={Water}&markingCode={code}");
-                await _plugin.CallJson("PATCH", $"/api/v1/orders/{order}/items/{water}?markingCode={code}&reqId={verified.GetProperty("gtin").GetString()}", expected: 204);
-                var read = await _plugin.CallJson("GET", $"/api/v1/orders/{order}");
-                Assert.Equal(code, read.GetProperty("guests")[0].GetProperty("items")[0].GetProperty("markingCode").GetString());
-            }
+            var verified = await _plugin.CallJson("GET", $"/api/v2/marking/verify?productId={Water}&markingCode={code}");
+            await _plugin.CallJson("PATCH", $"/api/v1/orders/{order}/items/{water}?markingCode={code}&reqId={verified.GetProperty("gtin").GetString()}", expected: 204);
+            var read = await _plugin.CallJson("GET", $"/api/v1/orders/{order}");
+            Assert.Equal(code, read.GetProperty("guests")[0].GetProperty("items")[0].GetProperty("markingCode").GetString());
             await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/skip-scanning-marking-codes", expected: 204);
         }
 
