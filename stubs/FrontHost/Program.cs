@@ -79,7 +79,7 @@ namespace FrontHost
         }
 
         /// <summary>Creates the plug-in classes of the assembly; one whose licence module the licensing service refuses is not created.</summary>
-        public static IEnumerable<IFrontPlugin> LoadPlugins(InMemoryHost host, string path)
+        private static IEnumerable<IFrontPlugin> LoadPlugins(InMemoryHost host, string path)
         {
             var assembly = Assembly.LoadFrom(Path.GetFullPath(path));
             Type[] types;

@@ -18,23 +18,18 @@ namespace WaiterCloud
         {
             var path = context.Request.Url.AbsolutePath.Trim('/');
             var kept = Received.GetOrAdd(path, _ => new ConcurrentQueue<string>());
-            string answer;
             if (context.Request.HttpMethod == "POST")
             {
                 using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-                answer = reader.ReadToEnd();
-                kept.Enqueue(answer);
+                var resource = reader.ReadToEnd();
+                kept.Enqueue(resource);
                 Console.WriteLine($"received {path}");
-                context.Response.StatusCode = 201;
+                Respond(context, 201, Encoding.UTF8.GetBytes(resource));
             }
             else
             {
-                answer = "[" + string.Join(",", kept) + "]";
+                Respond(context, 200, Encoding.UTF8.GetBytes("[" + string.Join(",", kept) + "]"));
             }
-            var body = Encoding.UTF8.GetBytes(answer);
-            context.Response.ContentType = "application/json";
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
         }
 
         public static void Main(string[] args)

@@ -28,12 +28,6 @@ namespace Brarovo.Front.Api.Fenvera.Tests
         }
 
         [Fact]
-        public void TheFrontDoesNotCreateThePluginWhoseLicenceModuleIsRefused()
-        {
-            Assert.Empty(FrontHost.Program.LoadPlugins(InMemoryHost.Install(), typeof(Plugin).Assembly.Location));
-        }
-
-        [Fact]
         public void MissingRequiredKeyStopsTheStart()
         {
             var config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Brarovo.Front.Api;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Waiter.Shared.Network.DTO;
@@ -52,8 +51,7 @@ namespace WaiterServer.Http.Tests
                 ExternalLoyalty = new { Enabled = external, Url = ExternalUrl },
                 LoyaltyPlant = new { Enabled = plant, Url = PlantUrl }
             });
-            File.WriteAllText(_plugin.ConfigFile, config.ToString());
-            ((IConfigurationRoot)Program.Services.GetRequiredService<IConfiguration>()).Reload();
+            _plugin.WriteConfig(config.ToString());
         }
 
         public void Dispose()

@@ -35,8 +35,7 @@ namespace WaiterServer.Http.Tests
         {
             var config = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(_plugin.ConfigFile));
             config["PrintFiscalChequeBy"] = method;
-            File.WriteAllText(_plugin.ConfigFile, config.ToString());
-            ((Microsoft.Extensions.Configuration.IConfigurationRoot)Program.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()).Reload();
+            _plugin.WriteConfig(config.ToString());
         }
 
         private static IOrder Front(Guid order) => PluginContext.Operations.GetOrderById(order);

@@ -78,6 +78,17 @@ namespace WaiterServer.Http.Tests
         public string ConfigFile => Path.Combine(Host.Integration.GetConfigsDirectoryPath(), "WaiterServerConfig.json");
 
         /// <summary>
+        /// Writes the plug-in's settings file in one step (the plug-in reloads it when it changes, and must
+        /// not read it half written) and has the plug-in read it again.
+        /// </summary>
+        public void WriteConfig(string json)
+        {
+            File.WriteAllText(ConfigFile + ".new", json);
+            File.Replace(ConfigFile + ".new", ConfigFile, null);
+            ((Microsoft.Extensions.Configuration.IConfigurationRoot)Program.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()).Reload();
+        }
+
+        /// <summary>
         /// Sends a request through the plug-in's OWIN and Web API pipeline with the principal of the
         /// user with this pin already on it, as the authentication middleware puts it for a licensed
         /// waiter: the licence stand-in refuses every slot, so no request over the network gets one.
