@@ -79,8 +79,8 @@ namespace WaiterServer.Http.Tests
             Assert.Equal("Irina", Client(order).Name);
             Assert.Empty(linked.GetProperty("wallets").EnumerateArray());
             Loyalty(await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/client"));
-            Assert.Equal(0m, Json(await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits")).GetProperty("bonusSum").GetDecimal());
-            Assert.Equal(JsonValueKind.Object, Json(await _plugin.Call("GET", $"/api/loyalty/forOrder/{order}")).ValueKind);
+            Assert.Equal(0m, (await _plugin.CallJson("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits")).GetProperty("bonusSum").GetDecimal());
+            Assert.Equal(JsonValueKind.Object, (await _plugin.CallJson("GET", $"/api/loyalty/forOrder/{order}")).ValueKind);
 
             await _plugin.Call("DELETE", $"/api/v1/orders/{order}/loyalty/client", expected: 204);
             Assert.Null(Client(order));
@@ -103,7 +103,7 @@ namespace WaiterServer.Http.Tests
         {
             var order = _plugin.NewOrder(3, "101").Id;
 
-            var combos = Json(await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/combo")).EnumerateArray().Select(x => x.GetProperty("name").GetString());
+            var combos = (await _plugin.CallJson("GET", $"/api/v1/orders/{order}/loyalty/combo")).EnumerateArray().Select(x => x.GetProperty("name").GetString());
 
             Assert.Equal(new[] { "Lunch: Soup", "Lunch: Main" }, combos);
         }
@@ -120,7 +120,7 @@ namespace WaiterServer.Http.Tests
             Assert.Equal(new[] { 300m, 1000m }, loyalty.GetProperty("wallets").EnumerateArray().Select(x => x.GetProperty("balance").GetDecimal()));
             Assert.Contains("earns 35", loyalty.GetProperty("loyaltyResult").GetProperty("programResults")[0].GetProperty("upsales")[0].GetProperty("suggestionText").GetString());
 
-            var limits = Json(await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits"));
+            var limits = await _plugin.CallJson("GET", $"/api/v1/orders/{order}/loyalty/paymentLimits");
             Assert.Equal(300m, limits.GetProperty("paymentLimits").GetProperty(Card5Bonus.ToString()).GetDecimal()); // bonus: balance 300 < 50% of 700
             Assert.Equal(700m, limits.GetProperty("paymentLimits").GetProperty(Card5Deposit.ToString()).GetDecimal()); // deposit 1000, capped by the order's sum
             Assert.Equal((300m, 700m), (limits.GetProperty("bonusSum").GetDecimal(), limits.GetProperty("depositSum").GetDecimal()));
@@ -190,8 +190,8 @@ namespace WaiterServer.Http.Tests
             var multipart = await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/client");
             Assert.Contains("name=photo", multipart);
             Assert.Equal(250m, Loyalty(multipart).GetProperty("wallets")[0].GetProperty("balance").GetDecimal());
-            Assert.Equal(250m, Json(await _plugin.Call("GET", $"/api/orders/{order}/loyalty/paymentLimits")).GetProperty("bonusSum").GetDecimal());
-            Assert.Equal(500m, Json(await _plugin.Call("POST", "/api/op/getLoyalty", new WaiterUncheckinRequest { OrderId = order })).GetProperty("wallets")[1].GetProperty("balance").GetDecimal());
+            Assert.Equal(250m, (await _plugin.CallJson("GET", $"/api/orders/{order}/loyalty/paymentLimits")).GetProperty("bonusSum").GetDecimal());
+            Assert.Equal(500m, (await _plugin.CallJson("POST", "/api/op/getLoyalty", new WaiterUncheckinRequest { OrderId = order })).GetProperty("wallets")[1].GetProperty("balance").GetDecimal());
 
             // The cashier's guest stays on the front's order: the server checks out, the plug-in's check fails.
             await _plugin.Call("POST", "/api/op/uncheckin", new WaiterUncheckinRequest { OrderId = order }, expected: 500);
@@ -205,7 +205,7 @@ namespace WaiterServer.Http.Tests
             UseLoyalty(external: true);
             var order = _plugin.NewOrder(3, "101").Id;
 
-            Assert.Contains("Guest 'QR-NOBODY' not found", Json(await _plugin.Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=QR-NOBODY", expected: 500)).GetProperty("detail").GetString());
+            Assert.Contains("Guest 'QR-NOBODY' not found", (await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=QR-NOBODY", expected: 500)).GetProperty("detail").GetString());
             external.Dispose();
             await _plugin.Call("PUT", $"/api/v1/orders/{order}/loyalty/client?identifier=QR-ANNA", expected: 500);
         }
@@ -245,10 +245,10 @@ namespace WaiterServer.Http.Tests
             UseLoyalty(plant: true);
             var order = _plugin.NewOrder(3, "101").Id;
 
-            var applied = Json(await _plugin.Call("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = order, QrCode = "LP-ANNA-10" }));
-            var again = Json(await _plugin.Call("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = Guid.NewGuid(), QrCode = "LP-ANNA-10" }));
+            var applied = await _plugin.CallJson("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = order, QrCode = "LP-ANNA-10" });
+            var again = await _plugin.CallJson("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = Guid.NewGuid(), QrCode = "LP-ANNA-10" });
             UseLoyalty();
-            var disabled = Json(await _plugin.Call("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = order, QrCode = "LP-IGOR-CARD" }));
+            var disabled = await _plugin.CallJson("POST", "/api/external/loyaltyPlant/quickresponsecode", new LoyaltyPlantRequestDto { OrderId = order, QrCode = "LP-IGOR-CARD" });
 
             Assert.True(applied.GetProperty("success").GetBoolean());
             Assert.Contains("already used", again.GetProperty("message").GetString());

@@ -59,7 +59,7 @@ namespace WaiterServer.Http.Tests
 
             await _plugin.Call("DELETE", $"/api/v1/orders/{order}/guestBill", expected: 204);
             Assert.Equal(OrderStatus.New, Front(order).Status);
-            var checkout = JsonDocument.Parse(await _plugin.Call("GET", $"/api/v1/orders/{order}/payment/checkout")).RootElement;
+            var checkout = await _plugin.CallJson("GET", $"/api/v1/orders/{order}/payment/checkout");
             Assert.All(checkout.GetProperty("paymentTypes").EnumerateArray(), x => Assert.Equal(0m, x.GetProperty("sum").GetDecimal()));
         }
 
@@ -125,7 +125,7 @@ namespace WaiterServer.Http.Tests
         public async Task PayOrderClosesItWithACashChequeAndAPaymentTheFrontRefusesFails()
         {
             var order = _plugin.NewOrder(3, "101", "201").Id;
-            var checkout = JsonDocument.Parse(await _plugin.Call("GET", $"/api/op/orderpayproto/{order}/token")).RootElement;
+            var checkout = await _plugin.CallJson("GET", $"/api/op/orderpayproto/{order}/token");
             Assert.Equal(470m, checkout.GetProperty("resultSum").GetDecimal());
 
             var refused = await _plugin.Call("POST", "/api/op/payorder/3333", Payment(order, (Cash, 100m)), 500);
@@ -144,11 +144,11 @@ namespace WaiterServer.Http.Tests
             var items = order.Items.Select(x => x.Id).ToList();
 
             await _plugin.Call("POST", $"/api/v1/orders/{order.Id}/payment/split-by-items", new MoveOrderItemsRequestDto { Items = { items[2] } });
-            var linked = JsonDocument.Parse(await _plugin.Call("GET", $"/api/v2/orders/{order.Id}/payment/checkout")).RootElement;
+            var linked = await _plugin.CallJson("GET", $"/api/v2/orders/{order.Id}/payment/checkout");
             Assert.Equal(new[] { 770m, 390m }, linked.EnumerateArray().Select(x => x.GetProperty("resultSum").GetDecimal()));
 
             var child = linked[1].GetProperty("orderId").GetGuid();
-            var fromChild = JsonDocument.Parse(await _plugin.Call("GET", $"/api/v2/orders/{child}/payment/checkout")).RootElement;
+            var fromChild = await _plugin.CallJson("GET", $"/api/v2/orders/{child}/payment/checkout");
             Assert.Equal(child, fromChild.EnumerateArray().Single().GetProperty("orderId").GetGuid()); // a child's linked orders are the children
             Assert.Equal(NotFound, (await _plugin.SendAsWaiter("POST", $"/api/v1/orders/{Guid.NewGuid()}/payment/split-by-guests", PluginFixture.WaiterPin)).Status);
         }
@@ -167,7 +167,7 @@ namespace WaiterServer.Http.Tests
 
             await _plugin.Call("PUT", $"/api/op/orderpayproto/{order}", Payment(order, (sbp, 350m)), 204);
             Assert.Equal($"http://127.0.0.1/sbp/pay?order={Front(order).Number}&sum=350.00", await _plugin.Call("GET", $"/api/v1/orders/{order}/payment/sbp-payment-url"));
-            Assert.StartsWith("<svg", JsonDocument.Parse(await _plugin.Call("GET", $"/api/v1/orders/{order}/payment/sbp-logo")).RootElement.GetString());
+            Assert.StartsWith("<svg", (await _plugin.CallJson("GET", $"/api/v1/orders/{order}/payment/sbp-logo")).GetString());
             await _plugin.Call("GET", $"/api/v1/orders/{Guid.NewGuid()}/payment/sbp-payment-url", expected: 500); // an unknown order
         }
 

@@ -38,7 +38,7 @@ namespace ServiceSdkExample
         {
             var fileName = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "service-sdk-example.db");
             File.Delete(fileName);
-            File.Delete(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(fileName)), Path.GetFileNameWithoutExtension(fileName) + "-log" + Path.GetExtension(fileName)));
+            File.Delete(Path.ChangeExtension(fileName, null) + "-log" + Path.GetExtension(fileName));
             using var provider = new ServiceCollection()
                 .AddSingleton<IDatabaseService>(_ => new LiteDbDatabaseService(fileName))
                 .BuildServiceProvider();
