@@ -24,12 +24,17 @@ namespace WaiterServer.Http.Tests
         }
 
         [Fact]
-        public async Task LandingPageLinksToTheWebAdmin()
+        public async Task LandingPageAnswersAHandheldAndLinksToTheWebAdminAtTheAddressItUsed()
         {
-            var page = await _plugin.Api.GetStringAsync("");
+            var request = new HttpRequestMessage(HttpMethod.Get, "");
+            request.Headers.Host = "10.9.8.7:8105";
 
+            var response = await _plugin.Api.SendAsync(request);
+            var page = await response.Content.ReadAsStringAsync();
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("Waiter is Working", page);
-            Assert.Contains("href=\"http://localhost:8100/\"", page);
+            Assert.Contains("href=\"http://10.9.8.7:8100/\"", page);
         }
 
         [Fact]

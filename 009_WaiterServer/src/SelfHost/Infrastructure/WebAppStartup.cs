@@ -31,11 +31,11 @@ namespace WaiterServer.SelfHost.Infrastructure
         protected abstract void ConfigureApp(IAppBuilder app);
 
         /// <summary>
-        /// Listens on loopback only.
+        /// Listens on all of the machine's addresses, so the waiters' handhelds reach it.
         /// </summary>
         protected virtual void StartWebApp()
         {
-            _webApp = WebApp.Start($"http://localhost:{_port}/", ConfigureApp);
+            _webApp = WebApp.Start($"http://+:{_port}/", ConfigureApp);
             Logger.LogInformation("Web app is listening on port {Port}", _port);
         }
 
