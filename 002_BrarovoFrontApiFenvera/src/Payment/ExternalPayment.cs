@@ -87,6 +87,7 @@ namespace Brarovo.Front.Api.Fenvera.Payment
                     {
                         _bindingService.Remove(orderId);
                         user = null;
+                        binding = null;
                         continue;
                     }
                 }
