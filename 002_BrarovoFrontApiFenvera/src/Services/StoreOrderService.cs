@@ -21,8 +21,8 @@ namespace Brarovo.Front.Api.Fenvera.Services
         }
 
         /// <summary>
-        /// Removes the order from today's store file and sends a zero-sum return for its guest. The
-        /// file is rewritten even when the order is not in it.
+        /// Sends a zero-sum return for the order's guest and removes the order from today's store
+        /// file once the return succeeds. The file is rewritten even when the order is not in it.
         /// </summary>
         public void ReturnStoreOrder(Guid orderId)
         {
@@ -53,10 +53,8 @@ namespace Brarovo.Front.Api.Fenvera.Services
                     var item = orderStore.Items.FirstOrDefault(o => o.OrderId == orderId);
                     if (item != null)
                     {
-                        // Removed before the return call, so a failing call still drops the order
-                        // from the file.
-                        orderStore.Items.Remove(item);
-
+                        // Removed only after a successful return call, so a failing call keeps the
+                        // order in the file.
                         try
                         {
                             var client = new ReturnPayment
@@ -68,6 +66,8 @@ namespace Brarovo.Front.Api.Fenvera.Services
                             var result = _client.OperationReturn(client);
 
                             var sc = result.StatusCode;
+                            if ((int)sc >= 200 && (int)sc < 300)
+                                orderStore.Items.Remove(item);
                         }
                         catch (Exception ex)
                         {
