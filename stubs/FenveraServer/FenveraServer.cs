@@ -306,7 +306,7 @@ namespace FenveraServer
             var link = _url + "card/" + id;
             return new JObject
             {
-                ["barcode"] = barcode,
+                ["status"] = 200,
                 ["user"] = Wire(account),
                 ["link"] = link,
                 ["qr_check"] = new JObject { ["title"] = "Ваша карта " + barcode, ["qr"] = link, ["description"] = "Покажите код на кассе" }

@@ -5,9 +5,9 @@ namespace Brarovo.Front.Api.Fenvera.Core.Models
     public class CreateCardResponse
     {
         /// <summary>
-        /// The JSON name "barcode" is mapped to an int called Status.
+        /// The JSON name "status" is mapped to an int called Status.
         /// </summary>
-        [JsonProperty("barcode")] public int Status { get; set; }
+        [JsonProperty("status")] public int Status { get; set; }
 
         [JsonProperty("user")] public User User { get; set; }
 
