@@ -92,8 +92,8 @@ namespace Brarovo.Front.Api.CloudApi.Client
 
             targetExceptionType = targetExceptionType switch
             {
-                { } t when t == typeof(ConnectionNotInitializedException) => typeof(ConnectionNotInitializedException),
-                { } t when t == typeof(ExchangeDisabledException) => typeof(ExchangeDisabledException),
+                { Name: nameof(ConnectionNotInitializedException) } => typeof(ConnectionNotInitializedException),
+                { Name: nameof(ExchangeDisabledException) } => typeof(ExchangeDisabledException),
                 _ => targetExceptionType
             };
 
