@@ -55,7 +55,7 @@ namespace Brarovo.Front.ConfigManagement
                     var mvid = info.GetMVID();
                     // A missing entry falls back to Empty, whose null provider forces a reload
                     // below.
-                    var (id, internalProvider, _) = this.internalCache.TryGetValue(info.ModuleId, out var e) ? e : InternalCacheEntry.Empty;
+                    var (id, internalProvider, _) = this.internalCache.TryGetValue(info.ModuleId, out var e) && e != null ? e : InternalCacheEntry.Empty;
                     provider = internalProvider;
                     // The in-memory provider is reused only while the assembly MVID still matches;
                     // a rebuilt plugin gets a new MVID and is resolved again.
