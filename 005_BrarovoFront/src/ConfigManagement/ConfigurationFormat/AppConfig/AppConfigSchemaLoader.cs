@@ -205,10 +205,12 @@ namespace Brarovo.Front.ConfigManagement.ConfigurationFormat.AppConfig
 
                 var attributes = prop.Attributes.AsEnumerable();
 
-                // Types that expose static MinValue and MaxValue fields, such as int, get those
-                // values as a Range. double and float are excluded because their limits cannot be
+                // Numeric types that expose static MinValue and MaxValue fields, such as int, get
+                // those values as a Range. double and float are excluded because their limits cannot be
                 // turned into a decimal range.
-                if (type != typeof(double) && type != typeof(float))
+                var typeCode = Type.GetTypeCode(type);
+                if (typeCode >= TypeCode.SByte && typeCode <= TypeCode.Decimal &&
+                    type != typeof(double) && type != typeof(float))
                 {
                     var add =
                         new System.ComponentModel.DataAnnotations.RangeAttribute(typeof(decimal),
