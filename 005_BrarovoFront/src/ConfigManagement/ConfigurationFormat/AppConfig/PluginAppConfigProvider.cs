@@ -679,6 +679,7 @@ namespace Brarovo.Front.ConfigManagement.ConfigurationFormat.AppConfig
 
 			var newUserSettings = new Dictionary<string, (SettingsSerializeAs SerializeAs, XmlNode ValueXml)>();
 			var newSettings = new Dictionary<string, (SettingsSerializeAs SerializeAs, XmlNode ValueXml)>();
+			var newConnectionStrings = new Dictionary<string, string>();
 			foreach (SettingsPropertyValue value in values)
 			{
 				if (value.IsDirty)
@@ -689,7 +690,13 @@ namespace Brarovo.Front.ConfigManagement.ConfigurationFormat.AppConfig
 						SerializeAs: setting.SerializeAs,
 						ValueXml: SerializeToXmlElement(setting, value)
 					);
-					if (isUserScoped)
+					var specialSettingAttribute = setting.Attributes[typeof(SpecialSettingAttribute)] as SpecialSettingAttribute;
+					if (specialSettingAttribute?.SpecialSetting == SpecialSetting.ConnectionString)
+					{
+						// Connection strings are stored where they are read from, keyed "section.name".
+						newConnectionStrings[sectionName + "." + setting.Name] = value.PropertyValue as string ?? string.Empty;
+					}
+					else if (isUserScoped)
 					{
 						newUserSettings[setting.Name] = serializedValue;
 					}
@@ -710,6 +717,29 @@ namespace Brarovo.Front.ConfigManagement.ConfigurationFormat.AppConfig
 			{
 				WriteSettings(targetConfigFile, sectionName, true, newUserSettings);
 			}
+			if (newConnectionStrings.Count > 0)
+			{
+				WriteConnectionStrings(targetConfigFile, newConnectionStrings);
+			}
+		}
+
+		private static void WriteConnectionStrings(string configFileName, IDictionary<string, string> newConnectionStrings)
+		{
+			Configuration config = GetUserConfig(configFileName);
+			ConnectionStringSettingsCollection connectionStrings = config.ConnectionStrings.ConnectionStrings;
+			foreach (var pair in newConnectionStrings)
+			{
+				var existing = connectionStrings[pair.Key];
+				if (existing == null)
+				{
+					connectionStrings.Add(new ConnectionStringSettings(pair.Key, pair.Value));
+				}
+				else
+				{
+					existing.ConnectionString = pair.Value;
+				}
+			}
+			config.Save();
 		}
 
 		private static bool IsUserSetting(SettingsProperty setting)
