@@ -70,7 +70,9 @@ namespace Brarovo.Front.ConfigManagement.ConfigurationFormat.XmlSerialization
 						// cannot be instantiated or compared with loaded types.
 						var rootAttribute = t.GetCustomAttributesData().FirstOrDefault(d => d.AttributeType.FullName == typeof(XmlRootAttribute).FullName);
 						// Without an XmlRoot name, the type name is the root.
-						var rootName = rootAttribute?.ConstructorArguments.FirstOrDefault().Value as string ?? t.Name;
+						var rootName = rootAttribute?.ConstructorArguments.FirstOrDefault().Value as string
+									   ?? rootAttribute?.NamedArguments.FirstOrDefault(arg => arg.MemberName == "ElementName").TypedValue.Value as string
+									   ?? t.Name;
 
 						if (!string.Equals(si.Root, rootName, StringComparison.OrdinalIgnoreCase))
 						{
