@@ -108,7 +108,7 @@ namespace WaiterServer.Application.Extensions
 
                 // Rebinds every pending action to the freshly loaded order so the resubmit targets
                 // the current revision.
-                RefreshOrder(operations, orderId, actions);
+                RefreshOrder(operations, orderId, GetActions(session) ?? actions);
                 return operations.SubmitChanges(session, credentials);
             }
         }
