@@ -203,7 +203,8 @@ namespace WaiterServer.Application.Factories
                 Status = order.Status,
                 Guests = guests,
                 OrderType = OrderTypeFactory.CreateSafe(order.OrderType),
-                EstimatedGuestsCount = order.EstimatedGuestsCount
+                EstimatedGuestsCount = order.EstimatedGuestsCount,
+                Comment = order.Comment
             };
         }
 
