@@ -68,7 +68,7 @@ namespace WaiterServer.Application.Factories
                                                               + item.CommonModifiers.Sum(c => c.Price)
                                                               + item.SecondaryComponent.Modifiers.Sum(c => c.ResultSum)
                                                         : item.PrimaryComponent.Price
-                                                              + item.PrimaryComponent.Modifiers.Sum(c => c.Price)
+                                                              + item.PrimaryComponent.Modifiers.Sum(c => c.ResultSum)
                                                               + item.CommonModifiers.Sum(c => c.Price)
                                      };
         }
