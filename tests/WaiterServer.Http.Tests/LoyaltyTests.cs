@@ -145,6 +145,9 @@ namespace WaiterServer.Http.Tests
             Assert.Contains("Boris earns 35", (await pos.UpdateOrder(order)).ProgramResults[0].Upsales[0].SuggestionText);
             var wallets = await pos.GetPaymentLimits(order);
             Assert.Equal(40m, wallets.Single().MaxPayment);
+            wallets.Single().MaxPayment = 20; // a limit the app got before the guest's balance grew
+            await Assert.ThrowsAsync<Brarovo.Front.Api.Exceptions.PaymentActionFailedException>(() => pos.PayOrder(30, order, Guid.NewGuid(), wallets));
+            wallets.Single().MaxPayment = 40;
             await pos.PayOrder(30, order, Guid.NewGuid(), wallets);
             Assert.Equal(10m, card5.Balance(Guid.Parse("bb1b8ecf-fb5c-473b-98d5-e5b95babd774")));
             await Assert.ThrowsAsync<Brarovo.Front.Api.Exceptions.PaymentActionFailedException>(() => pos.PayOrder(500, order, Guid.NewGuid(), wallets));

@@ -115,12 +115,12 @@ public class Card5PosServer : ICard5PosServer
         _logger.LogInformation("Pay order {id}. Payment amount: {amount}. Wallets: {list}", orderId, paymentSum, string.Join(", ", wallets.Select(x => x.WalletId)));
 
         var availableWallets = await GetPaymentLimits(orderId).ConfigureAwait(false);
-        // The total is checked only against wallets of the first wallet's program type. An empty
-        // wallet list throws here.
+        // The total is checked against wallets of the first wallet's program type and against the
+        // given wallets. An empty wallet list throws here.
         var sameTypeWallets = availableWallets.Where(x => x.ProgramType == wallets.First().ProgramType);
 
         // Example: limits of 100 and 50 give a total of 150, which rejects a sum of 200.
-        if (sameTypeWallets.Sum(x => x.MaxPayment) < paymentSum)
+        if (sameTypeWallets.Sum(x => x.MaxPayment) < paymentSum || wallets.Sum(x => x.MaxPayment) < paymentSum)
         {
             throw new PaymentActionFailedException(Translate.CardNonSufficientFunds);
         }
