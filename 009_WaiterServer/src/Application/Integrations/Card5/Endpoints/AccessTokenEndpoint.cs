@@ -34,7 +34,7 @@ public class AccessTokenEndpoint : ApiEndpoint<string>
     /// <param name="userName">Имя пользователя</param>
     /// <param name="password">Пароль пользователя</param>
     public AccessTokenEndpoint(string userName, string password)
-        : base(HttpMethod.Get, $"v2/getAccessToken?userName={GetUserName(userName)}&password={GetPassword(password)}")
+        : base(HttpMethod.Get, $"v2/getAccessToken?userName={System.Uri.EscapeDataString(GetUserName(userName))}&password={System.Uri.EscapeDataString(GetPassword(password))}")
     {
     }
 
@@ -45,7 +45,7 @@ public class AccessTokenEndpoint : ApiEndpoint<string>
     /// <param name="userName">Имя пользователя</param>
     /// <param name="password">Пароль пользователя</param>
     public AccessTokenEndpoint(string address, string userName, string password)
-        : base(HttpMethod.Get, $"{address}/api/v2/getAccessToken?userName={GetUserName(userName)}&password={GetPassword(password)}") { }
+        : base(HttpMethod.Get, $"{address}/api/v2/getAccessToken?userName={System.Uri.EscapeDataString(GetUserName(userName))}&password={System.Uri.EscapeDataString(GetPassword(password))}") { }
 
     /// <summary>
     /// An empty user name or the old one is replaced with NewUserName, so callers still holding the
