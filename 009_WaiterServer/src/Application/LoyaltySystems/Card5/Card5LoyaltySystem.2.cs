@@ -64,7 +64,7 @@ namespace WaiterServer.Application.LoyaltySystems.Card5
                     // Looks for an existing local client by phone before creating one, so a client
                     // found by the server does not get a second local record with the same phone.
                     var clientCredential = FindClient(client.Phone) ??
-                                           _clientService.Create(client.FirstName, client.SecondName, client.Phone, client.CardMumber, credentials);
+                                           _clientService.Create(client.FirstName, client.SecondName, client.Phone, client.CardNumber, credentials);
 
                     await LinkClient(order, clientCredential, credentials).ConfigureAwait(false);
                 }
