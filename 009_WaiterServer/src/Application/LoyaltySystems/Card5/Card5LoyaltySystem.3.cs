@@ -38,6 +38,7 @@ namespace WaiterServer.Application.LoyaltySystems.Card5
         /// </summary>
         private ICard5PosServer _posServer;
         private readonly IOperationService _operations;
+        private readonly ILogger _logger;
 
         public Card5LoyaltySystem(ICard5PosServer posServer, IOrderEditorFactory orderEditorFactory, IClientRepository clientService, IOperationService operations) : base(clientService, orderEditorFactory)
         {
