@@ -63,7 +63,7 @@ namespace WaiterServer.Application.LoyaltySystems.Card5
                                  card5Client.FirstName,
                                  card5Client.SecondName,
                                  card5Client.Phone,
-                                 card5Client.CardMumber,
+                                 card5Client.CardNumber,
                                  credentials);
 
                     await LinkClient(order, client, credentials).ConfigureAwait(false);
