@@ -58,11 +58,10 @@ namespace WaiterServer.Application.Orders.OrderEditors
                         session.DeleteOrderCombo(combo, oldOrder);
                     }
                 }
-                if (orders.Changed.Combos != null)
+                else if (orders.Changed.Combos != null)
                 {
-                    // After the wholesale delete above, an empty list makes this diff yield the
-                    // same combos again, so DeleteOrderCombo can be called twice for one combo. A
-                    // combo survives only if both Id and SourceActionId match.
+                    // Reached only when no wholesale delete ran above, so each combo is deleted
+                    // at most once. A combo survives only if both Id and SourceActionId match.
                     var diff = oldOrder.Combos.Where(combo => !orders.Changed.Combos.Exists(assignedCombo => assignedCombo.Id == combo.Id && assignedCombo.SourceActionId == combo.SourceActionId));
                     logger.LogInformation($"RemovedCombos.Count='{diff?.Count()}'");
                     foreach (var item in diff)
