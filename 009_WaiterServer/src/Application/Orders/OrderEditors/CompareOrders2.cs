@@ -191,14 +191,19 @@ namespace WaiterServer.Application.Orders.OrderEditors
                         }
                     }
                 }
+                if ((original.Guests[i].Combos?.Count ?? 0) != (current.Guests[i].Combos?.Count ?? 0))
+                {
+                    logger.LogInformation($"Guests[{i}].Combos.Count changed from {original.Guests[i].Combos?.Count ?? 0} to {current.Guests[i].Combos?.Count ?? 0}");
+                    return false;
+                }
                 // The loop bound comes from the original guest only, and the Guests and Combos
                 // null checks apply to that side alone. When the original guest has no combos, or
                 // Combos is null, no combo fields are checked for that guest at all.
                 for (var j = 0; j < original.Guests?[i].Combos?.Count; j++)
                 {
-                    // The combo count is compared inside the loop, so it runs only when the
+                    // The combo count is also compared inside the loop, where it runs only when the
                     // original has at least one combo. For example, 0 stored combos against 2
-                    // current combos never reaches this line.
+                    // current combos never reaches this line; the check before the loop covers that.
                     if (original.Guests[i].Combos.Count != current.Guests[i].Combos.Count)
                     {
                         logger.LogInformation($"Guests[{i}].Combos.Amount changed from {original.Guests[i].Combos.Count} to {current.Guests[i].Combos.Count}");
@@ -232,8 +237,8 @@ namespace WaiterServer.Application.Orders.OrderEditors
 
 
                     // A null Skeleton on one side and a non-null one on the other give different
-                    // counts here, so that case is reported as a change. The loop below then reads
-                    // Count directly on the original.
+                    // counts here, so that case is reported as a change. The loop below is skipped
+                    // when both sides have no Skeleton.
                     if (original.Guests[i].Combos[j].Skeleton?.Count != current.Guests[i].Combos[j].Skeleton?.Count)
                     {
                         logger.LogInformation($"Guests[{i}].Combos[{j}].Skeleton.Count changed from {original.Guests[i].Combos[j].Skeleton?.Count} to {current.Guests[i].Combos[j].Skeleton?.Count}");
@@ -243,7 +248,7 @@ namespace WaiterServer.Application.Orders.OrderEditors
                     // ElementAt. Keys and values are therefore compared in whatever order each
                     // collection enumerates. ElementAt also walks from the start on each call, so
                     // every check inside this loop repeats that walk.
-                    for (var k = 0; k < original.Guests[i].Combos[j].Skeleton.Count; k++)
+                    for (var k = 0; k < original.Guests[i].Combos[j].Skeleton?.Count; k++)
                     {
                         // Keys are compared first. Once the keys differ, the value fields below
                         // are never reached for that entry.
@@ -341,8 +346,8 @@ namespace WaiterServer.Application.Orders.OrderEditors
                     }
                 }
             }
-            // Reached only when every compared field matched. Combo data for guests whose stored
-            // Combos is empty or null was never examined.
+            // Reached only when every compared field matched. Beyond the combo count, combo data
+            // for guests whose stored Combos is empty or null was never examined.
             return true;
         }
 
