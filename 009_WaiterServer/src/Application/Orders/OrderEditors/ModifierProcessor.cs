@@ -61,9 +61,9 @@ namespace WaiterServer.Application.Orders.OrderEditors
                             {
                                 //множитель модификатора тот же, что и множитель продукта
                                 //if the amount has changed, update it
-                                var modOldAmount = frontOrderProductItem.Amount / oldMod.Amount;
-                                // The old amount is taken as item amount divided by modifier
-                                // amount, e.g. item amount 2 with modifier amount 4 gives 0.5,
+                                var modOldAmount = oldMod.Amount / frontOrderProductItem.Amount;
+                                // The old amount is taken as modifier amount divided by item
+                                // amount, e.g. modifier amount 4 with item amount 2 gives 2,
                                 // which is then compared with the saved amount.
                                 if (newMod.Amount != modOldAmount)
                                 {
@@ -138,17 +138,21 @@ namespace WaiterServer.Application.Orders.OrderEditors
 				        //if the amount has changed, update it
 				        if (newMod.Amount != oldMod.Amount)
 				        {
-						session.ChangeOrderModifierItemAmount(newMod.Amount, oldOrder,
-							compoundItem, oldMod);
+						if (compoundItemPrimaryModifiers.Any(pm => pm.Id == oldMod.Id))
+							session.ChangeOrderModifierItemAmount(newMod.Amount, oldOrder,
+								compoundItem.PrimaryComponent, oldMod);
+						else
+							session.ChangeOrderModifierItemAmount(newMod.Amount, oldOrder,
+								compoundItem, oldMod);
 				        }
 			        }
 			        else
 			        {
 				        //множитель модификатора тот же, что и множитель продукта
 				        //if the amount has changed, update it
-				        var modOldAmount = compoundItem.Amount / oldMod.Amount;
-				        // Same derived old amount as for product items: item amount divided by
-				        // modifier amount.
+				        var modOldAmount = oldMod.Amount / compoundItem.Amount;
+				        // Same derived old amount as for product items: modifier amount divided by
+				        // item amount.
 				        if (newMod.Amount != modOldAmount)
 				        {
 					        ChangeModifierAmountInCompoundItem(
