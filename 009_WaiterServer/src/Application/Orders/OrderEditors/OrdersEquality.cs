@@ -110,9 +110,9 @@ namespace WaiterServer.Application.Orders.OrderEditors
         /// </summary>
         private static bool AreProductsEqual(ILogger logger, Guest originalGuest, Guest currentGuest)
         {
-            // Only growth fails here. A shorter current list passes on to the loop, which looks up
-            // current products only and so never visits original products absent from current.
-            if (currentGuest.Products.Count > originalGuest.Products.Count)
+            // Any count change fails here, so the loop, which looks up current products only, is
+            // reached only when both lists have the same number of products.
+            if (currentGuest.Products.Count != originalGuest.Products.Count)
             {
                 logger.LogInformation($"{originalGuest.Id} Products.Count changed from {originalGuest.Products.Count} to {currentGuest.Products.Count}");
 
