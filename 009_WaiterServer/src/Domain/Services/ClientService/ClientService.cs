@@ -56,8 +56,10 @@ namespace WaiterServer.Domain.Services.ClientService
 		{
 			_logger.LogInformation("Searching '{0}' in brd by phone.", value);
 			// Contains matches any fragment of a stored phone, so short inputs can hit an
-			// unintended guest; only the first match is returned.
-			var client = _operations.SearchClients(value, SearchType.Contains, ClientFields.Phones).FirstOrDefault();
+			// unintended guest; a guest whose phone equals the input is preferred, else the first match.
+			var clients = _operations.SearchClients(value, SearchType.Contains, ClientFields.Phones).ToList();
+			var client = clients.FirstOrDefault(c => c.Phones != null && c.Phones.Any(p => p?.Value == value))
+				?? clients.FirstOrDefault();
 			if (client == null)
 			{
 				_logger.LogInformation("No brd clients found for phone '{0}'.", value);
