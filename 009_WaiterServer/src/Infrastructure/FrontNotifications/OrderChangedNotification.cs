@@ -88,13 +88,20 @@ namespace WaiterServer.Infrastructure.FrontNotifications
         /// </summary>
         private async void UpdateOrderHints(IOrder order)
         {
-            if (operations.TryGetOrderById(order.Id) != null)
+            try
             {
-                await hintsService.UpdateHintsForOrder(order).ConfigureAwait(false);
+                if (operations.TryGetOrderById(order.Id) != null)
+                {
+                    await hintsService.UpdateHintsForOrder(order).ConfigureAwait(false);
+                }
+                else
+                {
+                    hintsService.RemoveHintsForOrder(order);
+                }
             }
-            else
+            catch (Exception e)
             {
-                hintsService.RemoveHintsForOrder(order);
+                _logger.LogError(e, "Failed to handle {NotificationName} notification.", nameof(INotificationService.OrderChanged));
             }
         }
     }
