@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
 using Brarovo.Front.Api;
 using Waiter.Shared.Domain.Food.OutOfStock;
 using WaiterServer.Application.Extensions;
@@ -59,17 +60,24 @@ namespace WaiterServer.Infrastructure.FrontNotifications
 
         /// <summary>
         /// Runs on a thread-pool timer thread; as async void, an exception here is not returned to
-        /// any caller.
+        /// any caller, so it is logged here.
         /// </summary>
         private async void NotifyAboutOutOfStockListChanges(object _)
         {
-            var newList = _operations.GetOutOfStockList();
-            await NotifyAboutOutOfStockPositions(newList).ConfigureAwait(false);
-            await NotifyAboutRunningOutPositions(newList).ConfigureAwait(false);
-            await NotifyAboutBackInStockPositions(newList).ConfigureAwait(false);
-            // The baseline advances only after all three sends complete; if one throws, the old
-            // list stays and the next comparison covers those changes again.
-            _lastKnownOutOfStockList = newList;
+            try
+            {
+                var newList = _operations.GetOutOfStockList();
+                await NotifyAboutOutOfStockPositions(newList).ConfigureAwait(false);
+                await NotifyAboutRunningOutPositions(newList).ConfigureAwait(false);
+                await NotifyAboutBackInStockPositions(newList).ConfigureAwait(false);
+                // The baseline advances only after all three sends complete; if one throws, the old
+                // list stays and the next comparison covers those changes again.
+                _lastKnownOutOfStockList = newList;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to handle {NotificationName} notification.", nameof(INotificationService.StopListProductsRemainingAmountsChanged));
+            }
         }
 
         private Task NotifyAboutOutOfStockPositions(OutOfStockList newList)
