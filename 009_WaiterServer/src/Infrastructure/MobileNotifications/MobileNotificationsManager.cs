@@ -35,8 +35,9 @@ namespace WaiterServer.Infrastructure.MobileNotifications
 
                 foreach (var dishWaiterGroup in groupedByWaiter)
                 {
-                    var endpoint = new DishesReadyNotificationEndpoint(dishWaiterGroup.Key, DepartmentId, order.Tables.First(), completedItems);
-                    _logger.LogInformation("Send {Count} DishesReady mobile notifications to {UserId}.", completedItems.Count, dishWaiterGroup.Key);
+                    var waiterItems = dishWaiterGroup.ToList();
+                    var endpoint = new DishesReadyNotificationEndpoint(dishWaiterGroup.Key, DepartmentId, order.Tables.First(), waiterItems);
+                    _logger.LogInformation("Send {Count} DishesReady mobile notifications to {UserId}.", waiterItems.Count, dishWaiterGroup.Key);
                     await _httpContext.RunEndpoint(endpoint).ConfigureAwait(false);
                 }
             }
