@@ -27,7 +27,7 @@ namespace WaiterServer.Infrastructure.Orders
         private readonly IWaiterFavouriteTables _favouriteTables;
         private readonly IMobileNotificationsManager _mobileNotifications;
 
-        public IReadOnlyCollection<PluginOrder> Orders => _openOrders.Values;
+        public IReadOnlyCollection<PluginOrder> Orders => _openOrders.Values.ToList();
 
         public OrderCache(
             IWaiterFavouriteTables favouriteTables,
