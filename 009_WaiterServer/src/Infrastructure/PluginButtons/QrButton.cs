@@ -81,6 +81,7 @@ public partial class QrButton : PluginButton
             };
 
             Window.ShowDialog();
+            Window = null;
         }
         catch (Exception e)
         {
