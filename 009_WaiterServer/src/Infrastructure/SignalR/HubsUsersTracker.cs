@@ -12,8 +12,8 @@ public class HubsUsersTracker : IHubsUsersTracker
 {
     private readonly ILogger<HubsUsersTracker> _logger = LogHost.GetLogger<HubsUsersTracker>();
     /// <summary>
-    /// Keyed by hub name. The inner sets are plain HashSets, so concurrent Add or Remove on the
-    /// same hub is not synchronized by the dictionary.
+    /// Keyed by hub name. The inner sets are plain HashSets, so Add, Remove and Contains lock the
+    /// hub's set themselves; the dictionary does not.
     /// </summary>
     private readonly ConcurrentDictionary<string, HashSet<Guid>> _users = new();
 
@@ -24,11 +24,12 @@ public class HubsUsersTracker : IHubsUsersTracker
     {
         if (_users.TryGetValue(hubName, out var users))
         {
-            users.Add(userId);
+            lock (users) users.Add(userId);
         }
         else
         {
-            _users.TryAdd(hubName, new HashSet<Guid> { userId });
+            var created = _users.GetOrAdd(hubName, _ => new HashSet<Guid>());
+            lock (created) created.Add(userId);
         }
 
         _logger.LogInformation("User {UserId} connected to hub {HubName}. Total hub users: {HubUsersCount}",
@@ -43,11 +44,11 @@ public class HubsUsersTracker : IHubsUsersTracker
     {
         if (_users.TryGetValue(hubName, out var users))
         {
-            users.Remove(userId);
+            lock (users) users.Remove(userId);
         }
         else
         {
-            _users[hubName] = new HashSet<Guid>();
+            _users.TryAdd(hubName, new HashSet<Guid>());
         }
 
         _logger.LogInformation("User {UserId} disconnected from hub {HubName}. Total hub users: {HubUsersCount}",
@@ -56,6 +57,11 @@ public class HubsUsersTracker : IHubsUsersTracker
 
     public bool Contains(string hubName, Guid userId)
     {
-        return _users.TryGetValue(hubName, out var users) && users.Contains(userId);
+        if (!_users.TryGetValue(hubName, out var users))
+        {
+            return false;
+        }
+
+        lock (users) return users.Contains(userId);
     }
 }
