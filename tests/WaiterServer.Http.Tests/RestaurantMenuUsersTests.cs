@@ -76,6 +76,7 @@ namespace WaiterServer.Http.Tests
             Assert.Equal("D-01", configuration.GetProperty("departmentCode").GetString());
             Assert.Equal("Starters", configuration.GetProperty("customCourseNames").GetProperty("First").GetString());
             Assert.False(configuration.GetProperty("outOfStockListEditingEnabled").GetBoolean());
+            Assert.Equal(new[] { "Dine in", "Take away" }, Names(configuration.GetProperty("orderTypes"))); // the dine-in service type's
         }
 
         [Fact]

@@ -81,7 +81,7 @@ public partial class RestaurantController : RestApiController
             ServicePrintOnOrderExit = terminal.ServicePrintOnOrderExit,
             OrderTypeRequirement = GetOrderTypeRequirement(),
             OrderTypes = _operationService.GetOrderTypes()
-                .Where(type => type.OrderServiceType == OrderServiceTypes.DeliveryByCourier)
+                .Where(type => type.OrderServiceType == OrderServiceTypes.Common)
                 .Select(OrderTypeFactory.Create)
                 .ToList(),
             DoNotLeaveOrderAfterPrinting = _configuration.DoNotLeaveOrderAfterPrinting,
