@@ -169,6 +169,7 @@ namespace WaiterServer.Ui.Web.Pages.Index
 
 			result += settings.Loyalty.ExternalLoyalty.Enabled ? 1 : 0;
 			result += settings.Loyalty.CardLoyalty.Enabled ? 1 : 0;
+			result += settings.Loyalty.LoyaltyPlant.Enabled ? 1 : 0;
 			
 			return result;
 		}
