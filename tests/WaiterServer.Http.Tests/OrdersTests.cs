@@ -174,6 +174,10 @@ namespace WaiterServer.Http.Tests
 
             var item = Item(order, soup);
             Assert.Equal((2m, "Hot", OrderItemCourse.Second, 4m), (item.Amount, item.Comment.Comment, item.Course, item.AssignedModifiers.Single().Amount));
+            modifier.Amount = 0;
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{soup}/modifiers", new[] { modifier }, 204);
+            await _plugin.CallJson("PUT", $"/api/v1/orders/{order}/items/{soup}/modifiers", new[] { modifier }, 204); // saved again unchanged
+            Assert.Equal(0m, Item(order, soup).AssignedModifiers.Single().Amount);
             Assert.Equal(("Large", 180m), (Item(order, tea).Size.Name, Item(order, tea).Cost));
             Assert.Equal(99m, Item(order, salad).Cost);
             await _plugin.CallJson("DELETE", $"/api/v1/orders/{order}/items/{soup}/comment", expected: 204);

@@ -709,7 +709,7 @@ namespace WaiterServer.Infrastructure
     /// <summary>
     /// An amount change is queued only when the new amount differs from the current one. For
     /// amount-independent modifiers the current amount is the modifier's own Amount. For the others
-    /// it is computed as the parent amount divided by the modifier amount.
+    /// it is computed as the modifier amount divided by the parent amount.
     /// </summary>
     public void ChangeModifierAmount(IOrderModifierItem modifier, int newAmount, IOrderCookingItem orderItem)
     {
@@ -724,9 +724,8 @@ namespace WaiterServer.Infrastructure
         }
         else
         {
-          // For example, with product Amount 4 and modifier Amount 2 this gives 2. A modifier
-          // Amount of 0 throws DivideByZeroException.
-          var newPerParentItemAmount = product.Amount / modifier.Amount;
+          // For example, with modifier Amount 4 and product Amount 2 this gives 2.
+          var newPerParentItemAmount = modifier.Amount / product.Amount;
           if (newAmount != newPerParentItemAmount)
           {
             ChangeOrderModifierItemAmount(newAmount, product, modifier);
@@ -739,10 +738,13 @@ namespace WaiterServer.Infrastructure
         {
           if (newAmount != modifier.Amount)
           {
-            ChangeOrderModifierItemAmount(newAmount, compound, modifier);
+            if (compound.PrimaryComponent.Modifiers.Any(x => x.Id == modifier.Id))
+              ChangeOrderModifierItemAmount(newAmount, compound.PrimaryComponent, modifier);
+            else
+              ChangeOrderModifierItemAmount(newAmount, compound, modifier);
           }
         }
-        else if (newAmount != compound.Amount / modifier.Amount)
+        else if (newAmount != modifier.Amount / compound.Amount)
         {
           // For a compound item the change follows the same rule as add and delete. Splittable
           // modifiers are changed on the primary component, and all others on the compound item.
