@@ -39,7 +39,7 @@ public partial class V9Preview4Features : IPreviewFeatures
     public bool FiscalChequeRequired(Guid orderId) => TryExecutePreviewAction(() =>
     {
         var order = PluginContext.Operations.GetOrderById(orderId);
-        var restaurantSection =  order.Tables.First().RestaurantSection;
+        var restaurantSection =  order.Tables.FirstOrDefault()?.RestaurantSection;
         return restaurantSection?.FiscalChequeBeforePaymentEnabled == true
                && !order.IsFiscalizedBeforePayment;
     }, false);

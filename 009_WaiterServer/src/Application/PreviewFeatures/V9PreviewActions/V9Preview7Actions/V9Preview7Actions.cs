@@ -50,9 +50,9 @@ namespace WaiterServer.Application.PreviewFeatures.V9PreviewActions.V9Preview7Ac
             return TryExecutePreviewAction(() =>
             {
                 var order = PluginContext.Operations.GetOrderById(orderId);
-                // Only the first table's section decides. First() throws on an order with no
-                // tables, and the wrapper then yields false. A section of null counts as disabled.
-                var isFiscalChequeBeforePaymentEnabled = order.Tables.First().RestaurantSection
+                // Only the first table's section decides. An order with no tables yields false.
+                // A section of null counts as disabled.
+                var isFiscalChequeBeforePaymentEnabled = order.Tables.FirstOrDefault()?.RestaurantSection
                     ?.FiscalChequeBeforePaymentEnabled;
 
                 return isFiscalChequeBeforePaymentEnabled is true && !order.IsFiscalizedBeforePayment;
