@@ -337,10 +337,9 @@ namespace WaiterServer.Application.Orders.OrderEditors
                     return false;
                 }
 
-                // The original skeleton must be non-null. A null current skeleton gives a null
-                // count that never equals an int, so it counts as a change and the loop below
-                // never sees a null dictionary.
-                if (originalCombo.Skeleton.Count != currentCombo.Skeleton?.Count)
+                // A null skeleton on one side only gives counts that differ, so it counts as a
+                // change; when both are null the loop below has nothing to compare.
+                if (originalCombo.Skeleton?.Count != currentCombo.Skeleton?.Count)
                 {
                     logger.LogInformation($"Combos[{currentCombo.Id}].Skeleton.Count changed from {originalCombo.Skeleton?.Count} to {currentCombo.Skeleton?.Count}");
 
@@ -349,7 +348,7 @@ namespace WaiterServer.Application.Orders.OrderEditors
                     return false;
                 }
 
-                foreach (var currentSkeleton in currentCombo.Skeleton)
+                foreach (var currentSkeleton in currentCombo.Skeleton ?? new Dictionary<Guid, OrderProduct>())
                 {
                     // Matching is by the current entry's key, not by the entry's Id.
                     if (!originalCombo.Skeleton.TryGetValue(currentSkeleton.Key, out var originalSkeleton))
