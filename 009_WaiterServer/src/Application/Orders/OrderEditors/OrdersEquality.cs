@@ -110,9 +110,9 @@ namespace WaiterServer.Application.Orders.OrderEditors
         /// </summary>
         private static bool AreProductsEqual(ILogger logger, Guest originalGuest, Guest currentGuest)
         {
-            // Only growth fails here. A shorter current list passes on to the loop, which looks up
-            // current products only and so never visits original products absent from current.
-            if (currentGuest.Products.Count > originalGuest.Products.Count)
+            // Any count change fails here, so the loop, which looks up current products only, is
+            // reached only when both lists have the same number of products.
+            if (currentGuest.Products.Count != originalGuest.Products.Count)
             {
                 logger.LogInformation($"{originalGuest.Id} Products.Count changed from {originalGuest.Products.Count} to {currentGuest.Products.Count}");
 
@@ -337,10 +337,9 @@ namespace WaiterServer.Application.Orders.OrderEditors
                     return false;
                 }
 
-                // The original skeleton must be non-null. A null current skeleton gives a null
-                // count that never equals an int, so it counts as a change and the loop below
-                // never sees a null dictionary.
-                if (originalCombo.Skeleton.Count != currentCombo.Skeleton?.Count)
+                // A null skeleton on one side only gives counts that differ, so it counts as a
+                // change; when both are null the loop below has nothing to compare.
+                if (originalCombo.Skeleton?.Count != currentCombo.Skeleton?.Count)
                 {
                     logger.LogInformation($"Combos[{currentCombo.Id}].Skeleton.Count changed from {originalCombo.Skeleton?.Count} to {currentCombo.Skeleton?.Count}");
 
@@ -349,7 +348,7 @@ namespace WaiterServer.Application.Orders.OrderEditors
                     return false;
                 }
 
-                foreach (var currentSkeleton in currentCombo.Skeleton)
+                foreach (var currentSkeleton in currentCombo.Skeleton ?? new Dictionary<Guid, OrderProduct>())
                 {
                     // Matching is by the current entry's key, not by the entry's Id.
                     if (!originalCombo.Skeleton.TryGetValue(currentSkeleton.Key, out var originalSkeleton))
