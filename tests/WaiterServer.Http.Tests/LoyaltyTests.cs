@@ -140,7 +140,7 @@ namespace WaiterServer.Http.Tests
             var order = _plugin.NewOrder(3, "101", "101").Id; // 700
             var pos = Program.Services.GetRequiredService<ICard5PosServer>();
 
-            Assert.Equal("500002", (await pos.FindClient("+79990000002")).CardMumber);
+            Assert.Equal("500002", (await pos.FindClient("+79990000002")).CardNumber);
             Assert.Equal(40m, (await pos.GetWallets("500002")).UserWallets.Single().Balance);
             Assert.Contains("Boris earns 35", (await pos.UpdateOrder(order)).ProgramResults[0].Upsales[0].SuggestionText);
             var wallets = await pos.GetPaymentLimits(order);

@@ -50,7 +50,7 @@ namespace WaiterServer.Application.LoyaltySystems
                     // Look up a local client by the phone the card service returned, and create
                     // one only when none is found, so the same guest does not get a second local
                     // record.
-                    client = (FindClient(card5Client.Phone) ?? _clientService.Create(card5Client.FirstName, card5Client.SecondName, card5Client.Phone, card5Client.CardMumber, credentials))!;
+                    client = (FindClient(card5Client.Phone) ?? _clientService.Create(card5Client.FirstName, card5Client.SecondName, card5Client.Phone, card5Client.CardNumber, credentials))!;
                     await LinkClient(orderId, client, credentials).ConfigureAwait(false);
                 }
             }
@@ -116,7 +116,7 @@ namespace WaiterServer.Application.LoyaltySystems
         public string? FirstName { get; set; }
         public string? SecondName { get; set; }
         public string? Phone { get; set; }
-        public string? CardMumber { get; set; }
+        public string? CardNumber { get; set; }
 
         public Card5Client() { }
 
@@ -128,11 +128,11 @@ namespace WaiterServer.Application.LoyaltySystems
             FirstName = authorizeResult.UserData.Name;
             SecondName = authorizeResult.UserData.LastName;
             Phone = authorizeResult.UserData.Phone;
-            CardMumber = authorizeResult.CardNumber;
+            CardNumber = authorizeResult.CardNumber;
         }
 
         /// <summary>
-        /// This response supplies no card number, so CardMumber stays null.
+        /// This response supplies no card number, so CardNumber stays null.
         /// </summary>
         public Card5Client(CardAdvancedResult cardAdvancedResult)
         {

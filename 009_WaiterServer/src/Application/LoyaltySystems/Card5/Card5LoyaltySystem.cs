@@ -64,7 +64,7 @@ namespace WaiterServer.Application.LoyaltySystems.Card5
                     // The POS client is matched again by phone so that a guest already stored
                     // locally under a different card or phone is reused instead of duplicated.
                     foundClient = FindClient(posClient.Phone);
-                    foundClient ??= _clientService.Create(posClient.FirstName, posClient.SecondName, posClient.Phone, posClient.CardMumber, credentials);
+                    foundClient ??= _clientService.Create(posClient.FirstName, posClient.SecondName, posClient.Phone, posClient.CardNumber, credentials);
                     await LinkClient(order, foundClient, credentials).ConfigureAwait(false);
                 }
             }

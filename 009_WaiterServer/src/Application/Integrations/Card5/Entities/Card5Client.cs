@@ -25,7 +25,7 @@ namespace WaiterServer.Application.Integrations.Card5.Entities
         /// <summary>
         /// Номер карты
         /// </summary>
-        public string CardMumber { get; set; }
+        public string CardNumber { get; set; }
 
         /// <summary>
         /// Leaves every property null.
@@ -46,7 +46,7 @@ namespace WaiterServer.Application.Integrations.Card5.Entities
             SecondName = authorizeResult.UserData.LastName;
             Phone = authorizeResult.UserData.Phone;
             // Only the authorization result carries a card number.
-            CardMumber = authorizeResult.CardNumber;
+            CardNumber = authorizeResult.CardNumber;
         }
         
         /// <summary>
@@ -55,7 +55,7 @@ namespace WaiterServer.Application.Integrations.Card5.Entities
         /// <param name="cardAdvancedResult">Ответ с продвинутого сервера</param>
         public Card5Client(CardAdvancedResult cardAdvancedResult)
         {
-            // CardMumber stays null here, because the Advanced response has no card number.
+            // CardNumber stays null here, because the Advanced response has no card number.
             FirstName = cardAdvancedResult.FirstName;
             SecondName = cardAdvancedResult.LastName;
             Phone = cardAdvancedResult.Phone;
