@@ -66,7 +66,7 @@ namespace Brarovo.Front.Api.Fenvera.Services
                             var result = _client.OperationReturn(client);
 
                             var sc = result.StatusCode;
-                            if ((int)sc >= 200 && (int)sc < 300)
+                            if (result.IsSuccessful)
                                 orderStore.Items.Remove(item);
                         }
                         catch (Exception ex)
