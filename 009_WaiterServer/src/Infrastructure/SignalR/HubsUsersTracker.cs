@@ -22,18 +22,11 @@ public class HubsUsersTracker : IHubsUsersTracker
     /// </summary>
     public void Add(string hubName, Guid userId)
     {
-        if (_users.TryGetValue(hubName, out var users))
-        {
-            lock (users) users.Add(userId);
-        }
-        else
-        {
-            var created = _users.GetOrAdd(hubName, _ => new HashSet<Guid>());
-            lock (created) created.Add(userId);
-        }
+        var users = _users.GetOrAdd(hubName, _ => new HashSet<Guid>());
+        lock (users) users.Add(userId);
 
         _logger.LogInformation("User {UserId} connected to hub {HubName}. Total hub users: {HubUsersCount}",
-            userId, hubName, _users[hubName].Count);
+            userId, hubName, users.Count);
     }
 
     /// <summary>
@@ -42,17 +35,11 @@ public class HubsUsersTracker : IHubsUsersTracker
     /// </summary>
     public void Remove(string hubName, Guid userId)
     {
-        if (_users.TryGetValue(hubName, out var users))
-        {
-            lock (users) users.Remove(userId);
-        }
-        else
-        {
-            _users.TryAdd(hubName, new HashSet<Guid>());
-        }
+        var users = _users.GetOrAdd(hubName, _ => new HashSet<Guid>());
+        lock (users) users.Remove(userId);
 
         _logger.LogInformation("User {UserId} disconnected from hub {HubName}. Total hub users: {HubUsersCount}",
-            userId, hubName, _users[hubName].Count);
+            userId, hubName, users.Count);
     }
 
     public bool Contains(string hubName, Guid userId)
