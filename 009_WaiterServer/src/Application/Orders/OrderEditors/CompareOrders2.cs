@@ -201,14 +201,6 @@ namespace WaiterServer.Application.Orders.OrderEditors
                 // Combos is null, no combo fields are checked for that guest at all.
                 for (var j = 0; j < original.Guests?[i].Combos?.Count; j++)
                 {
-                    // The combo count is also compared inside the loop, where it runs only when the
-                    // original has at least one combo. For example, 0 stored combos against 2
-                    // current combos never reaches this line; the check before the loop covers that.
-                    if (original.Guests[i].Combos.Count != current.Guests[i].Combos.Count)
-                    {
-                        logger.LogInformation($"Guests[{i}].Combos.Amount changed from {original.Guests[i].Combos.Count} to {current.Guests[i].Combos.Count}");
-                        return false;
-                    }
                     if (original.Guests[i].Combos[j].Amount != current.Guests[i].Combos[j].Amount)
                     {
                         logger.LogInformation($"Guests[{i}].Combos[{j}].Amount changed from {original.Guests[i].Combos[j].Amount} to {current.Guests[i].Combos[j].Amount}");
