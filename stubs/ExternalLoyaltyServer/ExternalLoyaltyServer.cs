@@ -22,7 +22,7 @@ namespace ExternalLoyaltyServer
         private readonly Dictionary<Guid, CheckIn> _orders = new();
         private readonly object _lock = new();
 
-        /// <summary>Requests and their answers, newest last: "POST orders/{id}/checkin 200".</summary>
+        /// <summary>Requests and their answers, newest last: "POST orders/{id}/checkin 200", and the waiter pin when one is sent.</summary>
         public List<string> Log { get; } = new();
 
         public ExternalLoyaltyServer(string prefix, string dataFile) : base(prefix)
@@ -44,12 +44,14 @@ namespace ExternalLoyaltyServer
             var path = ctx.Request.Url.AbsolutePath.Trim('/');
             var parts = path.Split('/');
             var status = 200;
+            string pin = null;
             var contentType = "application/json; charset=utf-8";
             byte[] bytes;
             try
             {
                 var text = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 var body = string.IsNullOrWhiteSpace(text) ? new JObject() : JObject.Parse(text);
+                pin = (string)body.GetValue("waiterPin", StringComparison.OrdinalIgnoreCase);
                 if (parts.Length != 3 || parts[0] != "orders" || !Guid.TryParse(parts[1], out var orderId))
                     throw new KeyNotFoundException("No such method: " + path);
                 JObject answer;
@@ -74,7 +76,7 @@ namespace ExternalLoyaltyServer
                 status = e is KeyNotFoundException ? 404 : e is JsonException or ArgumentException ? 400 : 500;
                 bytes = Encoding.UTF8.GetBytes(new JObject { ["waiterMessage"] = e.Message }.ToString(Formatting.None));
             }
-            lock (_lock) Log.Add($"{ctx.Request.HttpMethod} {path} {status}");
+            lock (_lock) Log.Add($"{ctx.Request.HttpMethod} {path} {status}" + (pin == null ? "" : $" pin {pin}"));
             Respond(ctx, status, bytes, contentType);
         }
 

@@ -48,7 +48,7 @@ namespace WaiterServer.Http.Tests
             {
                 CardLoyalty = new { Enabled = card5, Url = card5Url, UserName = "waiter-local", UserSecret = "local-secret", BonusPaymentTypeId = Card5Bonus, DepositPaymentTypeId = Card5Deposit,
                     Advanced = new { Url = Card5Url + "/advanced/guest/", AuthorizationHeader = "local-advanced-key" } },
-                ExternalLoyalty = new { Enabled = external, Url = ExternalUrl },
+                ExternalLoyalty = new { Enabled = external, Url = ExternalUrl, WaiterPin = "7007" },
                 LoyaltyPlant = new { Enabled = plant, Url = PlantUrl }
             });
             _plugin.WriteConfig(config.ToString());
@@ -187,7 +187,8 @@ namespace WaiterServer.Http.Tests
 
             // The server takes the check-in; the front's order gets its guest from the cashier.
             Assert.Contains("No guest linked", await _plugin.Call("POST", "/api/op/checkin", new WaiterCheckinRequest { OrderId = order, ScannedValue = "QR-ANNA" }, expected: 500));
-            Assert.Contains($"POST orders/{order}/checkin 200", external.Log);
+            // Both carry the waiter pin from the settings.
+            Assert.Contains($"POST orders/{order}/checkin 200 pin 7007", external.Log);
             PluginContext.Operations.AddClientToOrder(PluginContext.Operations.GetOrderById(order), PluginContext.Operations.GetClientById(G("a001")), PluginContext.Operations.AuthenticateByPin(PluginFixture.WaiterPin));
 
             var multipart = await _plugin.Call("GET", $"/api/v1/orders/{order}/loyalty/client");
@@ -198,7 +199,7 @@ namespace WaiterServer.Http.Tests
 
             // The cashier's guest stays on the front's order: the server checks out, the plug-in's check fails.
             await _plugin.Call("POST", "/api/op/uncheckin", new WaiterUncheckinRequest { OrderId = order }, expected: 500);
-            Assert.Contains($"DELETE orders/{order}/checkin 200", external.Log);
+            Assert.Contains($"DELETE orders/{order}/checkin 200 pin 7007", external.Log);
         }
 
         [Fact]

@@ -29,8 +29,8 @@ namespace WaiterServer.Application.LoyaltySystems
         public Task Checkin(Guid orderId, string scannedValue, ICredentials credentials)
         {
             _logger.LogInformation("Starting check-in {value}", scannedValue);
-            // The request carries the scanned value and a fixed waiter pin.
-            var endpoint = new PostCheckinApiEndpoint(new Uri($"{_options.CurrentValue.Url}/orders/{orderId}/checkin"), new CheckinRequest(scannedValue, "12344321"));
+            // The request carries the scanned value and the waiter pin from the settings.
+            var endpoint = new PostCheckinApiEndpoint(new Uri($"{_options.CurrentValue.Url}/orders/{orderId}/checkin"), new CheckinRequest(scannedValue, _options.CurrentValue.WaiterPin));
             return _httpContext.RunEndpoint(endpoint);
         }
 
@@ -56,7 +56,7 @@ namespace WaiterServer.Application.LoyaltySystems
             _logger.LogInformation("Start uncheckin guest with external system..");
             // Uncheck-in uses the same path as check-in. The endpoint class decides the HTTP
             // method.
-            var endpoint = new UncheckinApiEndpoint(new Uri($"{_options.CurrentValue.Url}/orders/{orderId}/checkin"), new UncheckinRequest("12344321"));
+            var endpoint = new UncheckinApiEndpoint(new Uri($"{_options.CurrentValue.Url}/orders/{orderId}/checkin"), new UncheckinRequest(_options.CurrentValue.WaiterPin));
             return _httpContext.RunEndpoint(endpoint);
         }
 

@@ -75,5 +75,11 @@ public record ExternalLoyaltyConfiguration
     [NameInLog("Deposit payment type")]
     public Guid DepositPaymentTypeId { get; set; }
 
+    /// <summary>
+    /// Pin sent with check-in and uncheck-in to identify the waiter in the service's request log.
+    /// Has no NameInLog attribute, so it is left out of logged settings.
+    /// </summary>
+    public string WaiterPin { get; set; } = "12344321";
+
     #endregion
 }

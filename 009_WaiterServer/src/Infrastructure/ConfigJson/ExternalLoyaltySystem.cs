@@ -18,6 +18,8 @@ namespace WaiterServer.Infrastructure.ConfigJson
 		[NameInLog("State")]
 		public bool Enabled { get; set; }
 
+		public string WaiterPin { get; set; } = "12344321";
+
 		[NameInLog("Url")]
 		public string Url
 		{

@@ -17,6 +17,7 @@ namespace WaiterServer.Infrastructure.Servers.ExternalLoyalty
     public class ExternalLoyaltyServer : HttpClientContext, IExternalLoyaltyServer
     {
         private readonly string _baseUrl;
+        private readonly string _waiterPin;
 
         public ExternalLoyaltyServer(
             INativeHttpClient httpClientHandler,
@@ -26,17 +27,18 @@ namespace WaiterServer.Infrastructure.Servers.ExternalLoyalty
             // Url is asserted non-null; an empty or malformed value fails later in GetBaseUri when
             // the Uri is built.
             _baseUrl = externalLoyaltyConfig.CurrentValue.Url!;
+            _waiterPin = externalLoyaltyConfig.CurrentValue.WaiterPin;
         }
 
         public Task Checkin(Guid orderId, string scannedValue)
         {
-            var endpoint = new PostCheckinApiEndpoint(orderId, scannedValue);
+            var endpoint = new PostCheckinApiEndpoint(orderId, scannedValue, _waiterPin);
             return RunEndpoint<DefaultResponse>(endpoint);
         }
 
         public Task Uncheckin(Guid orderId)
         {
-            var endpoint = new UncheckinApiEndpoint(orderId);
+            var endpoint = new UncheckinApiEndpoint(orderId, _waiterPin);
             return RunEndpoint<DefaultResponse>(endpoint);
         }
 

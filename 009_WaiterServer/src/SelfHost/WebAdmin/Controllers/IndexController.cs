@@ -179,7 +179,8 @@ namespace WaiterServer.SelfHost.WebAdmin.Controllers
                         Url                  = GetExternalDataUrl(),
                         Enabled              = IsExternalLoyaltyEnabled() || IsExternalDataLoyaltyEnabled(),
                         BonusPaymentTypeId   = IsExternalLoyaltyEnabled() ? Request.Form.ExternalLoyaltyBonusPaymentTypeId : currentConfig.Loyalty.ExternalLoyalty.BonusPaymentTypeId,
-                        DepositPaymentTypeId = IsExternalLoyaltyEnabled() ? Request.Form.ExternalLoyaltyDepositPaymentTypeId : currentConfig.Loyalty.ExternalLoyalty.DepositPaymentTypeId
+                        DepositPaymentTypeId = IsExternalLoyaltyEnabled() ? Request.Form.ExternalLoyaltyDepositPaymentTypeId : currentConfig.Loyalty.ExternalLoyalty.DepositPaymentTypeId,
+                        WaiterPin            = currentConfig.Loyalty.ExternalLoyalty.WaiterPin
                     },
                     LoyaltyPlant    = new LoyaltyPlantSystem
                     {

@@ -12,10 +12,10 @@ public class PostCheckinApiEndpoint : ApiEndpoint<DefaultResponse>
 {
     private readonly CheckinRequest _checkinRequest;
 
-    public PostCheckinApiEndpoint(Guid orderId, string scannedValue) : base(HttpMethod.Post, $"orders/{orderId}/checkin")
+    public PostCheckinApiEndpoint(Guid orderId, string scannedValue, string waiterPin) : base(HttpMethod.Post, $"orders/{orderId}/checkin")
     {
-        // The same fixed waiter pin as the uncheck-in request.
-        _checkinRequest = new CheckinRequest(scannedValue, "12344321");
+        // The same waiter pin from the settings as the uncheck-in request.
+        _checkinRequest = new CheckinRequest(scannedValue, waiterPin);
     }
 
     public override TimeSpan Timeout => TimeSpan.FromSeconds(7);

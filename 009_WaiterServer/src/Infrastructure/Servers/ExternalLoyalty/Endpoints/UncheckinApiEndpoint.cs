@@ -10,10 +10,11 @@ namespace WaiterServer.Infrastructure.Servers.ExternalLoyalty.Endpoints;
 
 public class UncheckinApiEndpoint : ApiEndpoint<DefaultResponse>
 {
-    private readonly UncheckinRequest _uncheckinRequest = new("12344321");
+    private readonly UncheckinRequest _uncheckinRequest;
 
-    public UncheckinApiEndpoint(Guid orderId) : base(HttpMethod.Delete, $"orders/{orderId}/checkin")
+    public UncheckinApiEndpoint(Guid orderId, string waiterPin) : base(HttpMethod.Delete, $"orders/{orderId}/checkin")
     {
+        _uncheckinRequest = new(waiterPin);
     }
 
     public override TimeSpan Timeout => TimeSpan.FromSeconds(5);
