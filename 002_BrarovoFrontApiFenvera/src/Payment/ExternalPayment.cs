@@ -439,8 +439,9 @@ namespace Brarovo.Front.Api.Fenvera.Payment
                 {
                     PluginContext.Log.Info("Скидка " + card.Value);
                     // This retries until the discount edit is submitted, pausing 100 ms after each
-                    // failure. No limit is set, so an edit that keeps failing blocks this call
-                    // forever.
+                    // failure, at most 10 times. A wrong admin PIN is not retried: it and the last
+                    // failure go to the outer catch.
+                    var attempts = 0;
                     while (true)
                     {
                         try
@@ -481,7 +482,7 @@ namespace Brarovo.Front.Api.Fenvera.Payment
 
                             break;
                         }
-                        catch (Exception e)
+                        catch (Exception e) when (e is not Exceptions.AuthenticationException && ++attempts < 10)
                         {
                             System.Threading.Thread.Sleep(100);
                             PluginContext.Log.Info(e.ToString());
