@@ -33,8 +33,7 @@ namespace WaiterServer.Application.LoyaltySystems.Brd
             // An unknown value is treated as a failure here. The subclasses handle it in their own
             // ways.
             var client = FindClient(scannedValue) ?? throw new ClientNotFoundException(scannedValue);
-            LinkClient(order, client, credentials);
-            return Task.CompletedTask;
+            return LinkClient(order, client, credentials);
         }
 
         /// <summary>

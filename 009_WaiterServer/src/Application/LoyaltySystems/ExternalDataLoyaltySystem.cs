@@ -29,8 +29,7 @@ namespace WaiterServer.Application.LoyaltySystems.ExternalData
             // When the value matches no client, a new one is created with the value as both phone
             // and card, named after the card number.
             var client = FindClient(scannedValue) ?? _clientService.Create($"Карта № {scannedValue}", string.Empty, scannedValue, scannedValue, credentials)!;
-            LinkClient(order, client, credentials);
-            return Task.CompletedTask;
+            return LinkClient(order, client, credentials);
         }
     }
 }
