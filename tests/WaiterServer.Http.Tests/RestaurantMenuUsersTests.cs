@@ -258,6 +258,13 @@ namespace WaiterServer.Http.Tests
         public async Task PersonalSalesAreTheWaitersClosedOrdersAndATooLongIntervalIsRefused()
         {
             OpenCafeSession();
+            // An order closed without a waiter counts for nobody and leaves the waiter's sales whole.
+            var waiterless = _plugin.Host.CreateOrder(2);
+            _plugin.Host.AddProduct(waiterless.Number, "101", 1);
+            var session = _plugin.Host.Operations.CreateEditSession();
+            session.ChangeOrderWaiter(_plugin.Host.Operations.GetOrderById(waiterless.Id), null);
+            _plugin.Host.Operations.SubmitChanges(session, _plugin.Host.Operations.AuthenticateByPin(WaiterPin));
+            _plugin.Host.Pay(waiterless.Number, "Cash");
             var order = _plugin.Host.CreateOrder(1);
             _plugin.Host.AddProduct(order.Number, "102", 2);
             _plugin.Host.Pay(order.Number, "Cash");

@@ -127,8 +127,8 @@ namespace WaiterServer.Application.PersonalSales
         {
             var tcs = new TaskCompletionSource<List<ClosedOrderDto>>();
 
-            // The Front call is synchronous, so it runs on the thread pool; the returned task
-            // never faults.
+            // The Front call is synchronous, so it runs on the thread pool; a failure faults the
+            // returned task.
             Task.Run(() =>
             {
                 try
@@ -140,7 +140,7 @@ namespace WaiterServer.Application.PersonalSales
                                                                 .Select(x => new ClosedOrderDto(
                                                                     x.CloseTime,
                                                                     x.Items.Sum(j => j.SumWithDiscounts),
-                                                                    x.Waiter.Id))
+                                                                    x.Waiter?.Id ?? Guid.Empty))
                                                                 .ToList();
                     tcs.TrySetResult(closedOrdersList);
                 }
@@ -148,9 +148,9 @@ namespace WaiterServer.Application.PersonalSales
                 {
                     _logger.LogError(e, "Failed to retrieve closed orders from front");
 
-                    // A failure becomes an empty list, yet the caller still widens _from/_to, so
-                    // that interval stays empty in the cache and is not requested again.
-                    tcs.TrySetResult(new List<ClosedOrderDto>());
+                    // The failure is passed on, so the caller does not widen _from/_to and that
+                    // interval is requested again.
+                    tcs.TrySetException(e);
                 }
             });
 
