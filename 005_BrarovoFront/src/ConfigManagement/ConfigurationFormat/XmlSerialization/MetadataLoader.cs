@@ -151,12 +151,12 @@ namespace Brarovo.Front.ConfigManagement.ConfigurationFormat.XmlSerialization
 							   .ToArray();
 					}, lastErrors);
 
-				// Settings from all matching types are merged into one array.
+				// Settings from all matching types are merged into one array, one setting a name.
 				if (matchedTypes.Count > 0)
 				{
 					return new SerializedXmlSettingsMetadata
 					{
-						Settings = matchedTypes.SelectMany(o => o).ToArray()
+						Settings = matchedTypes.SelectMany(o => o).GroupBy(o => o.Name).Select(g => g.First()).ToArray()
 					};
 				}
 			}
